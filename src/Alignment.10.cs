@@ -417,15 +417,15 @@ namespace TALTALOR.Logical.AL
         }
         public void ExchangeMetroUnit()
         {
-            // This toggles between micron and millimetre. Any other unit leaves the setting
+            // This toggles between probe unit A and probe unit B. Any other unit leaves the setting
             // unchanged, but the coordinates are still rebuilt and the message is still sent.
-            if (Global.MetroUnitUseNow == MetroUnitType.micron)
+            if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitA)
             {
-                Global.MetroUnitUseNowValueSet = MetroUnitType.millimeter;
+                Global.MetroUnitUseNowValueSet = MetroUnitType.MetroProbeUnitB;
             }
-            else if (Global.MetroUnitUseNow == MetroUnitType.millimeter)
+            else if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitB)
             {
-                Global.MetroUnitUseNowValueSet = MetroUnitType.micron;
+                Global.MetroUnitUseNowValueSet = MetroUnitType.MetroProbeUnitA;
             }
 
             if (mComponentsInfo.MachineSeries == MachineSeries.Vega)

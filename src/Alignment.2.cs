@@ -3,32 +3,19 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
 
-using Cimetrix.CimControlFramework.Common;
-using Cimetrix.CimControlFramework.Common.Attributes;
 using Cimetrix.CimControlFramework.Common.Commands;
-using Cimetrix.CimControlFramework.Common.Events;
-using Cimetrix.CimControlFramework.Definitions;
-using Cimetrix.CimControlFramework.Definitions.Common;
 using Cimetrix.CimControlFramework.Notifications;
-using Cimetrix.Common;
-using Cimetrix.Configuration;
-using Cimetrix.DataClient;
 using Cimetrix.Library;
-using Cimetrix.Logging;
 using Cimetrix.Value;
 
-using TALTALOR.Logical.AF;
-using TALTALOR.BaseClass;
 using TALTALOR.Common.Base;
 using TALTALOR.Common.BaseComponents;
 using TALTALOR.Common.Equipment;
 using TALTALOR.Common.Logging;
-using TALTALOR.PeripheralProxy.AF;
 using TALTALOR.PeripheralProxy.CCDProxy;
 using TALTALOR.PeripheralProxy.FSProxy;
 using TALTALOR.RecipeManager.RecipeRepository;
 
-using DSF.Common.Entity;
 
 namespace TALTALOR.Logical.AL
 {
@@ -40,7 +27,7 @@ namespace TALTALOR.Logical.AL
         protected override void RegisterNotificationServiceServices()
         {
             // The second argument is the request name clients post, and it is matched as written.
-            // For example, "DetermineCow" is routed to DetermineCoW.
+            // For example, "DetermineCow" is routed to FindWaferCenter.
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "AxisAlign", "none", "Alignment", AxisAlignmentTraining);
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "CancelAxisAlign", "none", "Alignment", CancelAxisAlignmentTraining);
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "MoveCartesianAbs", "none", "Alignment", MoveCartesianAbs);
@@ -64,7 +51,7 @@ namespace TALTALOR.Logical.AL
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "WSImgCordCalculate", "none", "Alignment", WSImgCordCalculate);
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "CordPolarToCartesian", "none", "Alignment", CordPolarToCartesian);
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "AutoDefineWaferMap", "none", "Alignment", AutoDefineWaferMap);
-            ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "DetermineCow", "none", "Alignment", DetermineCoW);
+            ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "DetermineCow", "none", "Alignment", FindWaferCenter);
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "GetImage", "none", "Alignment", GetImage);
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "MetrocalWaferStageTraining", "none", "Alignment", MetrocalWaferStageTraining);
             ServiceLocator<INotificationClientService, NotificationClientService>.Service.RegisterService(Name, "AbortMetrocalWaferStageTraining", "none", "Alignment", AbortMetrocalWaferStageTraining);
@@ -170,7 +157,7 @@ namespace TALTALOR.Logical.AL
                 Log.WriteIfEnabled(LogCategory.Diagnostic, Name, "AutoDefineWaferMap {0},{1},{2},{3},{4},{5}",
                     waferRadius, markInfo.RefPosX, markInfo.RefPosY, markInfo.MarkWidth, markInfo.MarkHeight, markInfo.Angle);
                 // markNo is written to a field here rather than a local.
-                result = AutoDefineWaferMap(markInfo, waferRadius, waferHeight, waferWidth, out markNo, out waferCellSizeX, out waferCellSizeY);
+                result = AutoDefineWaferMap(markInfo, waferRadius, waferHeight, waferWidth, ref markNo, ref waferCellSizeX, ref waferCellSizeY);
                 Log.WriteIfEnabled(LogCategory.Diagnostic, Name, "AutoDefineWaferMap {0},{1}", waferCellSizeX, waferCellSizeY);
                 if (result.Failed)
                 {
@@ -242,7 +229,7 @@ namespace TALTALOR.Logical.AL
                 // the finally block.
                 mCCD.SetFocusScoreMode(false);
                 AxisAlignmentWithRotationCommandResult = AxisAlignmentWithRotation(
-                    markInfo, out vCoordinateX, out vCoordinateY, out markNo, markInfo.RefPosX, markInfo.RefPosY, waferCellSizeY, waferRadius, false);
+                    markInfo, ref vCoordinateX, ref vCoordinateY, ref markNo, markInfo.RefPosX, markInfo.RefPosY, waferCellSizeY, waferRadius, false);
                 if (AxisAlignmentWithRotationCommandResult.Failed)
                 {
                     Log.WriteIfEnabled(LogCategory.Error, Name, "AxisAlignmentTraining Failed ---<<");

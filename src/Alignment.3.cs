@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Cimetrix.CimControlFramework.Common.Commands;
-using Cimetrix.CimControlFramework.Common.Events;
 using Cimetrix.CimControlFramework.Configuration;
 using Cimetrix.CimControlFramework.Data;
 using Cimetrix.CimControlFramework.Notifications;
@@ -54,7 +53,7 @@ namespace TALTALOR.Logical.AL
                     mCCD.SetFocusScoreMode(false);
                     // The axis alignment starts from the mark's reference position and writes its
                     // results into the vCoordinateX, vCoordinateY and markNo fields.
-                    result = AxisAlignmentWithRotation(mTemplateMark, out vCoordinateX, out vCoordinateY, out markNo,mTemplateMark.RefPosX, mTemplateMark.RefPosY ,CellSizeY, Diameter, false);
+                    result = AxisAlignmentWithRotation(mTemplateMark, ref vCoordinateX, ref vCoordinateY, ref markNo,mTemplateMark.RefPosX, mTemplateMark.RefPosY ,CellSizeY, Diameter, false);
 
                     if (result.Failed)
                     {
@@ -278,7 +277,7 @@ namespace TALTALOR.Logical.AL
 	        try
 	        {
                 mCCD.SetFocusScoreMode(false);
-	            result =TraningCellSize(mTemplateMark,mTemplateMark.RefPosX, mTemplateMark.RefPosY,CellSizeX, CellSizeY, out trainedWidth, out trainedHeight);
+	            result =TraningCellSize(mTemplateMark,mTemplateMark.RefPosX, mTemplateMark.RefPosY,CellSizeX, CellSizeY, ref trainedWidth, ref trainedHeight);
 	            if (result.Failed)
 	            {
                     // Focus-score mode is restored on every path before a response is posted:
@@ -327,11 +326,13 @@ namespace TALTALOR.Logical.AL
             PositionTypeEnum posType = (PositionTypeEnum)Enum.Parse(typeof(PositionTypeEnum), (string)request.Parameters["PosType"].GetValue());
             double trainedPosX = 0;
             double trainedPosY = 0;
+            mTemplateMark = JsonHelper.DeserializeJsonToObject<TemplateMark>(request.Parameters["MarkInfo"].GetValue().ToString());
+            mFirstMark = JsonHelper.DeserializeJsonToObject<TemplateMark>(request.Parameters["PadInfo"].GetValue().ToString());
             Dictionary<string, string> rspData = new Dictionary<string, string>();
 	        try
 	        {
                 mCCD.SetFocusScoreMode(false);
-	            result =TraningTestPointPos(mTemplateMark,mTemplateMark.RefPosX, mTemplateMark.RefPosY, CellSizeX, CellSizeY, posType, mFirstMark, out trainedPosX, out trainedPosY);
+	            result =TraningTestPointPos(mTemplateMark,mTemplateMark.RefPosX, mTemplateMark.RefPosY, CellSizeX, CellSizeY, posType, mFirstMark, ref trainedPosX, ref trainedPosY);
 	            if (result.Failed)
 	            {
                     mCCD.SetFocusScoreMode(true);

@@ -4,7 +4,6 @@ using System.Drawing;
 
 using Cimetrix.CimControlFramework.Common.Commands;
 using Cimetrix.CimControlFramework.Data;
-using Cimetrix.CimControlFramework.Equipment;
 using Cimetrix.CimControlFramework.Notifications;
 using Cimetrix.Library;
 using TALTALOR.Common.Base;
@@ -45,7 +44,7 @@ namespace TALTALOR.Logical.AL
             int markImgHeight = bitmap.Height;
             int markImgWidth = bitmap.Width;
             byte[] markData = null;
-            MathLib.GetImgByteData(bitmap, ref  markData);
+            MathLib.GetImgByteData(bitmap, out markData);
             // The image bytes have already been copied into markData, so the bitmap is released
             // before the long stage and camera work; an exception before this line would leave the
             // file handle open until finalisation.
@@ -401,9 +400,9 @@ namespace TALTALOR.Logical.AL
                 retMsg["WSX"] = curX.ToString();
                 retMsg["WSY"] = curY.ToString();
                 retMsg["R"] = vR.ToString();
-                // Rz is always reported to the host as 0, even though the actual curRz is stored
-                // in mSystemRz and mPointWaferPolarRz and sent with the event.
-                retMsg["Rz"] = 0.ToString();
+                // Rz is reported to the host as curRz, the value also stored in mSystemRz and
+                // mPointWaferPolarRz and sent with the event.
+                retMsg["Rz"] = curRz.ToString();
                 retMsg["FSZ"] = mMeasureResult.ToString();
                 
                 // The operation-completed event is raised before the response is posted, so event

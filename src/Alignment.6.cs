@@ -8,19 +8,14 @@ using TALTALOR.RecipeManager.RecipeRepository;
 using TALTALOR.PeripheralProxy.CCDIlluminationProxy;
 using TALTALOR.PeripheralProxy.CCDProxy;
 using PatternRecognitionLibrary;
-using TALTALOR.LogicalService.Wafer.XY;
-using Cimetrix.CimControlFramework.Common.Configuration;
 using TALTALOR.Common.Logging;
 using TALTALOR.PeripheralProxy.FSProxy;
 using Cimetrix.CimControlFramework.Data;
 using TALTALOR.Common.Equipment;
 using TALTALOR.Common.Base;
-using TALTALOR.Instrument.Metrocal;
 using System.Diagnostics;
-using TALTALOR.Common;
 using TALTALOR.Common.CoordinateTransfer;
 using TALTALOR.Metrology.AF;
-using TALTALOR.Common.Enums;
 namespace TALTALOR.Logical.AL
 {
     public partial class Alignment:BaseComponent
@@ -285,7 +280,7 @@ namespace TALTALOR.Logical.AL
             double marktestpadX = 0, marktestpadY = 0;
             // Gives the cell origin for vCell from the measured reference mark and the cell pitch.
             // Note that height is passed before width here.
-            MathLib.CalcTestPositionMoveVectorCartesian(GlobalMark.MarkRow, GlobalMark.MarkCol, GlobalMark.RefPosX, GlobalMark.RefPosY, vCell.CellRow, vCell.CellCol, CellHeight, CellWidth, out marktestpadX, out marktestpadY);
+            MathLib.CalcTestPositionMoveVectorCartesian(GlobalMark.MarkRow, GlobalMark.MarkCol, GlobalMark.RefPosX, GlobalMark.RefPosY, vCell.CellRow, vCell.CellCol, CellHeight, CellWidth, ref marktestpadX, ref marktestpadY);
             NominalX = 0; NominalY = 0;
             double vTestPointOffsetX = 0, vTestPointOffsetY = 0;
             // 2. Calculate the offset of particle mark to origin mark.
@@ -324,7 +319,7 @@ namespace TALTALOR.Logical.AL
                 PointVector RefMarkPositon = new PointVector(marktestpadX + WaferMapInfo.TrainingMark.OffsetX, marktestpadY + WaferMapInfo.TrainingMark.OffsetY);
 
                 PointVector MappingOffset = new PointVector();
-                GetMappingOffset(NominalPosition, RefMarkPositon, vCell, CellHeight, CellWidth, WaferMapInfo.CellCollection.Cells, out MappingOffset);
+                GetMappingOffset(NominalPosition, RefMarkPositon, vCell, CellHeight, CellWidth, WaferMapInfo.CellCollection.Cells, ref MappingOffset);
 
                 NominalWithMappingX = NominalX + MappingOffset.x;
                 NominalWithMappingY = NominalY + MappingOffset.y;
@@ -546,7 +541,7 @@ namespace TALTALOR.Logical.AL
             while (searchTimes < markInfo.PRSearchStep)
             {
                 double rotation = 0;
-                CalcCurRotation(markInfo.Angle, mZeroRz, out rotation);
+                CalcCurRotation(markInfo.Angle, mZeroRz, ref rotation);
                 result = GetImgDataAndMatching(markInfo, rotation, ref markNo, "");
 
                 if (result.Failed)
@@ -591,7 +586,7 @@ namespace TALTALOR.Logical.AL
                 double markX = mPRCompoentCoordinateX;
                 double markY = mPRCompoentCoordinateY; ;
                 double markRotation = 0;
-                CalcMarkCartesianCord(markX, markY, out RealX, out RealY, out markRotation);
+                CalcMarkCartesianCord(markX, markY, ref RealX, ref RealY, ref markRotation);
                 Log.WriteIfEnabled(LogCategory.INF, Name, $"FindRefCell-First,startCellX={startCellX},startCellY={startCellY},RealX={RealX},RealY={RealY}");
                 result = Move2PointAbs(RealX, RealY, markRotation);
                 if (result.Failed)
@@ -601,7 +596,7 @@ namespace TALTALOR.Logical.AL
                 }
 
                 double rotation = 0;
-                CalcCurRotation(markInfo.Angle, mZeroRz, out rotation);
+                CalcCurRotation(markInfo.Angle, mZeroRz, ref rotation);
                 result = GetImgDataAndMatching(markInfo, rotation, ref markNo, "");
                 if (result.Failed)
                 {
@@ -611,7 +606,7 @@ namespace TALTALOR.Logical.AL
 
                 markX = mPRCompoentCoordinateX;
                 markY = mPRCompoentCoordinateY;
-                CalcMarkCartesianCord(markX, markY, out RealX, out RealY, out markRotation);
+                CalcMarkCartesianCord(markX, markY, ref RealX, ref RealY, ref markRotation);
                 Log.WriteIfEnabled(LogCategory.INF, Name, $"FindRefCell-Second,startCellX={startCellX},startCellY={startCellY},RealX={RealX},RealY={RealY}");
                 return result;
             }

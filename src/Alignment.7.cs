@@ -8,19 +8,14 @@ using TALTALOR.Common.Equipment;
 using TALTALOR.PeripheralProxy.CCDProxy;
 using System.Diagnostics;
 using PatternRecognitionLibrary;
-using Cimetrix.CimControlFramework.Common;
 using TALTALOR.RecipeManager.RecipeRepository;
 using TALTALOR.Common.Base;
-using Cimetrix.CimControlFramework.Data.Constants;
 using TALTALOR.Common.Logging;
 using TALTALOR.PeripheralProxy.CCDIlluminationProxy;
 using TALTALOR.Common.CoordinateTransfer;
 using System.Collections.ObjectModel;
 using Cimetrix.CimControlFramework.Data;
 using Cimetrix.CimControlFramework.Configuration;
-using Cimetrix.CimControlFramework.Data.EventArguments;
-using TALTALOR.Common.Equipment.EventArguments;
-using TALTALOR.Common.CoordinateTransformer;
 using Cimetrix.Library;
 
 namespace TALTALOR.Logical.AL
@@ -147,12 +142,12 @@ namespace TALTALOR.Logical.AL
             {
                 mcparams.Add(new MotionParam { Ax = Axis.X, Pos = posX });
                 mcparams.Add(new MotionParam { Ax = Axis.Y, Pos = posY });
-                mcparams.Add(new MotionParam { Ax = Axis.RZ, Pos = posRz });
+                mcparams.Add(new MotionParam { Ax = Axis.Rz, Pos = posRz });
             }
             else
             {
                 mcparams.Add(new MotionParam { Ax = Axis.Y, Pos = posY });
-                mcparams.Add(new MotionParam { Ax = Axis.RZ, Pos = posRz });
+                mcparams.Add(new MotionParam { Ax = Axis.Rz, Pos = posRz });
             }
             cResult = mWaferStage.Move2Point(mcparams).WaitForCompletion();
             if (cResult.Failed)
@@ -416,7 +411,7 @@ namespace TALTALOR.Logical.AL
         {
             // The actual Rz is read back before the grab so the saved image records the true
             // rotation.
-            ICommandResult cResult = mWaferStage.AxisFeedBackPosition(Axis.RZ).WaitForCompletion();
+            ICommandResult cResult = mWaferStage.AxisFeedBackPosition(Axis.Rz).WaitForCompletion();
             double rotation = (double)mWaferStage.mRzActualPosition.Value;
 
             //初始化变量
@@ -458,7 +453,7 @@ namespace TALTALOR.Logical.AL
         /// </summary>
         public ICommandResult GetImgAndFindEdge(double angle, ref double WSCordX, ref double WSCordY)
         {
-            ICommandResult cResult = mWaferStage.AxisMovePosition(Axis.RZ, angle).WaitForCompletion();
+            ICommandResult cResult = mWaferStage.AxisMovePosition(Axis.Rz, angle).WaitForCompletion();
             if (cResult.Succeeded)
             {
                 //初始化变量
@@ -650,12 +645,12 @@ namespace TALTALOR.Logical.AL
             {
                 mcparams.Add(new MotionParam { Ax = Axis.X, Pos = moveX });
                 mcparams.Add(new MotionParam { Ax = Axis.Y, Pos = moveY });
-                mcparams.Add(new MotionParam { Ax = Axis.RZ, Pos = moveRz });
+                mcparams.Add(new MotionParam { Ax = Axis.Rz, Pos = moveRz });
             }
             else
             {
                 mcparams.Add(new MotionParam { Ax = Axis.Y, Pos = moveY });
-                mcparams.Add(new MotionParam { Ax = Axis.RZ, Pos = moveRz });
+                mcparams.Add(new MotionParam { Ax = Axis.Rz, Pos = moveRz });
             }
             cResult = mWaferStage.Move2Point(mcparams).WaitForCompletion();
             // A move failure is logged but not returned early. The debug line still runs, and the

@@ -73,7 +73,7 @@ namespace TALTALOR.Logical.AL
             int findCOWBrightness = 0;  //寻找wafer中心时CCD专用亮度
 
             #region 获取参数
-            if (Global.MetroUnitUseNow == MetroUnitType.Top)
+            if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitA)
             {
                 machineModelName = "ECS.CCD.Orientation.";
                 findCOWBrightness = ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<int>("ECS.CCD.Brightness", 100);
@@ -221,7 +221,7 @@ namespace TALTALOR.Logical.AL
             int findCOWBrightness = 0;  //寻找wafer中心时CCD专用亮度
 
             #region 获取参数
-            if (Global.MetroUnitUseNow == MetroUnitType.Top)
+            if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitA)
             {
                 machineModelName = "ECS.CCD.Orientation.";
                 findCOWBrightness = ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<int>("ECS.CCD.Brightness", 100);
@@ -266,13 +266,13 @@ namespace TALTALOR.Logical.AL
             {
                 poss.Add(new MotionParam() { Ax = Axis.X, Pos = SE_Sys_25nm_x });
                 poss.Add(new MotionParam() { Ax = Axis.R, Pos = SE_Sys_25nm_y });
-                poss.Add(new MotionParam() { Ax = Axis.T, Pos = SE_Sys_25nm_rz });
+                poss.Add(new MotionParam() { Ax = Axis.Rz, Pos = SE_Sys_25nm_rz });
                 poss.Add(new MotionParam() { Ax = Axis.Z, Pos = SE_Sys_25nm_z });
             }
             else
             {
                 poss.Add(new MotionParam() { Ax = Axis.R, Pos = SE_Sys_25nm_y });
-                poss.Add(new MotionParam() { Ax = Axis.T, Pos = SE_Sys_25nm_rz });
+                poss.Add(new MotionParam() { Ax = Axis.Rz, Pos = SE_Sys_25nm_rz });
                 poss.Add(new MotionParam() { Ax = Axis.Z, Pos = SE_Sys_25nm_z });
             }
             ICommandResult results = mWaferStage.Move2Point(poss).WaitForCompletion();
@@ -482,7 +482,7 @@ namespace TALTALOR.Logical.AL
             {
                 List<MotionParam> motions = new List<MotionParam>(3);
                 motions.Add(new MotionParam { Ax = Axis.R, Pos = this.mPositionRViewSpot });
-                motions.Add(new MotionParam { Ax = Axis.T, Pos = this.mPositionRzViewSpot });
+                motions.Add(new MotionParam { Ax = Axis.Rz, Pos = this.mPositionRzViewSpot });
                 motions.Add(new MotionParam { Ax = Axis.Z, Pos = this.mPositionZViewSpot });
 
                 results = mWaferStage.Move2Point(motions).WaitForCompletion();
@@ -564,7 +564,7 @@ namespace TALTALOR.Logical.AL
                 string labelName_x;
                 string labelName_y;
 
-                if (Global.MetroUnitUseNow == MetroUnitType.Top)
+                if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitA)
                 {
                     labelName_x = "ECS.CCD.LightSpotX";
                     labelName_y = "ECS.CCD.LightSpotY";

@@ -2,19 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
-using Cimetrix.CimControlFramework.Common;
 using Cimetrix.CimControlFramework.Common.Commands;
 using Cimetrix.CimControlFramework.Configuration;
 using Cimetrix.CimControlFramework.Data;
 using Cimetrix.CimControlFramework.Notifications;
 using Cimetrix.Library;
-using Cimetrix.CimControlFramework.Value;
-using Notify = Cimetrix.CimControlFramework.Notifications.Notifications;
 using TALTALOR.Common.Base;
 using TALTALOR.Common.Equipment;
 using TALTALOR.Common.BaseComponents;
 using TALTALOR.Common.Logging;
-using TALTALOR.Common.Logging.LogCMD;
 using TALTALOR.PeripheralProxy.CCDProxy;
 using TALTALOR.PeripheralProxy.CCDIlluminationProxy;
 using TALTALOR.PeripheralProxy.FSProxy;
@@ -39,7 +35,7 @@ namespace TALTALOR.Logical.AL
             //主要採用PR 3.0S版本的二值化算法找中心而不是原來的Viper中心算法
             //1.專門找中心的十字架圖形
 
-            string templatePath = System.Environment.CurrentDirectory + "\\Images\\Templates\\WSCenterMark.png";
+            string templatePath = System.IO.Path.Combine(System.Environment.CurrentDirectory, "Images", "Templates", "WSCenterMark.png");
 
             // The template is read into bytes and the bitmap is disposed at once, so the PNG file
             // is not kept locked while the stage moves.
@@ -63,7 +59,7 @@ namespace TALTALOR.Logical.AL
 
                 // When the selected unit is not configured as present, the centre stays at 0 and
                 // the stage is moved to Y 0.
-                if (Global.MetroUnitUseNow == MetroUnitType.A)
+                if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitA)
                 {
                     if (Global.ComponentsConfig.MetroUnitA.Exist)
                     {
@@ -71,7 +67,7 @@ namespace TALTALOR.Logical.AL
                         vCCDCenterX = Global.ComponentsConfig.MetroUnitA.CCD.CCDCenterX;
                     }
                 }
-                else if (Global.MetroUnitUseNow == MetroUnitType.B)
+                else if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitB)
                 {
                     if (Global.ComponentsConfig.MetroUnitB.Exist)
                     {
@@ -96,7 +92,7 @@ namespace TALTALOR.Logical.AL
 
                 //Step 1: 以圖像中心為參考點,獲取圖像並且matching
                 if (cmdResult.Succeeded) cmdResult = mAutoFocus.CoarseAutoFocusWithCurrentFocusPlane().WaitForCompletion();
-                if (cmdResult.Succeeded) cmdResult = GetImgDataAndMatching(markInfo, 0, out markNo);
+                if (cmdResult.Succeeded) cmdResult = GetImgDataAndMatching(markInfo, 0, ref markNo);
                 if (cmdResult.Succeeded && markNo == 1)
                 {
                     // The rotation runs only when exactly one mark was found. A miss or several
@@ -119,7 +115,7 @@ namespace TALTALOR.Logical.AL
                 //Step 2: 旋轉晶圓180度,做相同算法處理
                 if (cmdResult.Succeeded)
                 {
-                    cmdResult = GetImgDataAndMatching(markInfo, 180, out markNo);
+                    cmdResult = GetImgDataAndMatching(markInfo, 180, ref markNo);
                 }
 
                 if (cmdResult.Succeeded && markNo == 1)
@@ -205,10 +201,10 @@ namespace TALTALOR.Logical.AL
             if (mComponentsInfo.MachineSeries != MachineSeries.Euro300)
             {
                 double vCordX = 0, vCordY = 0, vCordZ = 0, vRz = 0;
-                GetWaferCoordNow(out vCordX, out vCordY, out vRz, out vCordZ);
+                GetWaferCoordNow(ref vCordX, ref vCordY, ref vRz, ref vCordZ);
                 vZeroRz = vRz;
             }
-            cmdResult = GetImgDataAndMatching(markInfo, vZeroRz, out markNo);
+            cmdResult = GetImgDataAndMatching(markInfo, vZeroRz, ref markNo);
 
 
             // The calibration requires exactly one match. Zero or several matches throw instead of
@@ -247,7 +243,7 @@ namespace TALTALOR.Logical.AL
             try
             {
                 //Synthesis the template
-                Bitmap bmp = new Bitmap(System.Environment.CurrentDirectory + "\\Images\\Templates\\WSCenterMark.png");
+                Bitmap bmp = new Bitmap(System.IO.Path.Combine(System.Environment.CurrentDirectory, "Images", "Templates", "WSCenterMark.png"));
                 byte[] bData = null;
                 MathLib.GetImgByteData(bmp, out bData);
                 BuildAlgoParams(bData, bmp.Height, bmp.Width, ref markInfo);
@@ -264,7 +260,7 @@ namespace TALTALOR.Logical.AL
                 if (cmdResult.Succeeded) cmdResult = mAutoFocus.CoarseAutoFocusWithCurrentFocusPlane().WaitForCompletion();
 
                 //Step 1: 以圖像中心為參考點,獲取圖像並且matching  找到mark0
-                if (cmdResult.Succeeded) cmdResult = GetImgDataAndMatching(markInfo, 0, out markNo);
+                if (cmdResult.Succeeded) cmdResult = GetImgDataAndMatching(markInfo, 0, ref markNo);
                 if (cmdResult.Succeeded && markNo == 1)
                 {
                     vCoordinateX = mPRCompoentCoordinateX;
@@ -283,7 +279,7 @@ namespace TALTALOR.Logical.AL
                 }
 
                 //Step 2: 以圖像中心為參考點 找mark1
-                if (cmdResult.Succeeded) cmdResult = GetImgDataAndMatching(markInfo, 0, out markNo);
+                if (cmdResult.Succeeded) cmdResult = GetImgDataAndMatching(markInfo, 0, ref markNo);
                 if (cmdResult.Succeeded && markNo == 1)
                 {
                     // The Y feedback is read without a new feedback request. It is only as fresh
@@ -309,7 +305,7 @@ namespace TALTALOR.Logical.AL
                 //Step 3: 旋轉晶圓180度,做相同算法處理
                 if (cmdResult.Succeeded)
                 {
-                    cmdResult = GetImgDataAndMatching(markInfo, 180, out markNo);
+                    cmdResult = GetImgDataAndMatching(markInfo, 180, ref markNo);
                 }
 
                 if (cmdResult.Succeeded && markNo == 1)
@@ -352,7 +348,7 @@ namespace TALTALOR.Logical.AL
             try
             {
                 string vConfigName = "";
-                if (Global.MetroUnitUseNow == MetroUnitType.A)
+                if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitA)
                 {
                     vConfigName = "ECS.CCD.Orientation.";
                     // The angle limit comes from the per-unit config and defaults to 0.05 degrees.
@@ -498,7 +494,7 @@ namespace TALTALOR.Logical.AL
                 double relativeAngle = 0;
                 // WSCordX and WSCordY are written only when the peak search succeeds. Otherwise
                 // the caller's values are left as they were.
-                CalcMarkCartesianCord(coordinateX, coordinateY, out WSCordX, out WSCordY, out relativeAngle);
+                CalcMarkCartesianCord(coordinateX, coordinateY, ref WSCordX, ref WSCordY, ref relativeAngle);
 
             }
 
@@ -520,7 +516,7 @@ namespace TALTALOR.Logical.AL
             try
             {
                 string vConfigName = "";
-                if (Global.MetroUnitUseNow == MetroUnitType.A)
+                if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitA)
                 {
                     vConfigName = "ECS.CCD";
                 }
@@ -596,7 +592,7 @@ namespace TALTALOR.Logical.AL
                     Log.WriteIfEnabled(LogCategory.Error, Name, cmdResult.ErrorCode);
                 }
 
-                if (cmdResult.Succeeded) cmdResult = GetImgAndFindNotchPosition(mFindNotchType, out coordinateZero);
+                if (cmdResult.Succeeded) cmdResult = GetImgAndFindNotchPosition(mFindNotchType, ref coordinateZero);
 
                 if (cmdResult.Succeeded)
                 {

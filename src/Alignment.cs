@@ -5,14 +5,11 @@ using System.ComponentModel;
 using System.Collections.Generic;
 
 using Cimetrix.Library;
-using Cimetrix.CimControlFramework.Logging;
 using Cimetrix.CimControlFramework.Data;
 using Cimetrix.CimControlFramework.Common.Commands;
 using Cimetrix.CimControlFramework.Configuration;
 using Cimetrix.CimControlFramework.Equipment.Components;
-using Cimetrix.CimControlFramework.Equipment.Components.States;
 using Cimetrix.CimControlFramework.Notifications;
-using Cimetrix.CimControlFramework.Common;
 
 using TALTALOR.Common.Base;
 using TALTALOR.Common.Equipment;
@@ -20,21 +17,16 @@ using TALTALOR.Common.State;
 using TALTALOR.Common.CoordinateTransfer;
 using TALTALOR.Common.Logging;
 using TALTALOR.Common.BaseComponents;
-using TALTALOR.Common.Camera;
 
 using TALTALOR.Metrology.AF;
 
-using TALTALOR.Logical.CM;
 using TALTALOR.Logical.WS;
-using TALTALOR.Logical.FS;
 
-using TALTALOR.RecipeManager.Recipe;
 using TALTALOR.RecipeManager.RecipeRepository;
 
 using TALTALOR.PeripheralProxy.CCDProxy;
 using TALTALOR.PeripheralProxy.CCDIlluminationProxy;
 using PatternRecognitionLibrary;
-using CCIlluminationPortGapValue = TALTALOR.Common.Base.Global.CCIlluminationPortGapValue;
 using ConfigurationServiceLocator = Cimetrix.Library.ServiceLocator<Cimetrix.CimControlFramework.Configuration.IConfigurationClientService, Cimetrix.CimControlFramework.Configuration.ConfigurationClientService>;
 using DataServiceLocator = Cimetrix.Library.ServiceLocator<Cimetrix.CimControlFramework.Data.IDataClientService, Cimetrix.CimControlFramework.Data.DataClientService>;
 
@@ -69,16 +61,15 @@ namespace TALTALOR.Logical.AL
         {
             get
             {
-                // Both measuring units currently resolve to MeasureUnitA, and so does any other
-                // MetroUnitUseNow value. Every coordinate transfer call made through this property
-                // therefore uses the unit A coordinate frame.
+                // Each measuring unit resolves to its own coordinate frame; any other
+                // MetroUnitUseNow value falls back to the unit A frame.
                 if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitA)
                 {
                     return CoordTransfer.MeasureUnit.MeasureUnitA;
                 }
                 else if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitB)
                 {
-                    return CoordTransfer.MeasureUnit.MeasureUnitA;
+                    return CoordTransfer.MeasureUnit.MeasureUnitB;
                 }
                 return CoordTransfer.MeasureUnit.MeasureUnitA;
             }
@@ -271,10 +262,9 @@ namespace TALTALOR.Logical.AL
                 {
                     TALTALOR.Common.Logging.Log.WriteIfEnabled(LogCategory.Alignment, base.Name, string.Format("CoordTransfer :Update zero rz:{0}", value));
 
-                    // The angle is negated before it is converted to radians for the
-                    // wafer-to-chuck Rz offset. Keep the sign consistent with EstablishCoord,
-                    // which receives mZeroRz without negation.
-                    double _Rz = MathLib.AngleOppositeToRadian(-value);
+                    // The angle is converted to radians for the wafer-to-chuck Rz offset with the
+                    // same sign as EstablishCoord, which receives mZeroRz without negation.
+                    double _Rz = MathLib.AngleOppositeToRadian(value);
                     CoordTransfer.SetOffsetRz_WafertoChuck(this.mCurrentUnitCoord, _Rz);
                 }
             }

@@ -1,0 +1,636 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+using Cimetrix.CimControlFramework.Common.Commands;
+
+using TALTALOR.Common.Base;
+using TALTALOR.Common.BaseComponents;
+using TALTALOR.Common.CoordinateTransfer;
+using TALTALOR.Common.Equipment;
+using TALTALOR.Common.Logging;
+using TALTALOR.RecipeManager.RecipeRepository;
+
+namespace TALTALOR.Logical.AL
+{
+    public partial class Alignment : BaseComponent
+    {
+        #region Stage Mapping (horizontal mapping)
+
+        #region Mapping grid
+        /// <summary>
+        /// Half the stage travel covered by the mapping grid, in mm. The grid holds every point
+        /// of the cell pitch around the reference cell that stays within +-this value in X and Y.
+        /// </summary>
+        private const double mStageMappingHalfRange = 150.0;
+
+        /// <summary>
+        /// Grid row and column of the reference cell the grid was built around. Rows run from the
+        /// largest Y (row 0) downward, columns from the smallest X (column 0) to the right, the
+        /// same way cell rows and columns run on the wafer map.
+        /// </summary>
+        private int mMappingCenterRow = 0;
+        private int mMappingCenterCol = 0;
+
+        /// <summary>
+        /// Builds the nominal mapping grid with pitch width x height around the found reference
+        /// cell (x, y). Every point x + i*width, y + j*height that stays within the stage range
+        /// becomes a grid point; offsets and scores get the same size and start invalid.
+        /// A new grid replaces any loaded mapping, so mapping is off (mHorMappingDataValid false)
+        /// until a mapping file is loaded again; moves made while training are therefore raw.
+        /// </summary>
+        private void BuildMappingPoints(double x, double y, double width, double height)
+        {
+            Log.WriteIfEnabled(LogCategory.CTLIB, Name, "BuildMappingPoints(X = {0}, Y = {1}, Width = {2}, Height = {3}) --->>>", x, y, width, height);
+
+            double pitchX = Math.Abs(width);
+            double pitchY = Math.Abs(height);
+            // A zero or undefined pitch would give an endless grid.
+            if (!(pitchX > 1e-6) || !(pitchY > 1e-6))
+            {
+                Log.WriteIfEnabled(LogCategory.ERR, Name, "BuildMappingPoints: invalid cell size (Width = {0}, Height = {1}).", width, height);
+                throw new ArgumentException(string.Format("Invalid mapping cell size (Width = {0}, Height = {1}).", width, height));
+            }
+            if (double.IsNaN(x) || double.IsNaN(y) || Math.Abs(x) > mStageMappingHalfRange || Math.Abs(y) > mStageMappingHalfRange)
+            {
+                Log.WriteIfEnabled(LogCategory.ERR, Name, "BuildMappingPoints: reference cell (X = {0}, Y = {1}) is outside the stage range.", x, y);
+                throw new ArgumentOutOfRangeException("x", string.Format("Mapping reference cell (X = {0}, Y = {1}) is outside the stage range.", x, y));
+            }
+
+            // Multipliers i (X) and j (Y) that keep the point within the range. The small
+            // tolerance keeps a point that lands on the limit itself.
+            const double eps = 1e-9;
+            int iMin = (int)Math.Ceiling((-mStageMappingHalfRange - x) / pitchX - eps);
+            int iMax = (int)Math.Floor((mStageMappingHalfRange - x) / pitchX + eps);
+            int jMin = (int)Math.Ceiling((-mStageMappingHalfRange - y) / pitchY - eps);
+            int jMax = (int)Math.Floor((mStageMappingHalfRange - y) / pitchY + eps);
+
+            int cols = iMax - iMin + 1;
+            int rows = jMax - jMin + 1;
+
+            mHorMappingDataValid = false;
+            mMappingPoints = new PointVector[rows, cols];
+            mMappingOffset = new PointVector[rows, cols];
+            mMatchScore = new double[rows, cols];
+
+            for (int row = 0; row < rows; row++)
+            {
+                int j = jMax - row;
+                for (int col = 0; col < cols; col++)
+                {
+                    int i = iMin + col;
+                    PointVector nominal = new PointVector(x + i * pitchX, y + j * pitchY);
+                    nominal.valid = true;
+                    mMappingPoints[row, col] = nominal;
+
+                    PointVector offset = new PointVector();
+                    offset.valid = false;
+                    mMappingOffset[row, col] = offset;
+
+                    mMatchScore[row, col] = 0;
+                }
+            }
+
+            mMappingCenterRow = jMax;
+            mMappingCenterCol = -iMin;
+
+            Log.WriteIfEnabled(LogCategory.CTLIB, Name, "BuildMappingPoints(Rows = {0}, Cols = {1}, CenterRow = {2}, CenterCol = {3}) ---<<<", rows, cols, mMappingCenterRow, mMappingCenterCol);
+        }
+        #endregion
+
+        #region HorMapping
+        /// <summary>
+        /// Finds the mark at every grid point inside the wafer (distance from the origin at most
+        /// waferRadius - edgeExclusion) and records offset = found - nominal and the match score.
+        /// A point whose mark is not found stays invalid. An abort request stops at once with a
+        /// failure.
+        /// </summary>
+        private ICommandResult HorMapping(TemplateMark markInfo, double waferRadius, double edgeExclusion)
+        {
+            Log.WriteIfEnabled(LogCategory.CTLIB, Name, "HorMapping(WaferRadius = {0}, EdgeExclusion = {1}) --->>>", waferRadius, edgeExclusion);
+
+            if (mMappingPoints == null || mMappingOffset == null || mMatchScore == null)
+            {
+                Log.WriteIfEnabled(LogCategory.ERR, Name, "HorMapping: mapping points are not built.");
+                return CommandResults.Failed("Mapping points are not built.");
+            }
+
+            int rows = mMappingPoints.GetLength(0);
+            int cols = mMappingPoints.GetLength(1);
+            double limit = waferRadius - edgeExclusion;
+            int total = 0;
+            int found = 0;
+
+            for (int row = 0; row < rows; row++)
+            {
+                for (int col = 0; col < cols; col++)
+                {
+                    if (isAbortMetrocalWaferStageTraining)
+                    {
+                        Log.WriteIfEnabled(LogCategory.CTLIB, Name, "Abort metrocal wafer stage mapping. ---<<<");
+                        return CommandResults.Failed("Abort metrocal wafer stage mapping.");
+                    }
+
+                    double nominalX = mMappingPoints[row, col].x;
+                    double nominalY = mMappingPoints[row, col].y;
+                    if (!IsInsideWafer(nominalX, nominalY, limit))
+                        continue;
+
+                    total++;
+                    double realX = 0;
+                    double realY = 0;
+                    ICommandResult result = FindCell(markInfo, nominalX, nominalY, ref realX, ref realY);
+                    if (result.Succeeded)
+                    {
+                        mMappingOffset[row, col].x = realX - nominalX;
+                        mMappingOffset[row, col].y = realY - nominalY;
+                        mMappingOffset[row, col].valid = true;
+                        mMatchScore[row, col] = mPRCompoentAlignmentScore;
+                        found++;
+                        Log.WriteIfEnabled(LogCategory.DATA, Name, "HorMapping(Row = {0}, Col = {1}, NominalX = {2}, NominalY = {3}, OffsetX = {4}, OffsetY = {5}, Score = {6})",
+                            row, col, nominalX, nominalY, mMappingOffset[row, col].x, mMappingOffset[row, col].y, mMatchScore[row, col]);
+                    }
+                    else
+                    {
+                        // Not found: the point stays invalid and is filled later from its
+                        // neighbours where possible.
+                        mMappingOffset[row, col].valid = false;
+                        Log.WriteIfEnabled(LogCategory.WRN, Name, "HorMapping(Row = {0}, Col = {1}, NominalX = {2}, NominalY = {3}) mark not found: {4}",
+                            row, col, nominalX, nominalY, result.ErrorCode);
+                    }
+                }
+            }
+
+            Log.WriteIfEnabled(LogCategory.CTLIB, Name, "HorMapping(Found = {0} of {1}) ---<<<", found, total);
+            return CommandResults.Succeeded;
+        }
+
+        private static bool IsInsideWafer(double x, double y, double limit)
+        {
+            return Math.Sqrt(x * x + y * y) <= limit;
+        }
+        #endregion
+
+        #region InterpolationInvalidPoint
+        /// <summary>
+        /// Fills the invalid grid points inside the wafer from their valid neighbours
+        /// (GetOffsetFromNeighbours). Only points whose 4x4 block toward the centre stays inside
+        /// the grid are filled. Points are handled from the centre outward, so a filled inner
+        /// point can help fill the ones further out.
+        /// </summary>
+        private void InterpolationInvalidPoint(double waferRadius, double edgeExclusion)
+        {
+            Log.WriteIfEnabled(LogCategory.CTLIB, Name, "InterpolationInvalidPoint(WaferRadius = {0}, EdgeExclusion = {1}) --->>>", waferRadius, edgeExclusion);
+
+            if (mMappingPoints == null || mMappingOffset == null)
+            {
+                Log.WriteIfEnabled(LogCategory.ERR, Name, "InterpolationInvalidPoint: mapping points are not built.");
+                return;
+            }
+
+            int rows = mMappingPoints.GetLength(0);
+            int cols = mMappingPoints.GetLength(1);
+            double limit = waferRadius - edgeExclusion;
+
+            List<int[]> candidates = new List<int[]>();
+            for (int row = 0; row < rows; row++)
+            {
+                for (int col = 0; col < cols; col++)
+                {
+                    if (mMappingOffset[row, col].valid)
+                        continue;
+                    if (!IsInsideWafer(mMappingPoints[row, col].x, mMappingPoints[row, col].y, limit))
+                        continue;
+
+                    // Same direction rule as GetOffsetFromNeighbours: the block reaches three
+                    // cells from the point toward the centre.
+                    int rowDir = (row >= mMappingCenterRow) ? -1 : 1;
+                    int colDir = (col >= mMappingCenterCol) ? -1 : 1;
+                    int lastRow = row + rowDir * 3;
+                    int lastCol = col + colDir * 3;
+                    if (lastRow < 0 || lastRow >= rows || lastCol < 0 || lastCol >= cols)
+                    {
+                        Log.WriteIfEnabled(LogCategory.DATA, Name, "InterpolationInvalidPoint(Row = {0}, Col = {1}) too close to the grid edge, left invalid.", row, col);
+                        continue;
+                    }
+                    candidates.Add(new int[] { row, col });
+                }
+            }
+
+            int filled = 0;
+            foreach (int[] rc in candidates.OrderBy(p => Math.Max(Math.Abs(p[0] - mMappingCenterRow), Math.Abs(p[1] - mMappingCenterCol))))
+            {
+                GetOffsetFromNeighbours(mMappingCenterRow, mMappingCenterCol, rc[0], rc[1], mMappingPoints, ref mMappingOffset);
+                if (mMappingOffset[rc[0], rc[1]].valid)
+                {
+                    filled++;
+                    Log.WriteIfEnabled(LogCategory.DATA, Name, "InterpolationInvalidPoint(Row = {0}, Col = {1}, OffsetX = {2}, OffsetY = {3})",
+                        rc[0], rc[1], mMappingOffset[rc[0], rc[1]].x, mMappingOffset[rc[0], rc[1]].y);
+                }
+            }
+
+            Log.WriteIfEnabled(LogCategory.CTLIB, Name, "InterpolationInvalidPoint(Filled = {0} of {1}) ---<<<", filled, candidates.Count);
+        }
+        #endregion
+
+        #region Save / Load
+        private const string mHorMappingCsvHeader = "Row,Col,NominalX,NominalY,OffsetX,OffsetY,Valid,Score";
+
+        /// <summary>
+        /// Writes the mapping grid as CSV: a header line, then one line per grid point with row,
+        /// col, nominal x, y, offset x, y, valid and score (invariant culture). The folder is
+        /// created when missing. Saving does not switch mapping on; LoadHorMappingInfo does.
+        /// </summary>
+        private void SaveHorMapping(string csvFileName)
+        {
+            Log.WriteIfEnabled(LogCategory.CTLIB, Name, "SaveHorMapping(File = {0}) --->>>", csvFileName);
+
+            if (mMappingPoints == null || mMappingOffset == null || mMatchScore == null)
+            {
+                Log.WriteIfEnabled(LogCategory.ERR, Name, "SaveHorMapping: mapping points are not built, nothing saved.");
+                return;
+            }
+
+            CultureInfo ci = CultureInfo.InvariantCulture;
+            int rows = mMappingPoints.GetLength(0);
+            int cols = mMappingPoints.GetLength(1);
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine(mHorMappingCsvHeader);
+            for (int row = 0; row < rows; row++)
+            {
+                for (int col = 0; col < cols; col++)
+                {
+                    PointVector nominal = mMappingPoints[row, col];
+                    PointVector offset = mMappingOffset[row, col];
+                    sb.Append(row.ToString(ci)).Append(',')
+                      .Append(col.ToString(ci)).Append(',')
+                      .Append(nominal.x.ToString("R", ci)).Append(',')
+                      .Append(nominal.y.ToString("R", ci)).Append(',')
+                      .Append(offset.x.ToString("R", ci)).Append(',')
+                      .Append(offset.y.ToString("R", ci)).Append(',')
+                      .Append(offset.valid ? "True" : "False").Append(',')
+                      .Append(mMatchScore[row, col].ToString("R", ci))
+                      .AppendLine();
+                }
+            }
+
+            try
+            {
+                string folder = Path.GetDirectoryName(Path.GetFullPath(csvFileName));
+                if (!string.IsNullOrEmpty(folder))
+                    Directory.CreateDirectory(folder);
+                File.WriteAllText(csvFileName, sb.ToString());
+            }
+            catch (Exception ex)
+            {
+                Log.WriteIfEnabled(LogCategory.ERR, Name, "SaveHorMapping failed: " + ex.Message);
+                throw;
+            }
+
+            Log.WriteIfEnabled(LogCategory.CTLIB, Name, "SaveHorMapping(Rows = {0}, Cols = {1}) ---<<<", rows, cols);
+        }
+
+        /// <summary>
+        /// Loads the mapping written by MetrocalWaferStageTraining (same path) into
+        /// mMappingPoints, mMappingOffset and mMatchScore and switches mapping data on. A missing,
+        /// unreadable or incomplete file is logged and leaves mHorMappingDataValid false and the
+        /// grid as it was.
+        /// </summary>
+        private void LoadHorMappingInfo()
+        {
+            // Same expression as MetrocalWaferStageTraining so both ends use the same file name.
+            string shareData = AppDomain.CurrentDomain.BaseDirectory + @"Data\WSMetrologyData\";
+            string horMapping = shareData + "WSHorMapping.csv";
+            Log.WriteIfEnabled(LogCategory.CTLIB, Name, "LoadHorMappingInfo(File = {0}) --->>>", horMapping);
+
+            mHorMappingDataValid = false;
+            if (!File.Exists(horMapping))
+            {
+                Log.WriteIfEnabled(LogCategory.ERR, Name, "LoadHorMappingInfo: mapping file not found, stage mapping not used. ---<<<");
+                return;
+            }
+
+            try
+            {
+                CultureInfo ci = CultureInfo.InvariantCulture;
+                List<string[]> records = new List<string[]>();
+                int maxRow = -1;
+                int maxCol = -1;
+                foreach (string rawLine in File.ReadAllLines(horMapping))
+                {
+                    string line = rawLine.Trim();
+                    if (line.Length == 0 || line.StartsWith("Row", StringComparison.OrdinalIgnoreCase))
+                        continue;
+                    string[] fields = line.Split(',');
+                    if (fields.Length != 8)
+                        throw new FormatException("Wrong field count in line: " + line);
+                    int row = int.Parse(fields[0].Trim(), NumberStyles.Integer, ci);
+                    int col = int.Parse(fields[1].Trim(), NumberStyles.Integer, ci);
+                    if (row < 0 || col < 0)
+                        throw new FormatException("Negative row or column in line: " + line);
+                    maxRow = Math.Max(maxRow, row);
+                    maxCol = Math.Max(maxCol, col);
+                    records.Add(fields);
+                }
+
+                if (records.Count == 0)
+                    throw new FormatException("No mapping points in file.");
+
+                int rows = maxRow + 1;
+                int cols = maxCol + 1;
+                PointVector[,] points = new PointVector[rows, cols];
+                PointVector[,] offsets = new PointVector[rows, cols];
+                double[,] scores = new double[rows, cols];
+
+                foreach (string[] f in records)
+                {
+                    int row = int.Parse(f[0].Trim(), NumberStyles.Integer, ci);
+                    int col = int.Parse(f[1].Trim(), NumberStyles.Integer, ci);
+                    if (points[row, col] != null)
+                        throw new FormatException(string.Format("Duplicate point row {0}, col {1}.", row, col));
+
+                    PointVector nominal = new PointVector(double.Parse(f[2].Trim(), NumberStyles.Float, ci), double.Parse(f[3].Trim(), NumberStyles.Float, ci));
+                    nominal.valid = true;
+                    PointVector offset = new PointVector(double.Parse(f[4].Trim(), NumberStyles.Float, ci), double.Parse(f[5].Trim(), NumberStyles.Float, ci));
+                    offset.valid = bool.Parse(f[6].Trim());
+                    points[row, col] = nominal;
+                    offsets[row, col] = offset;
+                    scores[row, col] = double.Parse(f[7].Trim(), NumberStyles.Float, ci);
+                }
+
+                // The lookup relies on a full regular grid, so a hole makes the file unusable.
+                for (int row = 0; row < rows; row++)
+                    for (int col = 0; col < cols; col++)
+                        if (points[row, col] == null)
+                            throw new FormatException(string.Format("Missing point row {0}, col {1}.", row, col));
+
+                mMappingPoints = points;
+                mMappingOffset = offsets;
+                mMatchScore = scores;
+                mHorMappingDataValid = true;
+                Log.WriteIfEnabled(LogCategory.CTLIB, Name, "LoadHorMappingInfo(Rows = {0}, Cols = {1}) ---<<<", rows, cols);
+            }
+            catch (Exception ex)
+            {
+                mHorMappingDataValid = false;
+                Log.WriteIfEnabled(LogCategory.ERR, Name, "LoadHorMappingInfo: mapping file unreadable, stage mapping not used: " + ex.Message);
+            }
+        }
+        #endregion
+
+        #region Add / Sub stage mapping
+        /// <summary>
+        /// Wafer coordinate to stage coordinate: adds the mapped offset at (x, y) when stage
+        /// mapping is in use and loaded; otherwise x and y are left as they are.
+        /// </summary>
+        public void AddStageMapping(ref double x, ref double y)
+        {
+            double offX = 0;
+            double offY = 0;
+            if (!GetStageMappingOffset(x, y, ref offX, ref offY))
+                return;
+
+            Log.WriteIfEnabled(LogCategory.DATA, Name, "AddStageMapping(X = {0}, Y = {1}, OffsetX = {2}, OffsetY = {3})", x, y, offX, offY);
+            x += offX;
+            y += offY;
+        }
+
+        /// <summary>
+        /// Stage coordinate to wafer coordinate: subtracts the mapped offset, the inverse of
+        /// AddStageMapping. The offset is looked up at the wafer point, found by a few fixed-point
+        /// steps (the offsets are small and smooth), so Sub(Add(p)) gives p back.
+        /// </summary>
+        public void SubStageMapping(ref double x, ref double y)
+        {
+            double offX = 0;
+            double offY = 0;
+            if (!GetStageMappingOffset(x, y, ref offX, ref offY))
+                return;
+
+            double waferX = x - offX;
+            double waferY = y - offY;
+            for (int k = 0; k < 3; k++)
+            {
+                GetStageMappingOffset(waferX, waferY, ref offX, ref offY);
+                waferX = x - offX;
+                waferY = y - offY;
+            }
+
+            Log.WriteIfEnabled(LogCategory.DATA, Name, "SubStageMapping(X = {0}, Y = {1}, OffsetX = {2}, OffsetY = {3})", x, y, offX, offY);
+            x = waferX;
+            y = waferY;
+        }
+
+        /// <summary>
+        /// Bilinear interpolation of the mapped offset from the four grid points around (x, y).
+        /// Invalid corners count as offset 0; a point outside the grid is clamped to the edge.
+        /// Returns false (offset 0) when mapping is not in use or no mapping data is loaded.
+        /// </summary>
+        private bool GetStageMappingOffset(double x, double y, ref double offX, ref double offY)
+        {
+            offX = 0;
+            offY = 0;
+            if (!mUseHorMapping || !mHorMappingDataValid)
+                return false;
+            if (mMappingPoints == null || mMappingOffset == null || double.IsNaN(x) || double.IsNaN(y) || double.IsInfinity(x) || double.IsInfinity(y))
+                return false;
+
+            int rows = mMappingPoints.GetLength(0);
+            int cols = mMappingPoints.GetLength(1);
+            if (rows == 0 || cols == 0)
+                return false;
+
+            // Fractional grid position from the regular grid: origin at [0,0], pitch from the
+            // neighbours of [0,0] (Y pitch is negative, rows run downward).
+            double x0 = mMappingPoints[0, 0].x;
+            double y0 = mMappingPoints[0, 0].y;
+            double pitchX = cols > 1 ? mMappingPoints[0, 1].x - x0 : 0;
+            double pitchY = rows > 1 ? mMappingPoints[1, 0].y - y0 : 0;
+
+            double fc = pitchX != 0 ? (x - x0) / pitchX : 0;
+            double fr = pitchY != 0 ? (y - y0) / pitchY : 0;
+            fc = Math.Max(0, Math.Min(cols - 1, fc));
+            fr = Math.Max(0, Math.Min(rows - 1, fr));
+
+            int c0 = Math.Min((int)Math.Floor(fc), Math.Max(cols - 2, 0));
+            int r0 = Math.Min((int)Math.Floor(fr), Math.Max(rows - 2, 0));
+            int c1 = Math.Min(c0 + 1, cols - 1);
+            int r1 = Math.Min(r0 + 1, rows - 1);
+            double tc = fc - c0;
+            double tr = fr - r0;
+
+            PointVector p00 = mMappingOffset[r0, c0];
+            PointVector p01 = mMappingOffset[r0, c1];
+            PointVector p10 = mMappingOffset[r1, c0];
+            PointVector p11 = mMappingOffset[r1, c1];
+
+            double w00 = (1 - tr) * (1 - tc);
+            double w01 = (1 - tr) * tc;
+            double w10 = tr * (1 - tc);
+            double w11 = tr * tc;
+
+            offX = w00 * ValidX(p00) + w01 * ValidX(p01) + w10 * ValidX(p10) + w11 * ValidX(p11);
+            offY = w00 * ValidY(p00) + w01 * ValidY(p01) + w10 * ValidY(p10) + w11 * ValidY(p11);
+            return true;
+        }
+
+        private static double ValidX(PointVector p)
+        {
+            return (p != null && p.valid) ? p.x : 0;
+        }
+
+        private static double ValidY(PointVector p)
+        {
+            return (p != null && p.valid) ? p.y : 0;
+        }
+        #endregion
+
+        #endregion
+
+        #region Wafer point to CCD centre
+        /// <summary>
+        /// Stage targets that bring wafer point (x, y) under the image centre, or under the SE
+        /// light spot when toSE. destR is the radial (R/Y) target, destX the X target and destY
+        /// the Rz target (degrees). rz is the wafer rotation wanted on Vega; the polar stages
+        /// take the rotation from the point's angle instead.
+        /// </summary>
+        public void DestWaferCordMoveToCCDCenter(double x, double y, double rz, bool toSE, ref double destR, ref double destX, ref double destY)
+        {
+            Log.WriteIfEnabled(LogCategory.Method, Name, "DestWaferCordMoveToCCDCenter(X = {0}, Y = {1}, Rz = {2}, ToSE = {3}) --->>>", x, y, rz, toSE);
+
+            if (mComponentsInfo.MachineSeries == MachineSeries.Vega)
+            {
+                // System -> host: Y and Rz change sign (WaferCoordTransfer_HostToSystem is its own
+                // inverse). Wafer rz = stage Rz - wafer-to-chuck offset Rz.
+                double hostX = x;
+                double hostY = -y;
+                double hostRzRad = MathLib.AngleOppositeToRadian(-rz);
+                double offRz = CoordTransfer.GetOffset_WafertoChuck(mCurrentUnitCoord).getRz_();
+                double stageRzRad = hostRzRad + offRz;
+                double stageX = 0;
+                double stageY = 0;
+                CoordTransfer.GetStagePositionOfWaferPoint(mCurrentUnitCoord, toSE, hostX, hostY, stageRzRad, ref stageX, ref stageY);
+                destX = stageX;
+                destR = stageY;
+                destY = MathLib.RadianOppositeToAngle(stageRzRad);
+            }
+            else
+            {
+                // Polar: the radial axis and the rotation bring the point under the image centre;
+                // X stays where it is.
+                CalucCordXYToPolarXY(x, y, ref destR, ref destY);
+                destX = (double)mWaferStage.mXActualPosition.Value;
+
+                if (toSE)
+                {
+                    // At the centre targets the point sits at the image centre pixel; the pixel
+                    // model then gives the targets that put that same point under the SE spot.
+                    double seR = 0;
+                    double seRz = 0;
+                    MathLib.CCDCordToDestMoveVectorPolar(destR, destY, mImgHalfWidth, mImgHalfHeight, 0, 0,
+                                                         true, mImgHalfWidth, mImgHalfHeight, mPixelSize, mMagnification,
+                                                         ref seR, ref seRz);
+                    MathLib.StdRz0ToN360(ref seRz);
+                    destR = seR;
+                    destY = seRz;
+                }
+            }
+
+            Log.WriteIfEnabled(LogCategory.Method, Name, "DestWaferCordMoveToCCDCenter(DestR = {0}, DestX = {1}, DestRz = {2}) ---<<<", destR, destX, destY);
+        }
+
+        /// <summary>
+        /// Moves the linear axes so that wafer point (x, y) comes under the image centre at the
+        /// current rotation; Rz is not moved. On the polar stages only the points on the current
+        /// angle line are reachable, so the radial axis moves to the point's projection on that
+        /// line. A failed move throws with the error code.
+        /// </summary>
+        public void MoveToCCDCenterWithoutRotate(double x, double y)
+        {
+            Log.WriteIfEnabled(LogCategory.Method, Name, "MoveToCCDCenterWithoutRotate(X = {0}, Y = {1}) --->>>", x, y);
+
+            AddStageMapping(ref x, ref y);
+
+            mWaferStage.AxisFeedBackPosition(Axis.Rz).WaitForCompletion();
+            mWaferStage.AxisFeedBackPosition(Axis.X).WaitForCompletion();
+            mWaferStage.AxisFeedBackPosition(Axis.Y).WaitForCompletion();
+            double curStageRz = (double)mWaferStage.mRzActualPosition.Value;
+
+            List<MotionParam> mtp = new List<MotionParam>();
+            if (mComponentsInfo.MachineSeries == MachineSeries.Vega)
+            {
+                double stageX = 0;
+                double stageY = 0;
+                CoordTransfer.GetStagePositionOfWaferPoint(mCurrentUnitCoord, false, x, -y, MathLib.AngleOppositeToRadian(curStageRz), ref stageX, ref stageY);
+                mtp.Add(new MotionParam { Ax = Axis.X, Pos = stageX });
+                mtp.Add(new MotionParam { Ax = Axis.Y, Pos = stageY });
+                Log.WriteIfEnabled(LogCategory.DATA, Name, "MoveToCCDCenterWithoutRotate(StageX = {0}, StageY = {1}, StageRz = {2})", stageX, stageY, curStageRz);
+            }
+            else
+            {
+                // Unit vector of the wafer direction now under the centre: the wafer point at
+                // radius 1 for the current Rz.
+                double centerY = mCCDInfo.CCDCenterY;
+                double ux = 0;
+                double uy = 0;
+                WSPolarToCartesianCalculate(centerY - 1, curStageRz, ref ux, ref uy);
+                double projection = x * ux + y * uy;
+                double miss = Math.Abs(x * uy - y * ux);
+                double destR = centerY - projection;
+                if (miss > 1e-3)
+                {
+                    Log.WriteIfEnabled(LogCategory.WRN, Name, "MoveToCCDCenterWithoutRotate: point is {0} mm off the current angle line, moving to its projection.", miss);
+                }
+                mtp.Add(new MotionParam { Ax = Axis.R, Pos = destR });
+                Log.WriteIfEnabled(LogCategory.DATA, Name, "MoveToCCDCenterWithoutRotate(DestR = {0}, StageRz = {1})", destR, curStageRz);
+            }
+
+            ICommandResult result = mWaferStage.Move2Point(mtp).WaitForCompletion();
+            if (result.Failed)
+            {
+                Log.WriteIfEnabled(LogCategory.ERR, Name, "MoveToCCDCenterWithoutRotate failed: " + result.ErrorCode);
+                throw new Exception(result.ErrorCode);
+            }
+
+            Log.WriteIfEnabled(LogCategory.Method, Name, "MoveToCCDCenterWithoutRotate ---<<<");
+        }
+        #endregion
+
+        #region System coordinate
+        /// <summary>
+        /// Publishes the wafer coordinate now under the image centre in the SystemX/Y/Rz data
+        /// variables. Before CreateVariables has run they do not exist and nothing is written.
+        /// </summary>
+        public void UpdateSystemCoordinate(double x, double y, double rz, double zeroRz)
+        {
+            if (mSystemX == null || mSystemY == null || mSystemRz == null)
+                return;
+
+            mSystemX.Value = x;
+            mSystemY.Value = y;
+            mSystemRz.Value = rz;
+            Log.WriteIfEnabled(LogCategory.DATA, Name, "UpdateSystemCoordinate(X = {0}, Y = {1}, Rz = {2}, ZeroRz = {3})", x, y, rz, zeroRz);
+        }
+        #endregion
+
+        #region Image rotation
+        /// <summary>
+        /// Hands the camera the wafer's current angle when image rotation is enabled (recipe
+        /// editing), otherwise 0.
+        /// </summary>
+        public void SetImageRotationAngle()
+        {
+            double angle = 0;
+            if (mRotateImageEnable)
+            {
+                CalcCurStageAngle(mZeroRz, ref angle);
+            }
+            mCCD.SetImageRotationAngle(angle);
+            Log.WriteIfEnabled(LogCategory.Method, Name, "SetImageRotationAngle(Enable = {0}, Angle = {1})", mRotateImageEnable, angle);
+        }
+        #endregion
+    }
+}
