@@ -8,7 +8,6 @@
 // the best coarse peaks are refined whatever their coarse score.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
 
@@ -186,7 +185,6 @@ namespace PatternRecognitionLibrary
             float[] map = ScoreMap(coarse, coarseTemplate, mapW, mapH);
             List<Peak> candidates = CoarsePeaks(map, mapW, mapH, Math.Max(1, coarseTemplate.W / 2), Math.Max(1, coarseTemplate.H / 2), scoreLimit);
 
-            if (Environment.GetEnvironmentVariable("PRDBG") != null) Console.Write(" [cand " + candidates.Count + " f " + factor + " ret " + string.Join(",", new[]{2,4,8}.Select(ff => Retention(full, ff).ToString("F2"))) + "] ");
             // Refine each candidate at full resolution.
             int maxU = rw - templateWidth;
             int maxV = rh - templateHeight;
