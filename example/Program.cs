@@ -31,7 +31,7 @@ public static class Program
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--components")
-                Global.ComponentsConfig = JsonHelper.DeserializeJsonToObject<ComponentsInfo>(File.ReadAllText(args[++i]));
+                Global.ComponentsConfig = Global.LoadComponentsConfig(Path.GetFullPath(args[++i]));
             else if (args[i] == "--set")
             {
                 string[] pair = args[++i].Split('=', 2);

@@ -3,7 +3,8 @@
 // coarse-to-fine: the search square and the template are shrunk 2x, 4x or 8x by block averaging,
 // the NCC score map of the small pair gives candidate peaks, and each candidate is refined at full
 // resolution in a small neighbourhood (then by hill climbing). Window sums and sums of squares come
-// from integral images. Rotation is not searched. A very fine-textured template can lose its
+// from integral images; a large score map (small or fine-textured template scanned at full
+// resolution) gets its correlation numerators by FFT. Rotation is not searched. A very fine-textured template can lose its
 // contrast in the small copy; the factor is lowered until the small template keeps contrast, and
 // the best coarse peaks are refined whatever their coarse score.
 using System;
@@ -265,17 +266,22 @@ namespace PatternRecognitionLibrary
         /// <summary>NCC score of the template with its top-left at (u, v) of the plane.</summary>
         private static double Score(Plane plane, Template t, int u, int v)
         {
+            // The template is zero-mean, so the window mean drops out of the numerator.
+            double dot = 0;
+            for (int j = 0; j < t.H; j++)
+                dot += Dot(t.Z, j * t.W, plane.P, (v + j) * plane.W + u, t.W);
+            return Normalize(plane, t, u, v, dot);
+        }
+
+        /// <summary>NCC from the numerator (zero-mean template . window) and the window statistics.</summary>
+        private static double Normalize(Plane plane, Template t, int u, int v, double dot)
+        {
             int n = t.W * t.H;
             double sum, sumSq;
             plane.Window(u, v, t.W, t.H, out sum, out sumSq);
             double variance = sumSq - sum * sum / n;
             if (variance <= 1e-4 * n)
                 return 0;
-
-            // The template is zero-mean, so the window mean drops out of the numerator.
-            double dot = 0;
-            for (int j = 0; j < t.H; j++)
-                dot += Dot(t.Z, j * t.W, plane.P, (v + j) * plane.W + u, t.W);
             double score = dot / (t.Norm * Math.Sqrt(variance));
             return Math.Max(-1.0, Math.Min(1.0, score));
         }
@@ -297,8 +303,14 @@ namespace PatternRecognitionLibrary
             return s;
         }
 
+        // Above this many multiply-adds the score map's numerators are taken by FFT.
+        private const long DirectMapLimit = 20000000;
+
         private static float[] ScoreMap(Plane plane, Template t, int mapW, int mapH)
         {
+            if ((long)mapW * mapH * t.W * t.H > DirectMapLimit)
+                return ScoreMapFft(plane, t, mapW, mapH);
+
             float[] map = new float[mapW * mapH];
             Parallel.For(0, mapH, v =>
             {
@@ -306,6 +318,132 @@ namespace PatternRecognitionLibrary
                     map[v * mapW + u] = (float)Score(plane, t, u, v);
             });
             return map;
+        }
+
+        /// <summary>
+        /// The score map with the numerators (cross-correlation of the zero-mean template with the
+        /// plane) computed by FFT: corr = IFFT(FFT(plane) . conj(FFT(template))). The transform size
+        /// is at least the plane size, so the valid positions never wrap around.
+        /// </summary>
+        private static float[] ScoreMapFft(Plane plane, Template t, int mapW, int mapH)
+        {
+            int n1 = NextPowerOfTwo(plane.W);
+            int n2 = NextPowerOfTwo(plane.H);
+            double[] aRe = new double[n1 * n2], aIm = new double[n1 * n2];
+            double[] bRe = new double[n1 * n2], bIm = new double[n1 * n2];
+            for (int y = 0; y < plane.H; y++)
+                for (int x = 0; x < plane.W; x++)
+                    aRe[y * n1 + x] = plane.P[y * plane.W + x];
+            for (int y = 0; y < t.H; y++)
+                for (int x = 0; x < t.W; x++)
+                    bRe[y * n1 + x] = t.Z[y * t.W + x];
+
+            Fft2(aRe, aIm, n1, n2, false);
+            Fft2(bRe, bIm, n1, n2, false);
+            for (int i = 0; i < aRe.Length; i++)
+            {
+                double re = aRe[i] * bRe[i] + aIm[i] * bIm[i];
+                double im = aIm[i] * bRe[i] - aRe[i] * bIm[i];
+                aRe[i] = re;
+                aIm[i] = im;
+            }
+            Fft2(aRe, aIm, n1, n2, true);
+
+            double scale = 1.0 / ((double)n1 * n2);
+            float[] map = new float[mapW * mapH];
+            Parallel.For(0, mapH, v =>
+            {
+                for (int u = 0; u < mapW; u++)
+                    map[v * mapW + u] = (float)Normalize(plane, t, u, v, aRe[v * n1 + u] * scale);
+            });
+            return map;
+        }
+
+        private static int NextPowerOfTwo(int n)
+        {
+            int p = 1;
+            while (p < n)
+                p <<= 1;
+            return p;
+        }
+
+        /// <summary>2-D FFT in place (rows of length n1, n2 rows); the inverse is not scaled.</summary>
+        private static void Fft2(double[] re, double[] im, int n1, int n2, bool inverse)
+        {
+            Parallel.For(0, n2, () => new double[2 * n1], (y, state, buffer) =>
+            {
+                for (int x = 0; x < n1; x++)
+                {
+                    buffer[x] = re[y * n1 + x];
+                    buffer[n1 + x] = im[y * n1 + x];
+                }
+                Fft(buffer, n1, inverse);
+                for (int x = 0; x < n1; x++)
+                {
+                    re[y * n1 + x] = buffer[x];
+                    im[y * n1 + x] = buffer[n1 + x];
+                }
+                return buffer;
+            }, buffer => { });
+            Parallel.For(0, n1, () => new double[2 * n2], (x, state, buffer) =>
+            {
+                for (int y = 0; y < n2; y++)
+                {
+                    buffer[y] = re[y * n1 + x];
+                    buffer[n2 + y] = im[y * n1 + x];
+                }
+                Fft(buffer, n2, inverse);
+                for (int y = 0; y < n2; y++)
+                {
+                    re[y * n1 + x] = buffer[y];
+                    im[y * n1 + x] = buffer[n2 + y];
+                }
+                return buffer;
+            }, buffer => { });
+        }
+
+        /// <summary>Iterative radix-2 FFT of n points: real parts in data[0..n), imaginary in data[n..2n).</summary>
+        private static void Fft(double[] data, int n, bool inverse)
+        {
+            for (int i = 1, j = 0; i < n; i++)
+            {
+                int bit = n >> 1;
+                for (; (j & bit) != 0; bit >>= 1)
+                    j ^= bit;
+                j ^= bit;
+                if (i < j)
+                {
+                    double tr = data[i];
+                    data[i] = data[j];
+                    data[j] = tr;
+                    double ti = data[n + i];
+                    data[n + i] = data[n + j];
+                    data[n + j] = ti;
+                }
+            }
+            for (int len = 2; len <= n; len <<= 1)
+            {
+                double angle = 2 * Math.PI / len * (inverse ? 1 : -1);
+                double wRe = Math.Cos(angle), wIm = Math.Sin(angle);
+                int halfLen = len >> 1;
+                for (int start = 0; start < n; start += len)
+                {
+                    double cRe = 1, cIm = 0;
+                    for (int k = 0; k < halfLen; k++)
+                    {
+                        int a = start + k, b = a + halfLen;
+                        double xRe = data[b] * cRe - data[n + b] * cIm;
+                        double xIm = data[b] * cIm + data[n + b] * cRe;
+                        data[b] = data[a] - xRe;
+                        data[n + b] = data[n + a] - xIm;
+                        data[a] += xRe;
+                        data[n + a] += xIm;
+                        double nextRe = cRe * wRe - cIm * wIm;
+                        cIm = cRe * wIm + cIm * wRe;
+                        cRe = nextRe;
+                    }
+                }
+            }
         }
 
         /// <summary>
