@@ -3,10 +3,10 @@
 // coarse-to-fine: the search square and the template are shrunk 2x, 4x or 8x by block averaging,
 // the NCC score map of the small pair gives candidate peaks, and each candidate is refined at full
 // resolution in a small neighbourhood (then by hill climbing). Window sums and sums of squares come
-// from integral images; a large score map (small or fine-textured template scanned at full
-// resolution) gets its correlation numerators by FFT. Rotation is not searched. A very fine-textured template can lose its
-// contrast in the small copy; the factor is lowered until the small template keeps contrast, and
-// the best coarse peaks are refined whatever their coarse score.
+// from integral images. A very fine-textured template can lose its contrast in the small copy: the
+// factor is lowered until the small copy keeps contrast (down to a full-resolution scan, whose
+// correlation numerators are taken by FFT when the scan is large), and the best coarse peaks are
+// refined whatever their coarse score. Rotation is not searched.
 using System;
 using System.Collections.Generic;
 using System.Numerics;
@@ -191,7 +191,7 @@ namespace PatternRecognitionLibrary
             int maxV = rh - templateHeight;
             List<Peak> refined = new List<Peak>();
             foreach (Peak c in candidates)
-                refined.Add(Refine(region, full, Math.Min(c.U * factor, maxU), Math.Min(c.V * factor, maxV), factor, maxU, maxV));
+                refined.Add(Refine(region, full, Math.Min(c.U * factor, maxU), Math.Min(c.V * factor, maxV), Math.Max(1, factor / 2), maxU, maxV));
             if (refined.Count == 0)
                 return result;
 
@@ -304,7 +304,7 @@ namespace PatternRecognitionLibrary
         }
 
         // Above this many multiply-adds the score map's numerators are taken by FFT.
-        private const long DirectMapLimit = 20000000;
+        private const long DirectMapLimit = 200000000;
 
         private static float[] ScoreMap(Plane plane, Template t, int mapW, int mapH)
         {
