@@ -387,10 +387,8 @@ namespace TALTALOR.Logical.AL
                 //新增高度测量功能
                 mMeasureResult = mAutoFocus.mFocusSensor.mCurrentUnitMeasureResult;
 
-                // SubStageMapping adjusts X and Y in place, so the values stored and reported are
-                // the mapped ones, while curRz and vR are left unchanged.
-                SubStageMapping(ref curX, ref curY);
-
+                // GetWaferCoordNow has already taken the stage mapping off X and Y, so the values
+                // stored and reported are the mapped ones, while curRz and vR are left unchanged.
                 mSystemX.Value = curX;
                 mSystemY.Value = curY;
                 mSystemRz.Value = curRz;

@@ -175,8 +175,8 @@ namespace TALTALOR.Logical.AL
 
             List<MotionParam> mtp = new List<MotionParam>();
 
-            // ThreeD stages are driven in R and X (polar style). Other series are driven in X and
-            // Rz only.
+            // ThreeD stages are driven in R and X (polar style), with Rz only when one was given.
+            // Other series are always driven in R, X and Rz.
             if (mComponentsInfo.MachineSeries == MachineSeries.ThreeD)
             {
                 mtp.Add(new MotionParam { Ax = Axis.R, Pos = DestR });
@@ -186,6 +186,7 @@ namespace TALTALOR.Logical.AL
             }
             else
             {
+                mtp.Add(new MotionParam { Ax = Axis.R, Pos = DestR });
                 mtp.Add(new MotionParam { Ax = Axis.X, Pos = DestX });
                 mtp.Add(new MotionParam { Ax = Axis.Rz, Pos = DestY });
             }
@@ -240,10 +241,10 @@ namespace TALTALOR.Logical.AL
             }
             else
             {
-                // The capacity of 3 leaves room for the optional Z entry.
-                mtp = new List<MotionParam>(3)
+                // The capacity of 4 leaves room for the optional Z entry.
+                mtp = new List<MotionParam>(4)
                 {
-                    new MotionParam {Ax = Axis.X, Pos = DestX}, new MotionParam {Ax = Axis.Rz, Pos = DestY}
+                    new MotionParam {Ax = Axis.R, Pos = DestR}, new MotionParam {Ax = Axis.X, Pos = DestX}, new MotionParam {Ax = Axis.Rz, Pos = DestY}
                 };
                 if (mUseMappingResult)
                     mtp.Add(new MotionParam() { Ax = Axis.Z, Pos = mDestZ });

@@ -640,8 +640,9 @@ namespace TALTALOR.Logical.AL
             DestMarkMoveToCCDCenter(cordx, cordy, toSE, ref moveX, ref moveY, ref moveRz);
 
             List<MotionParam> mcparams = new List<MotionParam>();
-            // The same rule applies as in MoveAndFocus: only DREAM commands X.
-            if (mComponentsInfo.MachineSeries == MachineSeries.DREAM)
+            // As in MoveAndFocus DREAM commands X; so does Vega, whose X target comes from the
+            // coordinate transfer.
+            if (mComponentsInfo.MachineSeries == MachineSeries.DREAM || mComponentsInfo.MachineSeries == MachineSeries.Vega)
             {
                 mcparams.Add(new MotionParam { Ax = Axis.X, Pos = moveX });
                 mcparams.Add(new MotionParam { Ax = Axis.Y, Pos = moveY });
