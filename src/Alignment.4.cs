@@ -286,7 +286,9 @@ namespace TALTALOR.Logical.AL
 
             try
             {
-                Move2PointAbs(moveX, moveY, moveRz);
+                ICommandResult result = Move2PointAbs(moveX, moveY, moveRz);
+                if (result.Failed)
+                    throw new Exception(result.ErrorCode);
 
             }
             catch (Exception ex)
@@ -337,7 +339,9 @@ namespace TALTALOR.Logical.AL
 
             try
             {
-                Move2PointRel(moveX, moveY, moveRz);
+                ICommandResult result = Move2PointRel(moveX, moveY, moveRz);
+                if (result.Failed)
+                    throw new Exception(result.ErrorCode);
             }
             catch (Exception ex)
             {

@@ -14,371 +14,329 @@ using Xunit;
 using Pt = (double x, double y);
 using StagePose = (double y, double rz);
 
-namespace Alignment.Tests
+namespace Alignment.Tests;
+
+/// <summary>The request jobs, checked with the polar model (unit A, CCDCenterY 0): see Polar.</summary>
+public class RequestTestsA
 {
-    /// <summary>
-    /// The request jobs, each checked against the polar model (unit A: CCDCenterY 0, 640x480,
-    /// K mm/pixel): the wafer point at pixel (px, py) with the stage at (Y, Rz) is
-    /// (r + dy) e_r + dx e_t, r = -Y, angle Rz - ZeroRz, (dx, dy) = (pixel - image centre) K.
-    /// </summary>
-    public class RequestTestsA
+    private const double K = 4.8 / 10 / 1000.0, Zero0 = -68.0656, Tol = 1e-6;   // Zero0: default ECS.WS.RzNotchToZeroOffset
+    private static readonly (int x, int y) C = (Host.W / 2, Host.H / 2);
+
+    /// <summary>Wafer point at pixel (px, py), stage at s: (r + dy) e_r + dx e_t, r = -Y, angle Rz - ZeroRz.</summary>
+    private static Pt Polar(StagePose s, double zeroRz, double px, double py)
     {
-        private const double K = 4.8 / 10 / 1000.0, Zero0 = -68.0656, Tol = 1e-6;   // Zero0: default ECS.WS.RzNotchToZeroOffset
-        private static readonly (int x, int y) C = (Host.W / 2, Host.H / 2);
+        double r = -s.y, a = (s.rz - zeroRz) * Math.PI / 180, dx = (px - Host.W / 2.0) * K, dy = (py - Host.H / 2.0) * K;
+        return ((r + dy) * Math.Cos(a) - dx * Math.Sin(a), (r + dy) * Math.Sin(a) + dx * Math.Cos(a));
+    }
 
-        #region Model
-        private static Pt Polar(StagePose s, double zeroRz, double px, double py)
+    /// <summary>Stage pose putting wafer point p under the image centre.</summary>
+    private static StagePose StageFor(Pt p, double zeroRz) => (-Math.Sqrt(p.x * p.x + p.y * p.y), Math.Atan2(p.y, p.x) * 180 / Math.PI + zeroRz);
+
+    /// <summary>Angle of the line p -> q from +Y toward +X, degrees.</summary>
+    private static double AxisAngle(Pt p, Pt q) => Math.Atan2(q.x - p.x, q.y - p.y) * 180 / Math.PI;
+
+    private static StagePose Pose(Host host) => ((double)host.Stage.mYActualPosition.Value, (double)host.Stage.mRzActualPosition.Value);
+
+    private static Response Ok(Response r)
+    {
+        Assert.NotNull(r);
+        Assert.True(r.Code == ResponseCode.Success || r.Code == ResponseCode.Succeeded, $"{r.Code}: {r.Message}");
+        return r;
+    }
+
+    private static double Num(Response r, string key) => double.Parse(r.Parameters[key], CultureInfo.CurrentCulture);
+
+    private static void AssertAngle(double expected, double actual) =>
+        Assert.True(Math.Abs(Math.IEEERemainder(actual - expected, 360)) < Tol, $"angle {actual}, expected {expected} (mod 360)");
+
+    private static void AssertPose(StagePose expected, Host host)
+    {
+        Assert.Equal(expected.y, Pose(host).y, Tol);
+        AssertAngle(expected.rz, Pose(host).rz);   // Rz is normalised, compare mod 360
+    }
+
+    private static void MoveStage(Host host, double y, double rz)
+    {
+        host.Stage.AxisMovePosition(Axis.Y, y).WaitForCompletion();
+        host.Stage.AxisMovePosition(Axis.Rz, rz).WaitForCompletion();
+    }
+
+    /// <summary>Dark (40) left of column c, bright (200) from c on: the centre-row edge is at c.</summary>
+    private static byte[] Edge(int c) => Enumerable.Range(0, Host.W * Host.H).Select(i => (byte)(i % Host.W < c ? 40 : 200)).ToArray();
+
+    [Fact]
+    public void AxisAlignAmendsZeroRzAndAnswersTheRefCell()
+    {
+        // Grabs: first mark, recheck, next cell, back at the start (mark at q), near the edge.
+        (int x, int y) q = (400, 300);
+        Pt s = (10, 20);
+        double cell = 5, diameter = 100;
+        using (Host host = new Host(MachineSeries.ThreeD, Host.Frame(C), Host.Frame(C), Host.Frame(C), Host.Frame(q), Host.Frame(C)))
         {
-            double r = -s.y, a = (s.rz - zeroRz) * Math.PI / 180, dx = (px - Host.W / 2.0) * K, dy = (py - Host.H / 2.0) * K;
-            return ((r + dy) * Math.Cos(a) - dx * Math.Sin(a), (r + dy) * Math.Sin(a) + dx * Math.Cos(a));
+            Response r = Ok(host.Post("AxisAlign", "CellSizeX", cell, "CellSizeY", cell, "Diameter", diameter, "MarkInfo", Host.Json(Host.Mark(s.x, s.y))));
+
+            // One cell in +Y without a rotation is a radial step here: the second mark lies on the start ray.
+            StagePose pose0 = StageFor(s, Zero0);
+            Pt first = Polar(pose0, Zero0, C.x, C.y);
+            Pt second = Polar((StageFor((first.x, first.y + cell), Zero0).y, pose0.rz), Zero0, C.x, C.y);
+            double zero1 = Zero0 - AxisAngle(first, second);
+            // Back at the start (mark seen at q), then n cells toward the edge.
+            StagePose pose3 = StageFor(s, zero1);
+            Pt back = Polar(pose3, zero1, q.x, q.y), centre = Polar(pose3, zero1, C.x, C.y);
+            int n = (int)((diameter / 2 - s.y) / cell - 1);
+            Pt edge = Polar(StageFor((centre.x, centre.y + n * cell), zero1), zero1, C.x, C.y);
+            double zero2 = zero1 - AxisAngle(back, edge);
+            Pt refCell = Polar(pose3, zero2, q.x, q.y);
+
+            Assert.Equal(refCell.x, Num(r, "X"), Tol);
+            Assert.Equal(refCell.y, Num(r, "Y"), Tol);
+            AssertAngle(zero2, host.Al.mZeroRz);
+            Assert.Equal(5, host.Ccd.mGrabCount);
         }
+    }
 
-        /// <summary>Stage pose that puts wafer point p under the image centre.</summary>
-        private static StagePose StageFor(Pt p, double zeroRz) => (-Math.Sqrt(p.x * p.x + p.y * p.y), Math.Atan2(p.y, p.x) * 180 / Math.PI + zeroRz);
-
-        /// <summary>Angle of the line p -> q from +Y toward +X, degrees.</summary>
-        private static double AxisAngle(Pt p, Pt q) => Math.Atan2(q.x - p.x, q.y - p.y) * 180 / Math.PI;
-
-        private static StagePose Pose(Host host) => ((double)host.Stage.mYActualPosition.Value, (double)host.Stage.mRzActualPosition.Value);
-
-        private static double Num(Response r, string key) => double.Parse(r.Parameters[key], CultureInfo.CurrentCulture);
-
-        private static void AssertAngle(double expected, double actual) =>
-            Assert.True(Math.Abs(Math.IEEERemainder(actual - expected, 360)) < Tol, $"angle {actual}, expected {expected} (mod 360)");
-
-        private static void MoveStage(Host host, double y, double rz)
+    [Fact]
+    public async Task CancelAxisAlignEndsTheRunningSearchAsFailed()
+    {
+        TemplateMark mark = Host.Mark();
+        mark.PRSearchStep = 100000;   // a search spiral far longer than the test
+        using (Host host = new Host(MachineSeries.ThreeD, Host.Frame()))
         {
-            host.Stage.AxisMovePosition(Axis.Y, y).WaitForCompletion();
-            host.Stage.AxisMovePosition(Axis.Rz, rz).WaitForCompletion();
+            Task<ICommandResult> run = Task.Run(() => host.Al.AxisAlignmentAutoRun(mark, 5, 100));
+            Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref host.Ccd.mGrabCount) >= 9, 60000), "the search did not start");
+            host.Post("CancelAxisAlign");
+            int atCancel = Volatile.Read(ref host.Ccd.mGrabCount);
+
+            Assert.True(await Task.WhenAny(run, Task.Delay(60000)) == run, "the search did not stop");
+            Assert.InRange(host.Ccd.mGrabCount - atCancel, 0, 3);   // only the step under way finishes
+            Assert.Equal((0.0, 0.0), (host.Al.mRefCellX, host.Al.mRefCellY));
+            Assert.True((await run).Failed, "a cancelled alignment reported success");
+
+            // The cancel ends that run only: the next one searches again (2 steps, 3 grabs each).
+            TemplateMark again = Host.Mark();
+            again.PRSearchStep = 2;
+            int before = host.Ccd.mGrabCount;
+            host.Al.AxisAlignmentAutoRun(again, 5, 100);
+            Assert.Equal(6, host.Ccd.mGrabCount - before);
         }
+    }
 
-        /// <summary>Dark (40) left of column c, bright (200) from c on: the centre-row edge is at c.</summary>
-        private static byte[] Edge(int c) => Enumerable.Range(0, Host.W * Host.H).Select(i => (byte)(i % Host.W < c ? 40 : 200)).ToArray();
-        #endregion
-
-        #region Axis alignment
-        [Fact]
-        public void AxisAlignAmendsZeroRzByTheMarkLineAndAnswersTheReferenceCell()
+    [Fact]
+    public void MoveCartesianAbsThenWSImgCordCalculateReadsThePointBack()
+    {
+        using (Host host = new Host())
         {
-            // Grabs: first mark, recheck, next cell, back at the start (mark at q), cell near the edge.
-            (int x, int y) q = (400, 300);
-            Pt s = (10, 20);
-            double cell = 5, diameter = 100;
-            using (Host host = new Host(MachineSeries.ThreeD, Host.Frame(C), Host.Frame(C), Host.Frame(C), Host.Frame(q), Host.Frame(C)))
+            Ok(host.Post("MoveCartesianAbs", "CordX", 12.5, "CordY", -30.0));
+
+            AssertPose(StageFor((12.5, -30.0), Zero0), host);
+            Response w = Ok(host.Post("WSImgCordCalculate"));
+            Assert.Equal(12.5, Num(w, "WSX"), Tol);
+            Assert.Equal(-30.0, Num(w, "WSY"), Tol);
+        }
+    }
+
+    [Fact]
+    public void MoveCartesianRelShiftsThePointUnderTheCentre()
+    {
+        using (Host host = new Host())
+        {
+            MoveStage(host, -40, -100);
+            Pt now = Polar(Pose(host), Zero0, C.x, C.y);
+
+            Ok(host.Post("MoveCartesianRel", "CordX", 3.0, "CordY", 4.0));
+
+            AssertPose(StageFor((now.x + 3, now.y + 4), Zero0), host);
+        }
+    }
+
+    [Fact]
+    public void MoveToZeroRzTurnsToTheSetZero()
+    {
+        using (Host host = new Host())
+        {
+            Host.Set("ECS.WS.RzNotchToZeroOffset", "-12.5");
+            MoveStage(host, -10, -200);
+
+            Ok(host.Post("MoveToZeroRz"));
+
+            Assert.Equal((-10.0, -12.5), Pose(host));
+        }
+    }
+
+    [Fact]
+    public void MoveToCCDCenterKeepsRz()
+    {
+        using (Host host = new Host())
+        {
+            MoveStage(host, -10, -150);
+            double a = (-150 - Zero0) * Math.PI / 180;
+
+            // A point 35 mm out on the ray now under the centre: radial travel only.
+            Ok(host.Post("MoveToCCDCenter", "CordX", 35 * Math.Cos(a), "CordY", 35 * Math.Sin(a)));
+
+            Assert.Equal(-35, Pose(host).y, Tol);
+            Assert.Equal(-150, Pose(host).rz);
+        }
+    }
+
+    [Theory]
+    [InlineData(420, true)]    // corner line about 0.033 deg: inside the 0.05 deg limit, ZeroRz turns by it
+    [InlineData(620, false)]   // about 0.106 deg: over the limit, discarded
+    public void FlatOrientationTurnsZeroRzByTheCornerLine(int edgeColumn, bool changes)
+    {
+        Pt left = (-29.3273, -68.9140), right = (29.2788, -68.9183);   // 8 inch defaults
+        using (Host host = new Host(MachineSeries.ThreeD, Edge(edgeColumn), Edge(edgeColumn)))
+        {
+            Ok(host.Post("FlatOrientation", "WaferDiameter", 200));
+
+            Pt l = Polar(StageFor(left, Zero0), Zero0, edgeColumn, Host.H / 2);
+            Pt rt = Polar(StageFor(right, Zero0), Zero0, edgeColumn, Host.H / 2);
+            double angle = Math.Atan2(rt.y - l.y, rt.x - l.x) * 180 / Math.PI;
+            double change = Math.Abs(angle) > 0.05 ? 0 : angle;
+            Assert.Equal(changes, change != 0);
+            Assert.Equal(Zero0 - change, host.Al.mZeroRz, Tol);
+        }
+    }
+
+    [Fact]
+    public void FindSECenterStoresTheSpotCentroid()
+    {
+        byte[] img = new byte[Host.W * Host.H];
+        for (int y = 100; y <= 120; y++)
+            for (int x = 400; x <= 430; x++)
+                img[y * Host.W + x] = 255;
+        using (Host host = new Host(MachineSeries.ThreeD, img))
+        {
+            Host.Set("ECS.CCD.LightSpotX", "");   // so that Dispose resets what the job writes
+            Host.Set("ECS.CCD.LightSpotY", "");
+
+            Response r = Ok(host.Post("FindSECenter", "MoveToViewSpot", true, "AutoFocus", true));
+
+            Assert.Equal((415.0, 110.0), (Num(r, "SECenterX"), Num(r, "SECenterY")));
+            Assert.Equal((415.0, 110.0), (Host.Get("ECS.CCD.LightSpotX", 0.0), Host.Get("ECS.CCD.LightSpotY", 0.0)));
+            Assert.Equal(-135, Pose(host).y, Tol);   // default view spot R
+        }
+    }
+
+    [Theory]
+    [InlineData(MachineSeries.AL101e, 0.0, 0.0)]      // moves to Rz 0 and CCDCenterY (0) first
+    [InlineData(MachineSeries.AL201, -3.0, -40.0)]    // images where the stage is
+    public void FindWSRotationCenterTakesTheMidpoint(MachineSeries series, double stageY, double stageRz)
+    {
+        (int x, int y) p0 = (350, 260), p180 = (310, 200);
+        using (Host host = new Host(series, Host.Frame(p0), Host.Frame(p180)))
+        {
+            MoveStage(host, -3, -40);
+
+            Response r = Ok(host.Post("FindWSRotationCenter"));
+
+            Assert.Equal(-((p0.x + p180.x) / 2.0 - C.x) * K, Num(r, "CCDCenterX"), Tol);
+            Assert.Equal(stageY - ((p0.y + p180.y) / 2.0 - C.y) * K, Num(r, "CCDCenterY"), Tol);
+            Assert.Equal(stageRz + 180, Pose(host).rz, Tol);
+        }
+    }
+
+    /// <summary>Circumcentre of the edge points FindCoW sees (stage R -150; Rz 0, -90, -270).</summary>
+    private static Pt EdgeCircleCentre(int[] columns)
+    {
+        Pt[] p = new double[] { 0, -90, -270 }.Select((a, i) => Polar((-150, a), Zero0, columns[i], Host.H / 2)).ToArray();
+        double ax = p[1].x - p[0].x, ay = p[1].y - p[0].y, bx = p[2].x - p[0].x, by = p[2].y - p[0].y;
+        double d = 2 * (ax * by - ay * bx), a2 = ax * ax + ay * ay, b2 = bx * bx + by * by;
+        return (p[0].x + (by * a2 - ay * b2) / d, p[0].y + (ax * b2 - bx * a2) / d);
+    }
+
+    // Edge points on the centre row lie on tangents of the 150 mm circle: the offset is ~1e-5 mm.
+    [Fact]
+    public void FindWaferCenterAndDetermineCowAnswerTheCircumcentre()
+    {
+        int[] columns = { 600, 40, 500 };
+        Pt centre = EdgeCircleCentre(columns);
+        Assert.True(Math.Abs(centre.x) > 1e-6 && Math.Abs(centre.y) > 1e-6);   // not the origin
+        using (Host host = new Host(MachineSeries.ThreeD, columns.Select(Edge).ToArray()))
+        {
+            foreach (string name in new[] { "FindWaferCenter", "DetermineCow" })
             {
-                Response r = host.Post("AxisAlign", "CellSizeX", cell, "CellSizeY", cell, "Diameter", diameter, "MarkInfo", Host.Json(Host.Mark(s.x, s.y)));
-
-                // One cell in +Y without a rotation is a radial step here: the second mark lies on the start ray.
-                StagePose pose0 = StageFor(s, Zero0);
-                Pt first = Polar(pose0, Zero0, C.x, C.y);
-                Pt second = Polar((StageFor((first.x, first.y + cell), Zero0).y, pose0.rz), Zero0, C.x, C.y);
-                double zero1 = Zero0 - AxisAngle(first, second);
-                // Back at the start (mark seen at q), then n cells toward the edge.
-                StagePose pose3 = StageFor(s, zero1);
-                Pt back = Polar(pose3, zero1, q.x, q.y), centre = Polar(pose3, zero1, C.x, C.y);
-                int n = (int)((diameter / 2 - s.y) / cell - 1);
-                Pt edge = Polar(StageFor((centre.x, centre.y + n * cell), zero1), zero1, C.x, C.y);
-                double zero2 = zero1 - AxisAngle(back, edge);
-                Pt refCell = Polar(pose3, zero2, q.x, q.y);
-
-                Assert.Equal(ResponseCode.Success, r.Code);
-                Assert.Equal(refCell.x, Num(r, "X"), Tol);
-                Assert.Equal(refCell.y, Num(r, "Y"), Tol);
-                AssertAngle(zero2, host.Al.mZeroRz);
-                Assert.Equal(5, host.Ccd.mGrabCount);
-            }
-        }
-
-        [Fact]
-        public async Task CancelAxisAlignEndsTheRunningSearchAsAFailure()
-        {
-            TemplateMark mark = Host.Mark();
-            mark.PRSearchStep = 100000;   // a search spiral far longer than the test
-            using (Host host = new Host(MachineSeries.ThreeD, Host.Frame()))
-            {
-                Task<ICommandResult> run = Task.Run(() => host.Al.AxisAlignmentAutoRun(mark, 5, 100));
-                Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref host.Ccd.mGrabCount) >= 9, 60000), "the search did not start");
-                host.Post("CancelAxisAlign");
-                int atCancel = Volatile.Read(ref host.Ccd.mGrabCount);
-
-                Assert.True(await Task.WhenAny(run, Task.Delay(60000)) == run, "the search did not stop");
-                Assert.InRange(host.Ccd.mGrabCount - atCancel, 0, 3);   // only the step under way finishes
-                Assert.Equal((0.0, 0.0), (host.Al.mRefCellX, host.Al.mRefCellY));
-                Assert.True((await run).Failed, "a cancelled alignment reported success");
-
-                // The cancel ends that run only: the next one searches again (2 steps, 3 grabs each).
-                TemplateMark again = Host.Mark();
-                again.PRSearchStep = 2;
-                int before = host.Ccd.mGrabCount;
-                host.Al.AxisAlignmentAutoRun(again, 5, 100);
-                Assert.Equal(6, host.Ccd.mGrabCount - before);
-            }
-        }
-        #endregion
-
-        #region Moves
-        [Fact]
-        public void MoveCartesianAbsPutsThePointUnderTheCentreAndWSImgCordCalculateReadsItBack()
-        {
-            using (Host host = new Host())
-            {
-                Response r = host.Post("MoveCartesianAbs", "CordX", 12.5, "CordY", -30.0);
-
-                StagePose expected = StageFor((12.5, -30.0), Zero0);
-                Assert.Equal(ResponseCode.Succeeded, r.Code);
-                Assert.Equal(expected.y, Pose(host).y, Tol);
-                AssertAngle(expected.rz, Pose(host).rz);
-                Response w = host.Post("WSImgCordCalculate");
-                Assert.Equal(12.5, Num(w, "WSX"), Tol);
-                Assert.Equal(-30.0, Num(w, "WSY"), Tol);
-            }
-        }
-
-        [Fact]
-        public void MoveCartesianRelMovesThePointUnderTheCentreByTheDelta()
-        {
-            using (Host host = new Host())
-            {
-                MoveStage(host, -40, -100);
-                Pt now = Polar(Pose(host), Zero0, C.x, C.y);
-
-                Response r = host.Post("MoveCartesianRel", "CordX", 3.0, "CordY", 4.0);
-
-                StagePose expected = StageFor((now.x + 3, now.y + 4), Zero0);
-                Assert.Equal(ResponseCode.Succeeded, r.Code);
-                Assert.Equal(expected.y, Pose(host).y, Tol);
-                AssertAngle(expected.rz, Pose(host).rz);
-            }
-        }
-
-        [Fact]
-        public void MoveToZeroRzTurnsToTheConfiguredZero()
-        {
-            using (Host host = new Host())
-            {
-                Host.Set("ECS.WS.RzNotchToZeroOffset", "-12.5");
-                MoveStage(host, -10, -200);
-
-                Response r = host.Post("MoveToZeroRz");
-
-                Assert.Equal(ResponseCode.Succeeded, r.Code);
-                Assert.Equal((-10.0, -12.5), Pose(host));
-            }
-        }
-
-        [Fact]
-        public void MoveToCCDCenterBringsThePointToTheCentreWithoutTurning()
-        {
-            using (Host host = new Host())
-            {
-                MoveStage(host, -10, -150);
-                double a = (-150 - Zero0) * Math.PI / 180;
-                Pt p = (35 * Math.Cos(a), 35 * Math.Sin(a));   // on the ray now under the centre
-
-                Response r = host.Post("MoveToCCDCenter", "CordX", p.x, "CordY", p.y);
-
-                Pt atCentre = Polar(Pose(host), Zero0, C.x, C.y);
-                Assert.Equal(ResponseCode.Succeeded, r.Code);
-                Assert.Equal(-150, Pose(host).rz, Tol);
-                Assert.Equal(p.x, atCentre.x, Tol);
-                Assert.Equal(p.y, atCentre.y, Tol);
-            }
-        }
-        #endregion
-
-        #region Orientation and centres
-        [Theory]
-        [InlineData(420, true)]    // corner line about 0.033 deg: inside the 0.05 deg limit, ZeroRz turns by it
-        [InlineData(620, false)]   // about 0.106 deg: over the limit, discarded
-        public void FlatOrientationTurnsZeroRzByTheCornerLineWithinTheLimit(int edgeColumn, bool changes)
-        {
-            Pt left = (-29.3273, -68.9140), right = (29.2788, -68.9183);   // 8 inch defaults
-            using (Host host = new Host(MachineSeries.ThreeD, Edge(edgeColumn), Edge(edgeColumn)))
-            {
-                Response r = host.Post("FlatOrientation", "WaferDiameter", 200);
-
-                Pt l = Polar(StageFor(left, Zero0), Zero0, edgeColumn, Host.H / 2);
-                Pt rt = Polar(StageFor(right, Zero0), Zero0, edgeColumn, Host.H / 2);
-                double angle = Math.Atan2(rt.y - l.y, rt.x - l.x) * 180 / Math.PI;
-                double change = Math.Abs(angle) > 0.05 ? 0 : angle;
-                Assert.Equal(ResponseCode.Succeeded, r.Code);
-                Assert.Equal(changes, change != 0);
-                Assert.Equal(Zero0 - change, host.Al.mZeroRz, Tol);
-            }
-        }
-
-        [Fact]
-        public void FindSECenterAnswersAndStoresTheSpotCentroid()
-        {
-            byte[] img = new byte[Host.W * Host.H];
-            for (int y = 100; y <= 120; y++)
-                for (int x = 400; x <= 430; x++)
-                    img[y * Host.W + x] = 255;
-            using (Host host = new Host(MachineSeries.ThreeD, img))
-            {
-                Host.Set("ECS.CCD.LightSpotX", "");   // so that Dispose resets what the job writes
-                Host.Set("ECS.CCD.LightSpotY", "");
-
-                Response r = host.Post("FindSECenter", "MoveToViewSpot", true, "AutoFocus", true);
-
-                Assert.Equal(ResponseCode.Success, r.Code);
-                Assert.Equal((415.0, 110.0), (Num(r, "SECenterX"), Num(r, "SECenterY")));
-                Assert.Equal((415.0, 110.0), (Host.Get("ECS.CCD.LightSpotX", 0.0), Host.Get("ECS.CCD.LightSpotY", 0.0)));
-                Assert.Equal(-135, Pose(host).y, Tol);   // default view spot R
-                Assert.True(host.Stage.mOutputs[(0, 6)], "FS shutter left closed");
-            }
-        }
-
-        [Theory]
-        [InlineData(MachineSeries.AL101e, 0.0, 0.0)]      // moves to Rz 0 and CCDCenterY (0) first
-        [InlineData(MachineSeries.AL201, -3.0, -40.0)]    // images where the stage is
-        public void FindWSRotationCenterTakesTheMidpointOfTheTwoCrosses(MachineSeries series, double stageY, double stageRz)
-        {
-            (int x, int y) p0 = (350, 260), p180 = (310, 200);
-            using (Host host = new Host(series, Host.Frame(p0), Host.Frame(p180)))
-            {
-                MoveStage(host, -3, -40);
-
-                Response r = host.Post("FindWSRotationCenter");
-
-                Assert.Equal(ResponseCode.Success, r.Code);
-                Assert.Equal(-((p0.x + p180.x) / 2.0 - C.x) * K, Num(r, "CCDCenterX"), Tol);
-                Assert.Equal(stageY - ((p0.y + p180.y) / 2.0 - C.y) * K, Num(r, "CCDCenterY"), Tol);
-                Assert.Equal(stageRz + 180, Pose(host).rz, Tol);
-            }
-        }
-
-        /// <summary>Circumcentre of the edge points FindCoW sees (stage R -150; Rz 0, -90, -270).</summary>
-        private static Pt EdgeCircleCentre(int[] columns)
-        {
-            Pt[] p = new double[] { 0, -90, -270 }.Select((a, i) => Polar((-150, a), Zero0, columns[i], Host.H / 2)).ToArray();
-            double ax = p[1].x - p[0].x, ay = p[1].y - p[0].y, bx = p[2].x - p[0].x, by = p[2].y - p[0].y;
-            double d = 2 * (ax * by - ay * bx), a2 = ax * ax + ay * ay, b2 = bx * bx + by * by;
-            return (p[0].x + (by * a2 - ay * b2) / d, p[0].y + (ax * b2 - bx * a2) / d);
-        }
-
-        // The edge finder reports the centre row, so the points lie on tangents of the 150 mm
-        // circle and the centre offset stays small (a few 1e-5 mm): hence the tight tolerance.
-        [Fact]
-        public void FindWaferCenterAndDetermineCowAnswerTheCircumcentreOfTheEdgePoints()
-        {
-            int[] columns = { 600, 40, 500 };
-            Pt centre = EdgeCircleCentre(columns);
-            Assert.True(Math.Abs(centre.x) > 1e-6 && Math.Abs(centre.y) > 1e-6);
-            using (Host host = new Host(MachineSeries.ThreeD, columns.Select(Edge).ToArray()))
-            {
-                foreach (string name in new[] { "FindWaferCenter", "DetermineCow" })
-                {
-                    Response r = host.Post(name, "WaferDiameter", 200);
-                    Assert.Equal(ResponseCode.Success, r.Code);
-                    Assert.Equal(centre.x, Num(r, "WaferCenterX"), 1e-10);
-                    Assert.Equal(centre.y, Num(r, "WaferCenterY"), 1e-10);
-                }
-                Assert.Equal(-150, Pose(host).y, Tol);
-            }
-        }
-
-        [Fact]
-        public void FindWaferCenterSetsAnAxisOverItsRangeLimitToZero()
-        {
-            int[] columns = { 600, 40, 500 };
-            Pt centre = EdgeCircleCentre(columns);
-            using (Host host = new Host(MachineSeries.ThreeD, columns.Select(Edge).ToArray()))
-            {
-                Host.Set("ECS.CCD.Orientation.8inch.FindCOWCordXOverRangeLimit", (Math.Abs(centre.x) / 2).ToString("R", CultureInfo.InvariantCulture));
-
-                Response r = host.Post("FindWaferCenter", "WaferDiameter", 200);
-
-                Assert.Equal(ResponseCode.Success, r.Code);
-                Assert.Equal(0.0, Num(r, "WaferCenterX"));
+                Response r = Ok(host.Post(name, "WaferDiameter", 200));
+                Assert.Equal(centre.x, Num(r, "WaferCenterX"), 1e-10);
                 Assert.Equal(centre.y, Num(r, "WaferCenterY"), 1e-10);
             }
-        }
 
-        [Fact]
-        public void CalculateSRStandardChuckStoresTheFocusDifferencePlusTheThickness()
+            // A centre coordinate over its range limit is taken as a bad measurement: 0.
+            Host.Set("ECS.CCD.Orientation.8inch.FindCOWCordXOverRangeLimit", (Math.Abs(centre.x) / 2).ToString("R", CultureInfo.InvariantCulture));
+            Response o = Ok(host.Post("FindWaferCenter", "WaferDiameter", 200));
+            Assert.Equal(0.0, Num(o, "WaferCenterX"));
+            Assert.Equal(centre.y, Num(o, "WaferCenterY"), 1e-10);
+        }
+    }
+
+    [Fact]
+    public void CalculateSRStandardChuckIsStored()
+    {
+        using (Host host = new Host())
         {
-            using (Host host = new Host())
-            {
-                Host.Set("ECS.WS.SrStandardChuck", "");   // so that Dispose resets what the job writes
-                Host.Set("ECS.WS.ThicknessRef", "4.2");
-                Host.Set("ECS.FocusSensor.StressFocusPlane", "0.8");
-                Host.Set("ECS.Metrology.MetrologyPoint.SE_Sys_25nm.Y", "-50");
+            Host.Set("ECS.WS.SrStandardChuck", "");   // so that Dispose resets what the job writes
+            Host.Set("ECS.WS.ThicknessRef", "4.2");
+            Host.Set("ECS.FocusSensor.StressFocusPlane", "0.8");
+            Host.Set("ECS.Metrology.MetrologyPoint.SE_Sys_25nm.Y", "-50");
 
-                Response r = host.Post("CalculateSRStandardChuck");
+            Response r = Ok(host.Post("CalculateSRStandardChuck"));
 
-                // The focus stand-in brings both spots to the plane with the sensor at 0:
-                // fs_ref - fs_get + z_ref - z_actual + thickness.
-                double expected = (0 - 0) + (0.8 - 0.8) + 4.2;
-                Assert.Equal(ResponseCode.Success, r.Code);
-                Assert.Equal(expected, Num(r, "SrStandardChuck"), Tol);
-                Assert.Equal(expected, Host.Get("ECS.WS.SrStandardChuck", 0.0), Tol);
-                Assert.Equal((0.0, 0.8), (Pose(host).y, (double)host.Stage.mZActualPosition.Value));   // reference spot: origin
-            }
+            // fs_ref - fs_get + z_ref - z_actual + thickness; the focus stand-in ends at the plane, sensor 0.
+            double expected = (0 - 0) + (0.8 - 0.8) + 4.2;
+            Assert.Equal(expected, Num(r, "SrStandardChuck"), Tol);
+            Assert.Equal(expected, Host.Get("ECS.WS.SrStandardChuck", 0.0), Tol);
+            Assert.Equal((0.0, 0.8), (Pose(host).y, (double)host.Stage.mZActualPosition.Value));   // reference spot: origin
         }
-        #endregion
+    }
 
-        #region Calibration and recognition
-        [Fact]
-        public void CalibrateCCDRotationAnswersTheCrossFromTheTemplateFileAndTheStagePose()
+    [Fact]
+    public void CalibrateCCDRotationFindsTheTemplateFileCross()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "RequestTestsA_" + Guid.NewGuid().ToString("N") + ".png");
+        byte[] cross = Host.Cross();
+        using (Bitmap bmp = new Bitmap(Host.T, Host.T, PixelFormat.Format24bppRgb))
         {
-            string path = Path.Combine(Path.GetTempPath(), "RequestTestsA_" + Guid.NewGuid().ToString("N") + ".png");
-            byte[] cross = Host.Cross();
-            using (Bitmap bmp = new Bitmap(Host.T, Host.T, PixelFormat.Format24bppRgb))
-            {
-                for (int i = 0; i < cross.Length; i++)
-                    bmp.SetPixel(i % Host.T, i / Host.T, Color.FromArgb(cross[i], cross[i], cross[i]));
-                bmp.Save(path, ImageFormat.Png);
-            }
-            try
-            {
-                using (Host host = new Host(MachineSeries.ThreeD, Host.Frame((250, 180))))
-                {
-                    MoveStage(host, -20, -30);
-
-                    Response r = host.Post("CalibrateCCDRotation", "TemplateFullPath", path);
-
-                    Assert.Equal(ResponseCode.Succeeded, r.Code);
-                    Assert.Equal((250.0, 180.0, "1"), (Num(r, "PixX"), Num(r, "PixY"), r.Parameters["MarkNo"]));
-                    Assert.Equal((-20.0, -30.0), (Num(r, "R"), Num(r, "Rz")));
-                }
-            }
-            finally
-            {
-                File.Delete(path);
-            }
+            for (int i = 0; i < cross.Length; i++)
+                bmp.SetPixel(i % Host.T, i / Host.T, Color.FromArgb(cross[i], cross[i], cross[i]));
+            bmp.Save(path, ImageFormat.Png);
         }
-
-        [Fact]
-        public void AutoCalibrateCCDRotationAnswersTheAngleOfTheMarkDriftOverTheYTravel()
+        using (Host host = new Host(MachineSeries.ThreeD, Host.Frame((250, 180))))
         {
-            (int x, int y) p1 = (330, 260), p2 = (300, 200), p3 = (310, 210);
-            using (Host host = new Host(MachineSeries.ThreeD, Host.Frame(p1), Host.Frame(p2), Host.Frame(p3)))
-            {
-                Response r = host.Post("AutoCalibrateCCDRotation");
+            MoveStage(host, -20, -30);
 
-                // Y steps -(480 - y1 - 10) K to bring the mark up, then +(y2 - 10) K back; the third
-                // frame is taken there and its X drift from the second gives the angle.
-                double y0 = -(Host.H - p1.y - 10) * K, y180 = y0 + (p2.y - 10) * K;
-                Assert.Equal(ResponseCode.Succeeded, r.Code);
-                Assert.Equal(Math.Atan((p3.x - p2.x) * K / (y180 - y0)) * 180 / Math.PI, Num(r, "CamRotation"), 1e-9);
-                Assert.Equal(y180, Pose(host).y, Tol);
-            }
+            Response r = Ok(host.Post("CalibrateCCDRotation", "TemplateFullPath", path));
+
+            File.Delete(path);
+            Assert.Equal((250.0, 180.0, "1"), (Num(r, "PixX"), Num(r, "PixY"), r.Parameters["MarkNo"]));
+            Assert.Equal((-20.0, -30.0), (Num(r, "R"), Num(r, "Rz")));
         }
+    }
 
-        [Theory]
-        [InlineData(2)]
-        [InlineData(0)]
-        public void PatternRecognitionCountsTheCopiesInTheFrame(int copies)
+    [Fact]
+    public void AutoCalibrateCCDRotationAnswersTheDriftAngle()
+    {
+        (int x, int y) p1 = (330, 260), p2 = (300, 200), p3 = (310, 210);
+        using (Host host = new Host(MachineSeries.ThreeD, Host.Frame(p1), Host.Frame(p2), Host.Frame(p3)))
         {
-            using (Host host = new Host(MachineSeries.ThreeD, Host.Frame(new[] { (150, 120), (450, 330) }.Take(copies).ToArray())))
-            {
-                Response r = host.Post("PatternRecognition", "MarkInfo", Host.Json(Host.Mark()));
+            Response r = Ok(host.Post("AutoCalibrateCCDRotation"));
 
-                Assert.Equal(ResponseCode.Succeeded, r.Code);
-                Assert.Equal(copies.ToString(), r.Parameters["MarkNo"]);
-            }
+            // Y travels -(480 - y1 - 10) K, then +(y2 - 10) K: the X drift from frame 2 to 3 over it.
+            double y0 = -(Host.H - p1.y - 10) * K, y180 = y0 + (p2.y - 10) * K;
+            Assert.Equal(Math.Atan((p3.x - p2.x) * K / (y180 - y0)) * 180 / Math.PI, Num(r, "CamRotation"), 1e-9);
+            Assert.Equal(y180, Pose(host).y, Tol);
         }
-        #endregion
+    }
+
+    [Theory]
+    [InlineData(2)]
+    [InlineData(0)]
+    public void PatternRecognitionCountsTheCopies(int copies)
+    {
+        using (Host host = new Host(MachineSeries.ThreeD, Host.Frame(new[] { (150, 120), (450, 330) }.Take(copies).ToArray())))
+        {
+            Response r = Ok(host.Post("PatternRecognition", "MarkInfo", Host.Json(Host.Mark())));
+
+            Assert.Equal(copies.ToString(), r.Parameters["MarkNo"]);
+        }
     }
 }

@@ -17,6 +17,20 @@ namespace Alignment.Tests
     /// <summary>The rules and error paths the jobs rest on.</summary>
     public class RuleTests
     {
+        /// <summary>The path LoadHorMappingInfo reads (the handler's expression, backslashes and all).</summary>
+        internal static readonly string MappingCsv = AppDomain.CurrentDomain.BaseDirectory + @"Data\WSMetrologyData\" + "WSHorMapping.csv";
+
+        /// <summary>
+        /// A 3 x 3 grid, X -10, 0, 10 (columns), Y 10, 0, -10 (rows). Offsets by row: (0.01, 0), (0.02, -0.01), (0.03, -0.02);
+        /// (0, 0.01), (0.04, 0.03), (0.01, 0.005); (0, 0), (9, 9) INVALID, (0, 0).
+        /// </summary>
+        internal static void WriteMappingCsv()
+        {
+            double[] ox = { 0.01, 0.02, 0.03, 0, 0.04, 0.01, 0, 9, 0 }, oy = { 0, -0.01, -0.02, 0.01, 0.03, 0.005, 0, 9, 0 };
+            File.WriteAllLines(MappingCsv, new[] { "Row,Col,NominalX,NominalY,OffsetX,OffsetY,Valid,Score" }.Concat(Enumerable.Range(0, 9).Select(i =>
+                FormattableString.Invariant($"{i / 3},{i % 3},{-10 + 10 * (i % 3)},{10 - 10 * (i / 3)},{ox[i]},{oy[i]},{i != 7},1"))));
+        }
+
         [Fact]
         public void CalcSearchPosWalksASquareSpiral()
         {
@@ -29,8 +43,7 @@ namespace Alignment.Tests
                 for (int i = 1; i <= 8; i++)
                 {
                     host.Al.CalcSearchPos(i, ref x, ref y);
-                    Assert.Equal(expected[i - 1, 0], x, 12);
-                    Assert.Equal(expected[i - 1, 1], y, 12);
+                    Near(expected[i - 1, 0], expected[i - 1, 1], (x, y), 12);
                 }
             }
         }
@@ -54,18 +67,16 @@ namespace Alignment.Tests
                     Assert.True(result.Succeeded, result.ErrorCode);
                     Assert.Equal(frames.Count, host.Ccd.mGrabCount);
                 }
-                Dictionary<(int, int), string[]> grid = File.ReadAllLines(csv).Skip(1).Select(l => l.Split(','))
-                    .ToDictionary(f => ((int)Math.Round(double.Parse(f[2], CultureInfo.InvariantCulture)), (int)Math.Round(double.Parse(f[3], CultureInfo.InvariantCulture))));
-                Func<int, int, (double x, double y, string valid)> point = (x, y) => (double.Parse(grid[(x, y)][4], CultureInfo.InvariantCulture), double.Parse(grid[(x, y)][5], CultureInfo.InvariantCulture), grid[(x, y)][6]);
+                Func<string, double> num = t => double.Parse(t, CultureInfo.InvariantCulture);
+                Dictionary<(int, int), string[]> grid = File.ReadAllLines(csv).Skip(1).Select(l => l.Split(',')).ToDictionary(f => ((int)Math.Round(num(f[2])), (int)Math.Round(num(f[3]))));
+                Func<int, int, (double x, double y, string valid)> point = (x, y) => (num(grid[(x, y)][4]), num(grid[(x, y)][5]), grid[(x, y)][6]);
 
                 Assert.Equal((0, 0.048, "True"), (Math.Round(point(0, 10).x, 9), Math.Round(point(0, 10).y, 9), point(0, 10).valid));
                 // Filled: X offset fitted against X over the block toward the centre, Y against Y.
                 Assert.Equal("True", point(10, 0).valid);
-                Assert.Equal(0.048, point(10, 0).x, 3);
-                Assert.Equal(0, point(10, 0).y, 3);
+                Near(0.048, 0, (point(10, 0).x, point(10, 0).y), 3);
                 Assert.Equal("True", point(0, -10).valid);
-                Assert.Equal(0, point(0, -10).x, 3);
-                Assert.Equal(-0.048, point(0, -10).y, 3);
+                Near(0, -0.048, (point(0, -10).x, point(0, -10).y), 3);
                 // Outside the wafer: never measured, never filled.
                 Assert.Equal("False", point(10, 5).valid);
             }
@@ -86,8 +97,7 @@ namespace Alignment.Tests
                     new PointVector(100, 50), new PointVector(103, 51), ref offset);
 
                 // LLC 0.7 * 0.8, LUC 0.7 * 0.2, RLC 0.3 * 0.8, RUC 0.3 * 0.2
-                Assert.Equal(0.56 * 1 + 0.14 * 2 + 0.24 * 3 + 0.06 * 4, offset.x, 9);
-                Assert.Equal(0.56 * 10 + 0.14 * 20 + 0.24 * 30 + 0.06 * 40, offset.y, 9);
+                Near(0.56 * 1 + 0.14 * 2 + 0.24 * 3 + 0.06 * 4, 0.56 * 10 + 0.14 * 20 + 0.24 * 30 + 0.06 * 40, (offset.x, offset.y));
             }
         }
 
@@ -141,11 +151,9 @@ namespace Alignment.Tests
                     {
                         double mx = x, my = y;
                         host.Al.AddStageMapping(ref mx, ref my);
-                        Assert.Equal(x + ox, mx, 9);
-                        Assert.Equal(y + oy, my, 9);
+                        Near(x + ox, y + oy, (mx, my));
                         host.Al.SubStageMapping(ref mx, ref my);
-                        Assert.Equal(x, mx, 6);
-                        Assert.Equal(y, my, 6);
+                        Near(x, y, (mx, my), 6);
                     }
 
                     // Switched off by configuration: nothing is added.
@@ -176,18 +184,13 @@ namespace Alignment.Tests
                 double wx = 0, wy = 0, wrz = 0;
                 host.Al.CalcMarkCartesianCordAtDestCord(sx, sy, srz, pixX, pixY, ref wx, ref wy, ref wrz);
                 if (series != MachineSeries.Vega)
-                {
-                    (double hx, double hy) = Wafer(-sy, srz - host.Al.mZeroRz, pixX, pixY, unitB ? K / 2 : K);
-                    Assert.Equal(hx, wx, 9);
-                    Assert.Equal(hy, wy, 9);
-                }
+                    Near(wx, wy, Wafer(-sy, srz - host.Al.mZeroRz, pixX, pixY, unitB ? K / 2 : K));
 
                 Assert.True(host.Al.MovetoCCDCenterPolar(pixX, pixY, false).Succeeded);
 
                 double x = 0, y = 0, rz = 0, r = 0;
                 host.Al.GetWaferCoordNow(ref x, ref y, ref rz, ref r);
-                Assert.Equal(wx, x, 6);
-                Assert.Equal(wy, y, 6);
+                Near(wx, wy, (x, y), 6);
             }
         }
 
@@ -203,8 +206,7 @@ namespace Alignment.Tests
 
                 double x = 0, y = 0, rz = 0, r = 0;
                 host.Al.GetWaferCoordNow(ref x, ref y, ref rz, ref r);
-                Assert.Equal(px, x, 6);
-                Assert.Equal(py, y, 6);
+                Near(px, py, (x, y), 6);
             }
         }
 
@@ -244,8 +246,7 @@ namespace Alignment.Tests
                 ICommandResult result = host.Al.Move2PointAbs(0, 300, 0);
                 Assert.True(result.Failed);
                 Assert.StartsWith("30101", result.ErrorCode);
-                Assert.Equal(0.0, StageY(host));
-                Assert.Equal(0.0, StageRz(host));
+                Assert.Equal((0.0, 0.0), (StageY(host), StageRz(host)));
             }
         }
 
@@ -258,9 +259,7 @@ namespace Alignment.Tests
                 int markNo = -1;
                 ICommandResult result = host.Al.MoveAndMatch(Host.Mark(), 10, 20, ref x, ref y, ref markNo);
 
-                Assert.True(result.Failed);
-                Assert.Equal("NoPattern", result.ErrorCode);
-                Assert.Equal((10.0, 20.0, 0), (x, y, markNo));
+                Assert.Equal((true, "NoPattern", 10.0, 20.0, 0), (result.Failed, result.ErrorCode, x, y, markNo));
                 // Match, refocus and match, step +70 um and match.
                 Assert.Equal(3, host.Ccd.mGrabCount);
             }
@@ -276,30 +275,8 @@ namespace Alignment.Tests
                 double x = 0, y = 0;
                 ICommandResult result = host.Al.FindRefCell(mark, 0, 50, ref x, ref y);
 
-                Assert.True(result.Failed);
-                Assert.Equal("Find more than one mark.", result.ErrorCode);
+                Assert.Equal((true, "Find more than one mark."), (result.Failed, result.ErrorCode));
                 Assert.Equal(3, host.Ccd.mGrabCount);
-            }
-        }
-        [Fact]
-        public void ScratchVega()
-        {
-            using (Host host = new Host(MachineSeries.Vega))
-            {
-                Pose(host, 5, -20, 10);
-                double wx = 0, wy = 0, wrz = 0;
-                host.Al.CalcMarkCartesianCordAtDestCord(5, -20, 10, 400, 300, ref wx, ref wy, ref wrz);
-                double mx = 0, my = 0, mrz = 0;
-                TALTALOR.Common.CoordinateTransfer.CoordTransfer.GetMarkPositionInCoordStage(TALTALOR.Common.CoordinateTransfer.CoordTransfer.MeasureUnit.MeasureUnitA, false, 400, 300, 320, 240, 5, -20, 10 * Math.PI / 180, ref mx, ref my, ref mrz);
-                Pose(host, mx, my, 10);
-                double x = 0, y = 0, rz = 0, r = 0;
-                host.Al.GetWaferCoordNow(ref x, ref y, ref rz, ref r);
-                Assert.Equal(wx, x, 6); Assert.Equal(wy, y, 6);
-                double dR = 0, dX = 0, dY = 0;
-                host.Al.DestWaferCordMoveToCCDCenter(30, 40, 0, false, ref dR, ref dX, ref dY);
-                Pose(host, dX, dR, dY);
-                host.Al.GetWaferCoordNow(ref x, ref y, ref rz, ref r);
-                Assert.Equal(30, x, 6); Assert.Equal(40, y, 6);
             }
         }
     }
