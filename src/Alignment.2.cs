@@ -327,13 +327,15 @@ namespace TALTALOR.Logical.AL
 
                     isWaferMapTraining = true;
 
-                    for (int j = 0; j < loopCount; j++)
+                    for (int j = 0; j <= loopCount; j++)
                     {
-                        // Abort is checked only between passes. An abort posted during a pass
-                        // takes effect after TraningWaferMap returns, and the caller gets a Cancel
-                        // response rather than Failure.
+                        // Abort is checked between passes and once after the last one. An abort
+                        // posted during a pass takes effect after TraningWaferMap returns, and the
+                        // caller gets a Cancel response rather than Failure.
                         if (!isAbortMapTraining)
                         {
+                            if (j == loopCount)
+                                break;
                             // startX and startY are passed by ref. Each pass starts from the
                             // position the previous pass left, and the final values are returned
                             // as StartX and StartY.
@@ -368,6 +370,7 @@ namespace TALTALOR.Logical.AL
                             Log.WriteIfEnabled(LogCategory.BtsFlow, Name, "Reset  isAbortMapTraining value to false ---<<");
                             isAbortMapTraining = false;
                             isWaferMapTraining = false;
+                            mCCD.SetFocusScoreMode(true);
 
                             string errorCode = "Abort Wafer Trainning";
 
@@ -416,6 +419,7 @@ namespace TALTALOR.Logical.AL
                 }
                 catch (Exception ex)
                 {
+                    mCCD.SetFocusScoreMode(true);
                     Log.WriteExceptionCatch(Name, ex);
                     string errorString = ((int)AlignmentResult.WaferMapTrainingFailed).ToString() + ex.Message;
                     response = new Response(e.Request, ResponseCode.Failure, errorString);

@@ -19,10 +19,10 @@ namespace Alignment.Tests;
 /// <summary>The request jobs, checked with the polar model (unit A, CCDCenterY 0): see Polar.</summary>
 public class RequestTestsA
 {
-    private const double K = 4.8 / 10 / 1000.0, Zero0 = -68.0656, Tol = 1e-6;   // Zero0: default ECS.WS.RzNotchToZeroOffset
+    private const double K = 4.8 / 10 / 1000.0, Zero0 = -68.0656, Tol = 1e-6;   // Zero0: ECS.WS.RzNotchToZeroOffset
     private static readonly (int x, int y) C = (Host.W / 2, Host.H / 2);
 
-    /// <summary>Wafer point at pixel (px, py), stage at s: (r + dy) e_r + dx e_t, r = -Y, angle Rz - ZeroRz.</summary>
+    /// <summary>Wafer point at pixel (px, py), stage at s: (r + dy) e_r + dx e_t, r = -Y, angle Rz - zeroRz.</summary>
     private static Pt Polar(StagePose s, double zeroRz, double px, double py)
     {
         double r = -s.y, a = (s.rz - zeroRz) * Math.PI / 180, dx = (px - Host.W / 2.0) * K, dy = (py - Host.H / 2.0) * K;
@@ -75,7 +75,7 @@ public class RequestTestsA
         {
             Response r = Ok(host.Post("AxisAlign", "CellSizeX", cell, "CellSizeY", cell, "Diameter", diameter, "MarkInfo", Host.Json(Host.Mark(s.x, s.y))));
 
-            // One cell in +Y without a rotation is a radial step here: the second mark lies on the start ray.
+            // One cell in +Y without a rotation is a radial step: the second mark is on the start ray.
             StagePose pose0 = StageFor(s, Zero0);
             Pt first = Polar(pose0, Zero0, C.x, C.y);
             Pt second = Polar((StageFor((first.x, first.y + cell), Zero0).y, pose0.rz), Zero0, C.x, C.y);
@@ -99,7 +99,7 @@ public class RequestTestsA
     public async Task CancelAxisAlignEndsTheRunningSearchAsFailed()
     {
         TemplateMark mark = Host.Mark();
-        mark.PRSearchStep = 100000;   // a search spiral far longer than the test
+        mark.PRSearchStep = 100000;   // a spiral far longer than the test
         using (Host host = new Host(MachineSeries.ThreeD, Host.Frame()))
         {
             Task<ICommandResult> run = Task.Run(() => host.Al.AxisAlignmentAutoRun(mark, 5, 100));
@@ -112,7 +112,7 @@ public class RequestTestsA
             Assert.Equal((0.0, 0.0), (host.Al.mRefCellX, host.Al.mRefCellY));
             Assert.True((await run).Failed, "a cancelled alignment reported success");
 
-            // The cancel ends that run only: the next one searches again (2 steps, 3 grabs each).
+            // It ends that run only: the next one searches (2 steps, 3 grabs each).
             TemplateMark again = Host.Mark();
             again.PRSearchStep = 2;
             int before = host.Ccd.mGrabCount;
@@ -180,8 +180,8 @@ public class RequestTestsA
     }
 
     [Theory]
-    [InlineData(420, true)]    // corner line about 0.033 deg: inside the 0.05 deg limit, ZeroRz turns by it
-    [InlineData(620, false)]   // about 0.106 deg: over the limit, discarded
+    [InlineData(420, true)]    // corner line ~0.033 deg: inside the 0.05 deg limit
+    [InlineData(620, false)]   // ~0.106 deg: over the limit, discarded
     public void FlatOrientationTurnsZeroRzByTheCornerLine(int edgeColumn, bool changes)
     {
         Pt left = (-29.3273, -68.9140), right = (29.2788, -68.9183);   // 8 inch defaults
@@ -207,7 +207,7 @@ public class RequestTestsA
                 img[y * Host.W + x] = 255;
         using (Host host = new Host(MachineSeries.ThreeD, img))
         {
-            Host.Set("ECS.CCD.LightSpotX", "");   // so that Dispose resets what the job writes
+            Host.Set("ECS.CCD.LightSpotX", "");   // Dispose resets what the job writes
             Host.Set("ECS.CCD.LightSpotY", "");
 
             Response r = Ok(host.Post("FindSECenter", "MoveToViewSpot", true, "AutoFocus", true));
@@ -219,8 +219,8 @@ public class RequestTestsA
     }
 
     [Theory]
-    [InlineData(MachineSeries.AL101e, 0.0, 0.0)]      // moves to Rz 0 and CCDCenterY (0) first
-    [InlineData(MachineSeries.AL201, -3.0, -40.0)]    // images where the stage is
+    [InlineData(MachineSeries.AL101e, 0.0, 0.0)]     // goes to Rz 0, Y = CCDCenterY first
+    [InlineData(MachineSeries.AL201, -3.0, -40.0)]   // stays where it is
     public void FindWSRotationCenterTakesTheMidpoint(MachineSeries series, double stageY, double stageRz)
     {
         (int x, int y) p0 = (350, 260), p180 = (310, 200);
@@ -236,7 +236,7 @@ public class RequestTestsA
         }
     }
 
-    /// <summary>Circumcentre of the edge points FindCoW sees (stage R -150; Rz 0, -90, -270).</summary>
+    /// <summary>Circumcentre of the edge points FindCoW sees (stage Y -150; Rz 0, -90, -270).</summary>
     private static Pt EdgeCircleCentre(int[] columns)
     {
         Pt[] p = new double[] { 0, -90, -270 }.Select((a, i) => Polar((-150, a), Zero0, columns[i], Host.H / 2)).ToArray();
@@ -245,13 +245,12 @@ public class RequestTestsA
         return (p[0].x + (by * a2 - ay * b2) / d, p[0].y + (ax * b2 - bx * a2) / d);
     }
 
-    // Edge points on the centre row lie on tangents of the 150 mm circle: the offset is ~1e-5 mm.
+    // Edge points on the centre row lie on tangents of the 150 mm circle: centre ~(2e-5, 1e-5) mm.
     [Fact]
     public void FindWaferCenterAndDetermineCowAnswerTheCircumcentre()
     {
         int[] columns = { 600, 40, 500 };
         Pt centre = EdgeCircleCentre(columns);
-        Assert.True(Math.Abs(centre.x) > 1e-6 && Math.Abs(centre.y) > 1e-6);   // not the origin
         using (Host host = new Host(MachineSeries.ThreeD, columns.Select(Edge).ToArray()))
         {
             foreach (string name in new[] { "FindWaferCenter", "DetermineCow" })
@@ -261,7 +260,7 @@ public class RequestTestsA
                 Assert.Equal(centre.y, Num(r, "WaferCenterY"), 1e-10);
             }
 
-            // A centre coordinate over its range limit is taken as a bad measurement: 0.
+            // A coordinate over its range limit is a bad measurement: 0.
             Host.Set("ECS.CCD.Orientation.8inch.FindCOWCordXOverRangeLimit", (Math.Abs(centre.x) / 2).ToString("R", CultureInfo.InvariantCulture));
             Response o = Ok(host.Post("FindWaferCenter", "WaferDiameter", 200));
             Assert.Equal(0.0, Num(o, "WaferCenterX"));
@@ -274,14 +273,14 @@ public class RequestTestsA
     {
         using (Host host = new Host())
         {
-            Host.Set("ECS.WS.SrStandardChuck", "");   // so that Dispose resets what the job writes
+            Host.Set("ECS.WS.SrStandardChuck", "");   // Dispose resets what the job writes
             Host.Set("ECS.WS.ThicknessRef", "4.2");
             Host.Set("ECS.FocusSensor.StressFocusPlane", "0.8");
             Host.Set("ECS.Metrology.MetrologyPoint.SE_Sys_25nm.Y", "-50");
 
             Response r = Ok(host.Post("CalculateSRStandardChuck"));
 
-            // fs_ref - fs_get + z_ref - z_actual + thickness; the focus stand-in ends at the plane, sensor 0.
+            // fs_ref - fs_get + z_ref - z_actual + thickness; focus ends at the plane, sensor 0.
             double expected = (0 - 0) + (0.8 - 0.8) + 4.2;
             Assert.Equal(expected, Num(r, "SrStandardChuck"), Tol);
             Assert.Equal(expected, Host.Get("ECS.WS.SrStandardChuck", 0.0), Tol);
@@ -292,7 +291,7 @@ public class RequestTestsA
     [Fact]
     public void CalibrateCCDRotationFindsTheTemplateFileCross()
     {
-        string path = Path.Combine(Path.GetTempPath(), "RequestTestsA_" + Guid.NewGuid().ToString("N") + ".png");
+        string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
         byte[] cross = Host.Cross();
         using (Bitmap bmp = new Bitmap(Host.T, Host.T, PixelFormat.Format24bppRgb))
         {

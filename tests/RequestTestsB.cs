@@ -105,6 +105,7 @@ namespace Alignment.Tests
                 Assert.True(run.Wait(60000));
                 Assert.Equal(ResponseCode.Cancel, run.Result.Code);
                 Assert.True(host.Ccd.mGrabCount < (pass + 1) * (n + 1), "the pass went on after the abort");
+                Assert.True(host.Ccd.mFocusScoreMode, "focus scoring left off after the abort");
             }
         }
 
