@@ -231,7 +231,9 @@ namespace TALTALOR.Logical.AL
             int waferDiameter = (int)(request.Parameters["WaferDiameter"].GetValue());
             try
             {
-                FlatOrientation(waferDiameter);
+                ICommandResult result = FlatOrientation(waferDiameter);
+                if (result.Failed)
+                    throw new Exception(result.ErrorCode);
             }
             catch (Exception ex)
             {

@@ -423,6 +423,7 @@ namespace TALTALOR.Logical.AL
 
                 if (CancelAxisAlignmentTrainingFlag)
                 {
+                    result = CommandResults.Failed("Axis alignment cancelled.");
                     Log.WriteIfEnabled(LogCategory.ERROR, Name, result.ErrorCode);
                     return result;
                 }

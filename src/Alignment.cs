@@ -778,8 +778,15 @@ namespace TALTALOR.Logical.AL
             Log.WriteIfEnabled(LogCategory.Shutdown, base.Name, "AxisAlignmentAutoRun --->>>");
             // The PR result fields are passed by reference, so the alignment run overwrites
             // vCoordinateX, vCoordinateY and markNo. The final argument is true for the auto-run
-            // path.
-            return AxisAlignmentWithRotation(markInfo, ref vCoordinateX, ref vCoordinateY, ref markNo, markInfo.RefPosX, markInfo.RefPosY, cellSize, diameter, true);
+            // path. As the AxisAlign request does, the cancel flag is cleared when the run ends.
+            try
+            {
+                return AxisAlignmentWithRotation(markInfo, ref vCoordinateX, ref vCoordinateY, ref markNo, markInfo.RefPosX, markInfo.RefPosY, cellSize, diameter, true);
+            }
+            finally
+            {
+                CancelAxisAlignmentTrainingFlag = false;
+            }
         }
         #endregion
         
