@@ -48,17 +48,6 @@ namespace TALTALOR.Logical.AL
 
             double pitchX = Math.Abs(width);
             double pitchY = Math.Abs(height);
-            // A zero or undefined pitch would give an endless grid.
-            if (!(pitchX > 1e-6) || !(pitchY > 1e-6))
-            {
-                Log.WriteIfEnabled(LogCategory.ERR, Name, "BuildMappingPoints: invalid cell size (Width = {0}, Height = {1}).", width, height);
-                throw new ArgumentException(string.Format("Invalid mapping cell size (Width = {0}, Height = {1}).", width, height));
-            }
-            if (double.IsNaN(x) || double.IsNaN(y) || Math.Abs(x) > mStageMappingHalfRange || Math.Abs(y) > mStageMappingHalfRange)
-            {
-                Log.WriteIfEnabled(LogCategory.ERR, Name, "BuildMappingPoints: reference cell (X = {0}, Y = {1}) is outside the stage range.", x, y);
-                throw new ArgumentOutOfRangeException("x", string.Format("Mapping reference cell (X = {0}, Y = {1}) is outside the stage range.", x, y));
-            }
 
             // Multipliers i (X) and j (Y) that keep the point within the range. The small
             // tolerance keeps a point that lands on the limit itself.
@@ -82,15 +71,8 @@ namespace TALTALOR.Logical.AL
                 for (int col = 0; col < cols; col++)
                 {
                     int i = iMin + col;
-                    PointVector nominal = new PointVector(x + i * pitchX, y + j * pitchY);
-                    nominal.valid = true;
-                    mMappingPoints[row, col] = nominal;
-
-                    PointVector offset = new PointVector();
-                    offset.valid = false;
-                    mMappingOffset[row, col] = offset;
-
-                    mMatchScore[row, col] = 0;
+                    mMappingPoints[row, col] = new PointVector(x + i * pitchX, y + j * pitchY);
+                    mMappingOffset[row, col] = new PointVector();
                 }
             }
 
@@ -111,12 +93,6 @@ namespace TALTALOR.Logical.AL
         private ICommandResult HorMapping(TemplateMark markInfo, double waferRadius, double edgeExclusion)
         {
             Log.WriteIfEnabled(LogCategory.CTLIB, Name, "HorMapping(WaferRadius = {0}, EdgeExclusion = {1}) --->>>", waferRadius, edgeExclusion);
-
-            if (mMappingPoints == null || mMappingOffset == null || mMatchScore == null)
-            {
-                Log.WriteIfEnabled(LogCategory.ERR, Name, "HorMapping: mapping points are not built.");
-                return CommandResults.Failed("Mapping points are not built.");
-            }
 
             int rows = mMappingPoints.GetLength(0);
             int cols = mMappingPoints.GetLength(1);
@@ -185,12 +161,6 @@ namespace TALTALOR.Logical.AL
         {
             Log.WriteIfEnabled(LogCategory.CTLIB, Name, "InterpolationInvalidPoint(WaferRadius = {0}, EdgeExclusion = {1}) --->>>", waferRadius, edgeExclusion);
 
-            if (mMappingPoints == null || mMappingOffset == null)
-            {
-                Log.WriteIfEnabled(LogCategory.ERR, Name, "InterpolationInvalidPoint: mapping points are not built.");
-                return;
-            }
-
             int rows = mMappingPoints.GetLength(0);
             int cols = mMappingPoints.GetLength(1);
             double limit = waferRadius - edgeExclusion;
@@ -247,57 +217,26 @@ namespace TALTALOR.Logical.AL
         private void SaveHorMapping(string csvFileName)
         {
             Log.WriteIfEnabled(LogCategory.CTLIB, Name, "SaveHorMapping(File = {0}) --->>>", csvFileName);
-
-            if (mMappingPoints == null || mMappingOffset == null || mMatchScore == null)
+            List<string> lines = new List<string> { mHorMappingCsvHeader };
+            for (int row = 0; row < mMappingPoints.GetLength(0); row++)
             {
-                Log.WriteIfEnabled(LogCategory.ERR, Name, "SaveHorMapping: mapping points are not built, nothing saved.");
-                return;
-            }
-
-            CultureInfo ci = CultureInfo.InvariantCulture;
-            int rows = mMappingPoints.GetLength(0);
-            int cols = mMappingPoints.GetLength(1);
-            StringBuilder sb = new StringBuilder();
-            sb.AppendLine(mHorMappingCsvHeader);
-            for (int row = 0; row < rows; row++)
-            {
-                for (int col = 0; col < cols; col++)
+                for (int col = 0; col < mMappingPoints.GetLength(1); col++)
                 {
                     PointVector nominal = mMappingPoints[row, col];
                     PointVector offset = mMappingOffset[row, col];
-                    sb.Append(row.ToString(ci)).Append(',')
-                      .Append(col.ToString(ci)).Append(',')
-                      .Append(nominal.x.ToString("R", ci)).Append(',')
-                      .Append(nominal.y.ToString("R", ci)).Append(',')
-                      .Append(offset.x.ToString("R", ci)).Append(',')
-                      .Append(offset.y.ToString("R", ci)).Append(',')
-                      .Append(offset.valid ? "True" : "False").Append(',')
-                      .Append(mMatchScore[row, col].ToString("R", ci))
-                      .AppendLine();
+                    lines.Add(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2:R},{3:R},{4:R},{5:R},{6},{7:R}",
+                        row, col, nominal.x, nominal.y, offset.x, offset.y, offset.valid, mMatchScore[row, col]));
                 }
             }
-
-            try
-            {
-                string folder = Path.GetDirectoryName(Path.GetFullPath(csvFileName));
-                if (!string.IsNullOrEmpty(folder))
-                    Directory.CreateDirectory(folder);
-                File.WriteAllText(csvFileName, sb.ToString());
-            }
-            catch (Exception ex)
-            {
-                Log.WriteIfEnabled(LogCategory.ERR, Name, "SaveHorMapping failed: " + ex.Message);
-                throw;
-            }
-
-            Log.WriteIfEnabled(LogCategory.CTLIB, Name, "SaveHorMapping(Rows = {0}, Cols = {1}) ---<<<", rows, cols);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(csvFileName)));
+            File.WriteAllLines(csvFileName, lines);
+            Log.WriteIfEnabled(LogCategory.CTLIB, Name, "SaveHorMapping(Points = {0}) ---<<<", lines.Count - 1);
         }
 
         /// <summary>
         /// Loads the mapping written by MetrocalWaferStageTraining (same path) into
-        /// mMappingPoints, mMappingOffset and mMatchScore and switches mapping data on. A missing,
-        /// unreadable or incomplete file is logged and leaves mHorMappingDataValid false and the
-        /// grid as it was.
+        /// mMappingPoints, mMappingOffset and mMatchScore and marks the mapping data valid. A
+        /// missing or unreadable file is logged and leaves mHorMappingDataValid false.
         /// </summary>
         private void LoadHorMappingInfo()
         {
@@ -307,76 +246,29 @@ namespace TALTALOR.Logical.AL
             Log.WriteIfEnabled(LogCategory.CTLIB, Name, "LoadHorMappingInfo(File = {0}) --->>>", horMapping);
 
             mHorMappingDataValid = false;
-            if (!File.Exists(horMapping))
-            {
-                Log.WriteIfEnabled(LogCategory.ERR, Name, "LoadHorMappingInfo: mapping file not found, stage mapping not used. ---<<<");
-                return;
-            }
-
             try
             {
                 CultureInfo ci = CultureInfo.InvariantCulture;
-                List<string[]> records = new List<string[]>();
-                int maxRow = -1;
-                int maxCol = -1;
-                foreach (string rawLine in File.ReadAllLines(horMapping))
-                {
-                    string line = rawLine.Trim();
-                    if (line.Length == 0 || line.StartsWith("Row", StringComparison.OrdinalIgnoreCase))
-                        continue;
-                    string[] fields = line.Split(',');
-                    if (fields.Length != 8)
-                        throw new FormatException("Wrong field count in line: " + line);
-                    int row = int.Parse(fields[0].Trim(), NumberStyles.Integer, ci);
-                    int col = int.Parse(fields[1].Trim(), NumberStyles.Integer, ci);
-                    if (row < 0 || col < 0)
-                        throw new FormatException("Negative row or column in line: " + line);
-                    maxRow = Math.Max(maxRow, row);
-                    maxCol = Math.Max(maxCol, col);
-                    records.Add(fields);
-                }
-
-                if (records.Count == 0)
-                    throw new FormatException("No mapping points in file.");
-
-                int rows = maxRow + 1;
-                int cols = maxCol + 1;
-                PointVector[,] points = new PointVector[rows, cols];
-                PointVector[,] offsets = new PointVector[rows, cols];
-                double[,] scores = new double[rows, cols];
-
+                List<string[]> records = File.ReadAllLines(horMapping).Skip(1).Where(l => l.Trim().Length > 0).Select(l => l.Split(',')).ToList();
+                int rows = records.Max(f => int.Parse(f[0], ci)) + 1;
+                int cols = records.Max(f => int.Parse(f[1], ci)) + 1;
+                mMappingPoints = new PointVector[rows, cols];
+                mMappingOffset = new PointVector[rows, cols];
+                mMatchScore = new double[rows, cols];
                 foreach (string[] f in records)
                 {
-                    int row = int.Parse(f[0].Trim(), NumberStyles.Integer, ci);
-                    int col = int.Parse(f[1].Trim(), NumberStyles.Integer, ci);
-                    if (points[row, col] != null)
-                        throw new FormatException(string.Format("Duplicate point row {0}, col {1}.", row, col));
-
-                    PointVector nominal = new PointVector(double.Parse(f[2].Trim(), NumberStyles.Float, ci), double.Parse(f[3].Trim(), NumberStyles.Float, ci));
-                    nominal.valid = true;
-                    PointVector offset = new PointVector(double.Parse(f[4].Trim(), NumberStyles.Float, ci), double.Parse(f[5].Trim(), NumberStyles.Float, ci));
-                    offset.valid = bool.Parse(f[6].Trim());
-                    points[row, col] = nominal;
-                    offsets[row, col] = offset;
-                    scores[row, col] = double.Parse(f[7].Trim(), NumberStyles.Float, ci);
+                    int row = int.Parse(f[0], ci);
+                    int col = int.Parse(f[1], ci);
+                    mMappingPoints[row, col] = new PointVector(double.Parse(f[2], ci), double.Parse(f[3], ci));
+                    mMappingOffset[row, col] = new PointVector(double.Parse(f[4], ci), double.Parse(f[5], ci)) { valid = bool.Parse(f[6]) };
+                    mMatchScore[row, col] = double.Parse(f[7], ci);
                 }
-
-                // The lookup relies on a full regular grid, so a hole makes the file unusable.
-                for (int row = 0; row < rows; row++)
-                    for (int col = 0; col < cols; col++)
-                        if (points[row, col] == null)
-                            throw new FormatException(string.Format("Missing point row {0}, col {1}.", row, col));
-
-                mMappingPoints = points;
-                mMappingOffset = offsets;
-                mMatchScore = scores;
                 mHorMappingDataValid = true;
                 Log.WriteIfEnabled(LogCategory.CTLIB, Name, "LoadHorMappingInfo(Rows = {0}, Cols = {1}) ---<<<", rows, cols);
             }
             catch (Exception ex)
             {
-                mHorMappingDataValid = false;
-                Log.WriteIfEnabled(LogCategory.ERR, Name, "LoadHorMappingInfo: mapping file unreadable, stage mapping not used: " + ex.Message);
+                Log.WriteIfEnabled(LogCategory.ERR, Name, "LoadHorMappingInfo: mapping file not loaded, stage mapping not used: " + ex.Message);
             }
         }
         #endregion
@@ -435,13 +327,9 @@ namespace TALTALOR.Logical.AL
             offY = 0;
             if (!mUseHorMapping || !mHorMappingDataValid)
                 return false;
-            if (mMappingPoints == null || mMappingOffset == null || double.IsNaN(x) || double.IsNaN(y) || double.IsInfinity(x) || double.IsInfinity(y))
-                return false;
 
             int rows = mMappingPoints.GetLength(0);
             int cols = mMappingPoints.GetLength(1);
-            if (rows == 0 || cols == 0)
-                return false;
 
             // Fractional grid position from the regular grid: origin at [0,0], pitch from the
             // neighbours of [0,0] (Y pitch is negative, rows run downward).
@@ -479,12 +367,12 @@ namespace TALTALOR.Logical.AL
 
         private static double ValidX(PointVector p)
         {
-            return (p != null && p.valid) ? p.x : 0;
+            return p.valid ? p.x : 0;
         }
 
         private static double ValidY(PointVector p)
         {
-            return (p != null && p.valid) ? p.y : 0;
+            return p.valid ? p.y : 0;
         }
         #endregion
 
