@@ -229,6 +229,10 @@ namespace Alignment.Tests
                 Assert.Throws<KeyNotFoundException>(() => host.Post("PatternRecognition"));
                 Assert.Throws<InvalidCastException>(() => host.Post("FlatOrientation", "WaferDiameter", 200.0));
                 Assert.Equal(0.0, StageY(host));
+                // A diameter without flat parameters is a failed result, answered with the handler's code.
+                Response flat = host.Post("FlatOrientation", "WaferDiameter", 300);
+                Assert.Equal(ResponseCode.Rejected, flat.Code);
+                Assert.StartsWith("20018Do not have diameter300", flat.Message);
             }
         }
 
@@ -242,6 +246,10 @@ namespace Alignment.Tests
                 Assert.Equal(ResponseCode.Rejected, response.Code);
                 Assert.StartsWith("20015", response.Message);
                 Assert.Contains("30101", response.Message);
+
+                Response abs = host.Post("MoveCartesianAbs", "CordX", 0.0, "CordY", 300.0);
+                Assert.Equal(ResponseCode.Rejected, abs.Code);
+                Assert.StartsWith("2000930101", abs.Message);
 
                 ICommandResult result = host.Al.Move2PointAbs(0, 300, 0);
                 Assert.True(result.Failed);
