@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using TALTALOR.Common.Equipment;
 
@@ -7,12 +6,6 @@ namespace TALTALOR.Common.Base.Messages
     /// <summary>A message one component leaves for the others.</summary>
     public abstract class BaseMessage
     {
-        protected BaseMessage()
-        {
-            CreatedTime = DateTime.Now;
-        }
-
-        public DateTime CreatedTime { get; private set; }
     }
 
     /// <summary>Tells the others that the metrology unit in use changed.</summary>
