@@ -19,15 +19,28 @@ namespace TALTALOR.Common.CoordinateTransfer
 
         private class Frame
         {
-            public CCDInfo CCD;
+            public MeasureUnit Unit;
+            /// <summary>Set by EstablishCoord; until then the unit's CCD is read from Global.ComponentsConfig.</summary>
+            public CCDInfo EstablishedCCD;
             public double OffX = 0, OffY = 0, OffRz = 0;
+
+            public CCDInfo CCD
+            {
+                get
+                {
+                    if (EstablishedCCD != null)
+                        return EstablishedCCD;
+                    MetroUnitInfo info = Unit == MeasureUnit.MeasureUnitA ? Global.ComponentsConfig.MetroUnitA : Global.ComponentsConfig.MetroUnitB;
+                    return (info != null ? info.CCD : null) ?? new CCDInfo();
+                }
+            }
         }
 
         private static readonly Dictionary<MeasureUnit, Frame> mFrames = new Dictionary<MeasureUnit, Frame>();
         private static readonly object mLock = new object();
 
         #region Frame
-        /// <summary>The unit's frame, created on first use with the configured CCD and zero offsets.</summary>
+        /// <summary>The unit's frame, created on first use with zero offsets.</summary>
         private static Frame GetFrame(MeasureUnit unit)
         {
             lock (mLock)
@@ -35,10 +48,7 @@ namespace TALTALOR.Common.CoordinateTransfer
                 Frame frame;
                 if (!mFrames.TryGetValue(unit, out frame))
                 {
-                    frame = new Frame();
-                    ComponentsInfo config = Global.ComponentsConfig;
-                    MetroUnitInfo info = config == null ? null : unit == MeasureUnit.MeasureUnitA ? config.MetroUnitA : config.MetroUnitB;
-                    frame.CCD = (info != null ? info.CCD : null) ?? new CCDInfo();
+                    frame = new Frame { Unit = unit };
                     mFrames[unit] = frame;
                 }
                 return frame;
@@ -51,7 +61,7 @@ namespace TALTALOR.Common.CoordinateTransfer
             Frame frame = GetFrame(unit);
             lock (mLock)
             {
-                frame.CCD = ccd ?? new CCDInfo();
+                frame.EstablishedCCD = ccd ?? new CCDInfo();
                 frame.OffRz = MathLib.AngleOppositeToRadian(zeroRz);
             }
         }
@@ -82,9 +92,10 @@ namespace TALTALOR.Common.CoordinateTransfer
         public static void GetWaferCoordNow(MeasureUnit unit, double stageX, double stageY, double stageRz, double pixX, double pixY, double halfWidth, double halfHeight, ref double x, ref double y, ref double rz)
         {
             Frame frame = GetFrame(unit);
-            double k = Scale(frame.CCD);
-            double mx = frame.CCD.CCDCenterX + (pixX - halfWidth) * k - stageX;
-            double my = frame.CCD.CCDCenterY + (pixY - halfHeight) * k - stageY;
+            CCDInfo ccd = frame.CCD;
+            double k = Scale(ccd);
+            double mx = ccd.CCDCenterX + (pixX - halfWidth) * k - stageX;
+            double my = ccd.CCDCenterY + (pixY - halfHeight) * k - stageY;
             double qx, qy;
             Rotate(mx, my, -stageRz, out qx, out qy);
             Rotate(qx - frame.OffX, qy - frame.OffY, -frame.OffRz, out x, out y);
@@ -98,18 +109,19 @@ namespace TALTALOR.Common.CoordinateTransfer
         public static void GetStagePositionOfWaferPoint(MeasureUnit unit, bool toSE, double waferX, double waferY, double stageRz, ref double stageX, ref double stageY)
         {
             Frame frame = GetFrame(unit);
+            CCDInfo ccd = frame.CCD;
             double dxT = 0, dyT = 0;
             if (toSE)
             {
-                double k = Scale(frame.CCD);
-                dxT = (frame.CCD.LightSpotX - frame.CCD.ImageHalfWidth) * k;
-                dyT = (frame.CCD.LightSpotY - frame.CCD.ImageHalfHeight) * k;
+                double k = Scale(ccd);
+                dxT = (ccd.LightSpotX - ccd.ImageHalfWidth) * k;
+                dyT = (ccd.LightSpotY - ccd.ImageHalfHeight) * k;
             }
             double qx, qy, mx, my;
             Rotate(waferX, waferY, frame.OffRz, out qx, out qy);
             Rotate(qx + frame.OffX, qy + frame.OffY, stageRz, out mx, out my);
-            stageX = frame.CCD.CCDCenterX + dxT - mx;
-            stageY = frame.CCD.CCDCenterY + dyT - my;
+            stageX = ccd.CCDCenterX + dxT - mx;
+            stageY = ccd.CCDCenterY + dyT - my;
         }
 
         /// <summary>
