@@ -433,8 +433,8 @@ namespace TALTALOR.Logical.AL
         /// <summary>
         /// Moves the linear axes so that wafer point (x, y) comes under the image centre at the
         /// current rotation; Rz is not moved. On the polar stages only the points on the current
-        /// angle line are reachable, so the radial axis moves to the point's projection on that
-        /// line. A failed move throws with the error code.
+        /// angle line are reachable: the radial axis moves along it, and a point off it throws
+        /// without moving. A failed move throws with the error code.
         /// </summary>
         public void MoveToCCDCenterWithoutRotate(double x, double y)
         {
@@ -470,7 +470,9 @@ namespace TALTALOR.Logical.AL
                 double destR = centerY - projection;
                 if (miss > 1e-3)
                 {
-                    Log.WriteIfEnabled(LogCategory.WRN, Name, "MoveToCCDCenterWithoutRotate: point is {0} mm off the current angle line, moving to its projection.", miss);
+                    string message = string.Format("MoveToCCDCenterWithoutRotate: point is {0} mm off the current angle line, not reachable without rotation.", miss);
+                    Log.WriteIfEnabled(LogCategory.WRN, Name, message);
+                    throw new Exception(message);
                 }
                 mtp.Add(new MotionParam { Ax = Axis.R, Pos = destR });
                 Log.WriteIfEnabled(LogCategory.DATA, Name, "MoveToCCDCenterWithoutRotate(DestR = {0}, StageRz = {1})", destR, curStageRz);

@@ -161,6 +161,7 @@ namespace TALTALOR.Logical.AL
                 Log.WriteIfEnabled(LogCategory.Diagnostic, Name, "AutoDefineWaferMap {0},{1}", waferCellSizeX, waferCellSizeY);
                 if (result.Failed)
                 {
+                    mCCD.SetFocusScoreMode(true);
                     Log.WriteIfEnabled(LogCategory.Error, Name, "AutoDefineWaferMap Failed ---<<");
                     response = new Response(e.Request, ResponseCode.Failure, result.ErrorCode);
                     ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostResponse(response);
@@ -178,8 +179,8 @@ namespace TALTALOR.Logical.AL
             }
             catch (Exception ex)
             {
-                // The return below skips the restore after the try, so focus-score mode is turned
-                // back on here as well.
+                // The returns skip the restore after the try, so focus-score mode is turned back
+                // on here and in the failed branch as well.
                 mCCD.SetFocusScoreMode(true);
                 Log.WriteExceptionCatch(Name, ex);
                 string errorString = ((int)AlignmentResult.ErrorOccurred).ToString() + ex.Message;

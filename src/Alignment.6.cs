@@ -178,7 +178,9 @@ namespace TALTALOR.Logical.AL
             result = FindCell(GlobalMark, GlobalMark.RefPosX, GlobalMark.RefPosY, ref firstRealX, ref firstRealY);
             if (result.Failed)
             {
-                Log.WriteIfEnabled(LogCategory.ERR, Name, "Find first cell failed." + result.ErrorCode);
+                string message = "Find first cell failed." + result.ErrorCode;
+                Log.WriteIfEnabled(LogCategory.ERR, Name, message);
+                throw new Exception(message);
             }
             // Update Calculated GMark Refpos to use from this point.
             GlobalMark.RefPosX = firstRealX;

@@ -247,6 +247,8 @@ namespace TALTALOR.Logical.AL
                 byte[] bData = null;
                 MathLib.GetImgByteData(bmp, out bData);
                 BuildAlgoParams(bData, bmp.Height, bmp.Width, ref markInfo);
+                height = bmp.Height;
+                width = bmp.Width;
                 bmp.Dispose();
 
                 // Setting the X search range to zero limits matching to a single pixel column, as

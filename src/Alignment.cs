@@ -177,8 +177,10 @@ namespace TALTALOR.Logical.AL
                 mCOWXDV.Value = value;
                 DataServiceLocator.Service.TriggerEvent(mOperateCompleted, mCOWXDV);
 
-                if (mComponentsInfo.MachineSeries == MachineSeries.JC200)
+                if (mComponentsInfo.MachineSeries == MachineSeries.JC200 || mComponentsInfo.MachineSeries == MachineSeries.Carina)
                 {
+                    // Host frame: FindWaferCenter reads it back through WaferCoordTransfer_HostToSystem (Y negated).
+                    CoordTransfer.SetOffsetXY_WafertoChuck(this.mCurrentUnitCoord, cowX, -cowY);
                 }
                 Log.WriteIfEnabled(LogCategory.Alignment, base.Name, string.Format("CoordTransfer :Update WaferShiftX {0}", value));
             }
@@ -198,8 +200,9 @@ namespace TALTALOR.Logical.AL
                 mCOWYDV.Value = value;
                 DataServiceLocator.Service.TriggerEvent(mOperateCompleted, mCOWYDV);
 
-                if (mComponentsInfo.MachineSeries == MachineSeries.JC200)
+                if (mComponentsInfo.MachineSeries == MachineSeries.JC200 || mComponentsInfo.MachineSeries == MachineSeries.Carina)
                 {
+                    CoordTransfer.SetOffsetXY_WafertoChuck(this.mCurrentUnitCoord, cowX, -cowY);
                 }
 
                 Log.WriteIfEnabled(LogCategory.Alignment, base.Name, string.Format("CoordTransfer :Update WaferShiftY {0}", value));
@@ -258,7 +261,7 @@ namespace TALTALOR.Logical.AL
                 }
                 catch { }
 
-                if (TALTALOR.Common.Base.Global.ComponentsConfig.MachineSeries == MachineSeries.JC200)
+                if (TALTALOR.Common.Base.Global.ComponentsConfig.MachineSeries == MachineSeries.JC200 || TALTALOR.Common.Base.Global.ComponentsConfig.MachineSeries == MachineSeries.Vega)
                 {
                     TALTALOR.Common.Logging.Log.WriteIfEnabled(LogCategory.Alignment, base.Name, string.Format("CoordTransfer :Update zero rz:{0}", value));
 
@@ -713,7 +716,7 @@ namespace TALTALOR.Logical.AL
 
             RegisterNotificationServiceServices();
 
-            if (mComponentsInfo.MachineSeries == MachineSeries.JC200)
+            if (mComponentsInfo.MachineSeries == MachineSeries.JC200 || mComponentsInfo.MachineSeries == MachineSeries.Vega)
             {
                 // This reads mZeroRz, which may write the stage orientation and publish data
                 // variables while the object is still being constructed.
@@ -738,9 +741,13 @@ namespace TALTALOR.Logical.AL
 
         void Service_ConfigurationChanged(object sender, ConfigurationChangedEventArgs e)
         {
-            // Only the values in GetParameters are refreshed. Horizontal mapping data is loaded
-            // only in the constructor, so turning UseHorMapping on here does not load it.
+            // The values in GetParameters are refreshed; with UseHorMapping on, the mapping file is
+            // loaded again, as the constructor does.
             GetParameters();
+            if (mUseHorMapping)
+            {
+                LoadHorMappingInfo();
+            }
         }
 
         private void GetParameters()

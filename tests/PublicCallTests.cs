@@ -270,26 +270,26 @@ namespace Alignment.Tests
         }
 
         [Fact]
-        public void UseHorMappingLoadsTheMappingAtConstruction()
+        public void UseHorMappingLoadsTheMappingAtConstructionAndWhenSwitchedOn()
         {
             RuleTests.WriteMappingCsv();
             try
             {
-                using (Host plain = new Host())
+                using (Host running = new Host())
                 {
                     Host.Set("ECS.WS.StageMapping.UseHorMapping", "true");
-                    using (Host mapped = new Host())
+                    using (Host started = new Host())
                     {
-                        Assert.True(mapped.Al.mHorMappingDataValid);
-                        Assert.True(plain.Al.Move2PointAbs(3, 4, 0).Succeeded);
-                        Assert.True(mapped.Al.Move2PointAbs(3, 4, 0).Succeeded);
-                        // The instance built before the change has no mapping loaded: its move is raw.
-                        Near(3, 4, Seen(plain, 320, 240));
-                        // (3, 4) lies at column 1.3, row 0.6: weights 0.28, 0.12, 0.42, 0.18 on [0,1], [0,2], [1,1], [1,2].
-                        Near(3 + 0.0278, 4 + 0.0083, Seen(mapped, 320, 240));
+                        foreach (Host host in new[] { running, started })
+                        {
+                            Assert.True(host.Al.mHorMappingDataValid);
+                            Assert.True(host.Al.Move2PointAbs(3, 4, 0).Succeeded);
+                            // (3, 4) lies at column 1.3, row 0.6: weights 0.28, 0.12, 0.42, 0.18 on [0,1], [0,2], [1,1], [1,2].
+                            Near(3 + 0.0278, 4 + 0.0083, Seen(host, 320, 240));
+                        }
                         // The coordinate read takes the offset off again.
                         double x = 0, y = 0, rz = 0, r = 0;
-                        mapped.Al.GetWaferCoordNow(ref x, ref y, ref rz, ref r);
+                        started.Al.GetWaferCoordNow(ref x, ref y, ref rz, ref r);
                         Near(3, 4, (x, y), 6);
                     }
                 }

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Cimetrix.CimControlFramework.Common.Commands;
 using Cimetrix.CimControlFramework.Notifications;
+using TALTALOR.Common.Base;
 using TALTALOR.Common.Equipment;
 using TALTALOR.RecipeManager.RecipeRepository;
 using Xunit;
@@ -61,8 +62,12 @@ public class RequestTestsA
         host.Stage.AxisMovePosition(Axis.Rz, rz).WaitForCompletion();
     }
 
-    /// <summary>Dark (40) left of column c, bright (200) from c on: the centre-row edge is at c.</summary>
-    private static byte[] Edge(int c) => Enumerable.Range(0, Host.W * Host.H).Select(i => (byte)(i % Host.W < c ? 40 : 200)).ToArray();
+    /// <summary>Wafer (200) above row r, background (40) from r on: the centre-column edge is at r.</summary>
+    private static byte[] Edge(int r) => Enumerable.Range(0, Host.W * Host.H).Select(i => (byte)(i / Host.W < r ? 200 : 40)).ToArray();
+
+    /// <summary>The frame seen at stage pose s of a wafer (200) of the given radius centred on c, background 40.</summary>
+    private static byte[] Disc(StagePose s, Pt c, double radius) => Enumerable.Range(0, Host.W * Host.H).Select(i => Polar(s, Zero0, i % Host.W, i / Host.W))
+        .Select(p => (byte)((p.x - c.x) * (p.x - c.x) + (p.y - c.y) * (p.y - c.y) <= radius * radius ? 200 : 40)).ToArray();
 
     [Fact]
     public void AxisAlignAmendsZeroRzAndAnswersTheRefCell()
@@ -136,6 +141,34 @@ public class RequestTestsA
     }
 
     [Fact]
+    public void VegaReadsTheWaferAtItsZeroRzThroughUnitExchangesAndZeroRzChanges()
+    {
+        using (Host host = new Host(MachineSeries.Vega))
+        {
+            Ok(host.Post("MoveCartesianAbs", "CordX", 10.0, "CordY", 20.0));
+            foreach (string exchange in new[] { null, "ExchangeMetroUnit" })
+            {
+                if (exchange != null)
+                    for (int i = 0; i < 2; i++)
+                        Assert.Null(host.Post(exchange));   // answers nothing
+                Response w = Ok(host.Post("WSImgCordCalculate"));
+                Assert.Equal((10.0, 20.0, 0.0), (Math.Round(Num(w, "WSX"), 9), Math.Round(Num(w, "WSY"), 9), Math.Round(Num(w, "Rz"), 9)));
+            }
+            Assert.True(host.Al.Move2PointAbs(10, 20, 30).Succeeded);
+            AssertAngle(30, Num(Ok(host.Post("WSImgCordCalculate")), "Rz"));
+            host.Al.mZeroRz = -60;   // as AxisAlign amends it
+            Ok(host.Post("MoveToZeroRz"));
+            Response z = Ok(host.Post("WSImgCordCalculate"));
+            AssertAngle(0, Num(z, "Rz"));
+            // At the zero Rz the wafer's axes are the stage's: stage X +1 shows the point 1 mm further in -X.
+            host.Stage.AxisMoveRelative(Axis.X, 1).WaitForCompletion();
+            Response m = Ok(host.Post("WSImgCordCalculate"));
+            Assert.Equal(Num(z, "WSX") - 1, Num(m, "WSX"), Tol);
+            Assert.Equal(Num(z, "WSY"), Num(m, "WSY"), Tol);
+        }
+    }
+
+    [Fact]
     public void MoveCartesianRelShiftsThePointUnderTheCentre()
     {
         using (Host host = new Host())
@@ -164,7 +197,7 @@ public class RequestTestsA
     }
 
     [Fact]
-    public void MoveToCCDCenterKeepsRz()
+    public void MoveToCCDCenterKeepsRzAndRefusesAPointOffTheRay()
     {
         using (Host host = new Host())
         {
@@ -176,21 +209,27 @@ public class RequestTestsA
 
             Assert.Equal(-35, Pose(host).y, Tol);
             Assert.Equal(-150, Pose(host).rz);
+
+            // Off the ray: not reachable without turning, refused without moving.
+            StagePose before = Pose(host);
+            Response off = host.Post("MoveToCCDCenter", "CordX", -7.0, "CordY", 12.5);
+            Assert.Equal((ResponseCode.Rejected, "20015"), (off.Code, off.Message.Substring(0, 5)));
+            Assert.Equal(before, Pose(host));
         }
     }
 
     [Theory]
-    [InlineData(420, true)]    // corner line ~0.033 deg: inside the 0.05 deg limit
-    [InlineData(620, false)]   // ~0.106 deg: over the limit, discarded
-    public void FlatOrientationTurnsZeroRzByTheCornerLine(int edgeColumn, bool changes)
+    [InlineData(200, 260, true)]    // corner line ~-0.03 deg: inside the 0.05 deg limit
+    [InlineData(100, 400, false)]   // ~-0.13 deg: over the limit, discarded
+    public void FlatOrientationTurnsZeroRzByTheCornerLine(int leftRow, int rightRow, bool changes)
     {
         Pt left = (-29.3273, -68.9140), right = (29.2788, -68.9183);   // 8 inch defaults
-        using (Host host = new Host(MachineSeries.ThreeD, Edge(edgeColumn), Edge(edgeColumn)))
+        using (Host host = new Host(MachineSeries.ThreeD, Edge(leftRow), Edge(rightRow)))
         {
             Ok(host.Post("FlatOrientation", "WaferDiameter", 200));
 
-            Pt l = Polar(StageFor(left, Zero0), Zero0, edgeColumn, Host.H / 2);
-            Pt rt = Polar(StageFor(right, Zero0), Zero0, edgeColumn, Host.H / 2);
+            Pt l = Polar(StageFor(left, Zero0), Zero0, C.x, leftRow);
+            Pt rt = Polar(StageFor(right, Zero0), Zero0, C.x, rightRow);
             double angle = Math.Atan2(rt.y - l.y, rt.x - l.x) * 180 / Math.PI;
             double change = Math.Abs(angle) > 0.05 ? 0 : angle;
             Assert.Equal(changes, change != 0);
@@ -215,6 +254,17 @@ public class RequestTestsA
             Assert.Equal((415.0, 110.0), (Num(r, "SECenterX"), Num(r, "SECenterY")));
             Assert.Equal((415.0, 110.0), (Host.Get("ECS.CCD.LightSpotX", 0.0), Host.Get("ECS.CCD.LightSpotY", 0.0)));
             Assert.Equal(-135, Pose(host).y, Tol);   // default view spot R
+
+            // The moves to the SE spot take the spot found; unit B's own setting moves unit B's spot only.
+            Host.Set("ECS.CCD2.LightSpotX", "100");
+            Host.Set("ECS.CCD2.LightSpotY", "50");
+            Assert.True(host.Al.Move2SEPointAbs(0, -50, 0).Succeeded);
+            Pt a = Polar(Pose(host), Zero0, 415, 110);
+            Assert.Equal((0.0, -50.0), (Math.Round(a.x, 9), Math.Round(a.y, 9)));
+            Global.MetroUnitUseNowValueSet = MetroUnitType.MetroProbeUnitB;
+            Assert.True(host.Al.Move2SEPointAbs(0, -50, 0).Succeeded);
+            Pt b = PublicCallTests.Wafer(-Pose(host).y, Pose(host).rz - Zero0, 100, 50, K / 2);
+            Assert.Equal((0.0, -50.0), (Math.Round(b.x, 9), Math.Round(b.y, 9)));
         }
     }
 
@@ -236,35 +286,27 @@ public class RequestTestsA
         }
     }
 
-    /// <summary>Circumcentre of the edge points FindCoW sees (stage Y -150; Rz 0, -90, -270).</summary>
-    private static Pt EdgeCircleCentre(int[] columns)
+    // A 300 mm wafer shifted by (0.05, -0.03) mm, seen at stage Y -150 and FindCoW's angles Rz 0, -90, -270.
+    [Theory]
+    [InlineData(MachineSeries.ThreeD)]
+    [InlineData(MachineSeries.Carina)]   // answers through the coordinate transfer's wafer-to-chuck offset
+    public void FindWaferCenterAndDetermineCowAnswerTheWaferCentre(MachineSeries series)
     {
-        Pt[] p = new double[] { 0, -90, -270 }.Select((a, i) => Polar((-150, a), Zero0, columns[i], Host.H / 2)).ToArray();
-        double ax = p[1].x - p[0].x, ay = p[1].y - p[0].y, bx = p[2].x - p[0].x, by = p[2].y - p[0].y;
-        double d = 2 * (ax * by - ay * bx), a2 = ax * ax + ay * ay, b2 = bx * bx + by * by;
-        return (p[0].x + (by * a2 - ay * b2) / d, p[0].y + (ax * b2 - bx * a2) / d);
-    }
-
-    // Edge points on the centre row lie on tangents of the 150 mm circle: centre ~(2e-5, 1e-5) mm.
-    [Fact]
-    public void FindWaferCenterAndDetermineCowAnswerTheCircumcentre()
-    {
-        int[] columns = { 600, 40, 500 };
-        Pt centre = EdgeCircleCentre(columns);
-        using (Host host = new Host(MachineSeries.ThreeD, columns.Select(Edge).ToArray()))
+        Pt shift = (0.05, -0.03);
+        using (Host host = new Host(series, new double[] { 0, -90, -270 }.Select(rz => Disc((-150, rz), shift, 150)).ToArray()))
         {
             foreach (string name in new[] { "FindWaferCenter", "DetermineCow" })
             {
-                Response r = Ok(host.Post(name, "WaferDiameter", 200));
-                Assert.Equal(centre.x, Num(r, "WaferCenterX"), 1e-10);
-                Assert.Equal(centre.y, Num(r, "WaferCenterY"), 1e-10);
+                Response r = Ok(host.Post(name, "WaferDiameter", 300));
+                Assert.Equal(shift.x, Num(r, "WaferCenterX"), 0.001);
+                Assert.Equal(shift.y, Num(r, "WaferCenterY"), 0.001);
             }
 
             // A coordinate over its range limit is a bad measurement: 0.
-            Host.Set("ECS.CCD.Orientation.8inch.FindCOWCordXOverRangeLimit", (Math.Abs(centre.x) / 2).ToString("R", CultureInfo.InvariantCulture));
-            Response o = Ok(host.Post("FindWaferCenter", "WaferDiameter", 200));
+            Host.Set("ECS.CCD.Orientation.12inch.FindCOWCordXOverRangeLimit", "0.025");
+            Response o = Ok(host.Post("FindWaferCenter", "WaferDiameter", 300));
             Assert.Equal(0.0, Num(o, "WaferCenterX"));
-            Assert.Equal(centre.y, Num(o, "WaferCenterY"), 1e-10);
+            Assert.Equal(shift.y, Num(o, "WaferCenterY"), 0.001);
         }
     }
 
@@ -319,8 +361,9 @@ public class RequestTestsA
         {
             Response r = Ok(host.Post("AutoCalibrateCCDRotation"));
 
-            // Y travels -(480 - y1 - 10) K, then +(y2 - 10) K: the X drift from frame 2 to 3 over it.
-            double y0 = -(Host.H - p1.y - 10) * K, y180 = y0 + (p2.y - 10) * K;
+            // The mark is aimed T / 2 + 10 px from the edge: Y travels -(480 - y1 - 34) K, then +(y2 - 34) K;
+            // the X drift from frame 2 to 3 over it.
+            double y0 = -(Host.H - p1.y - Host.T / 2 - 10) * K, y180 = y0 + (p2.y - Host.T / 2 - 10) * K;
             Assert.Equal(Math.Atan((p3.x - p2.x) * K / (y180 - y0)) * 180 / Math.PI, Num(r, "CamRotation"), 1e-9);
             Assert.Equal(y180, Pose(host).y, Tol);
         }

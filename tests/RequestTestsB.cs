@@ -120,11 +120,19 @@ namespace Alignment.Tests
             EventHandler<NotificationPostedEventArgs> listen = (s, e) => posted.Add(e);
             var service = ServiceLocator<INotificationClientService, NotificationClientService>.Service;
             service.NotificationPosted += listen;
+            Func<Host, Response> verify = host => host.Post("TestPointVerify", "WaferMapInfo", Host.Json(map), "PatternMsg", Host.Json(pattern),
+                "GlobalMark", Host.Json(Mark(10, 20, 3)), "CellSizeX", 5.0, "CellSizeY", 4.0, "Diameter", 200.0, "OnlyCalc", false);
             try
             {
                 using (Host host = new Host(frames: Frames(at)))
-                    Assert.Equal(ResponseCode.Success, host.Post("TestPointVerify", "WaferMapInfo", Host.Json(map), "PatternMsg", Host.Json(pattern),
-                        "GlobalMark", Host.Json(Mark(10, 20, 3)), "CellSizeX", 5.0, "CellSizeY", 4.0, "Diameter", 200.0, "OnlyCalc", false).Code);
+                    Assert.Equal(ResponseCode.Success, verify(host).Code);
+                // No reference mark in view: an error, and nothing is posted for it.
+                using (Host host = new Host(frames: Host.Frame()))
+                {
+                    Response r = verify(host);
+                    Assert.Equal(ResponseCode.Error, r.Code);
+                    Assert.StartsWith("20019Find first cell failed.", r.Message);
+                }
             }
             finally
             {
@@ -215,6 +223,11 @@ namespace Alignment.Tests
                 Eq(refCell, D(r, "RefCellX"), D(r, "RefCellY"));
                 Eq((Seen((refCell.x + 5.0, refCell.y), at[9]).x - refCell.x, Seen((refCell.x, refCell.y + pitchY), at[8]).y - refCell.y),
                     D(r, "CellSizeX"), D(r, "CellSizeY"));
+            }
+            using (Host host = new Host(frames: Host.Frame())) // no mark: a failure, with focus scoring back on
+            {
+                var r = host.Post("AutoDefineWaferMap", "MarkInfo", Host.Json(Host.Mark(10, 20)), "Diameter", 200.0, "NominalHeight", 4.0, "NominalWidth", 5.0);
+                Assert.Equal((ResponseCode.Failure, "NoPattern", true), (r.Code, r.Message, host.Ccd.mFocusScoreMode));
             }
         }
 

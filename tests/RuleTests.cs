@@ -241,8 +241,9 @@ namespace Alignment.Tests
         {
             using (Host host = new Host())
             {
-                // The point lies 300 sin(68.0656 deg) = 278 mm out along the current angle line.
-                Response response = host.Post("MoveToCCDCenter", "CordX", 0.0, "CordY", 300.0);
+                // The point lies 300 mm out along the current angle line (wafer angle 68.0656 deg).
+                double a = 68.0656 * Math.PI / 180;
+                Response response = host.Post("MoveToCCDCenter", "CordX", 300 * Math.Cos(a), "CordY", 300 * Math.Sin(a));
                 Assert.Equal(ResponseCode.Rejected, response.Code);
                 Assert.StartsWith("20015", response.Message);
                 Assert.Contains("30101", response.Message);

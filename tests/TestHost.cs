@@ -8,6 +8,7 @@ using Cimetrix.Library;
 using Cimetrix.Value;
 using PatternRecognitionLibrary;
 using TALTALOR.Common.Base;
+using TALTALOR.Common.CoordinateTransfer;
 using TALTALOR.Common.Equipment;
 using TALTALOR.Logical.AL;
 using TALTALOR.Logical.WS;
@@ -86,6 +87,7 @@ namespace Alignment.Tests
                 ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.SetParameterValues(mSetKeys.ToArray(), mSetKeys.Select(k => "").ToArray());
             mSetKeys.Clear();
             Global.MetroUnitUseNowValueSet = MetroUnitType.MetroProbeUnitA;
+            CoordTransfer.SetOffsetXY_WafertoChuck(CoordTransfer.MeasureUnit.MeasureUnitA, 0, 0);   // the frames are process-wide
         }
 
         #region Images

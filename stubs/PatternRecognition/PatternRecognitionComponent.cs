@@ -10,8 +10,11 @@
 // - GeoMatchUsingFeature: zero-mean normalized cross-correlation (NCC) of the template over the
 //   search square, coarse-to-fine (see Matching.cs); matches are separated peaks at or above the
 //   score limit.
-// - FindCenterRowEdgePoint, FindFlatPeakCoordX, FindNotchValleyPoint, FindSECenter,
-//   CalibrationRotationAngleY: plain grey-level measurements, described at each method.
+// - FindCenterRowEdgePoint: the wafer edge its callers look at runs along the image rows (image y is
+//   radial), so it scans the image's centre column for the dark/bright transition and answers
+//   (centre column, edge row).
+// - FindFlatPeakCoordX, FindNotchValleyPoint, FindSECenter, CalibrationRotationAngleY: plain
+//   grey-level measurements, described at each method.
 //
 // What it leaves out:
 // - Rotation is not searched: the rotation argument of the match is ignored, so a mark is found
@@ -68,7 +71,7 @@ namespace PatternRecognitionLibrary
         // Share of the largest gradient magnitude used as the feature threshold when no high
         // threshold is given.
         private const double FeatureMagnitudeFraction = 0.3;
-        // Smallest step (grey levels, after smoothing) that counts as an edge on the centre row.
+        // Smallest step (grey levels, after smoothing) that counts as an edge on the centre column.
         private const double MinRowEdgeStep = 10.0;
         // The notch search has no threshold argument: the wafer is the pixels at or above this.
         private const int NotchWaferThreshold = 128;
@@ -216,11 +219,11 @@ namespace PatternRecognitionLibrary
 
         #region Edge measurements
         /// <summary>
-        /// The grey-level edge along the centre row (h / 2): the row is averaged with its two
-        /// neighbours and smoothed with [1 2 1]; the edge lies between the two neighbouring columns
-        /// with the largest absolute difference and is reported as the second of them (the first
-        /// column past the edge). mCoordinateX = that column, mCoordinateY = h / 2. Fails when the
-        /// largest difference is under MinRowEdgeStep grey levels.
+        /// The grey-level edge crossed by the centre column (w / 2), where the wafer edge under the camera
+        /// runs along the rows: the column is averaged with its two neighbours and smoothed with [1 2 1];
+        /// the edge lies between the two neighbouring rows with the largest absolute difference and is
+        /// reported as the second of them (the first row past the edge). mCoordinateX = w / 2,
+        /// mCoordinateY = that row. Fails when the largest difference is under MinRowEdgeStep grey levels.
         /// </summary>
         public IWaitableCommand FindCenterRowEdgePoint(byte[] img, int imgWidth, int imgHeight)
         {
@@ -231,45 +234,45 @@ namespace PatternRecognitionLibrary
                 ICommandResult check = CheckImage(img, imgWidth, imgHeight, "Image");
                 if (check.Failed)
                     return Done(check);
-                if (imgWidth < 2)
-                    return Done(CommandResults.Failed("Image too narrow for an edge."));
+                if (imgHeight < 2)
+                    return Done(CommandResults.Failed("Image too low for an edge."));
 
-                int row = imgHeight / 2;
-                int r0 = Math.Max(0, row - 1);
-                int r1 = Math.Min(imgHeight - 1, row + 1);
-                double[] mean = new double[imgWidth];
-                for (int x = 0; x < imgWidth; x++)
+                int column = imgWidth / 2;
+                int c0 = Math.Max(0, column - 1);
+                int c1 = Math.Min(imgWidth - 1, column + 1);
+                double[] mean = new double[imgHeight];
+                for (int y = 0; y < imgHeight; y++)
                 {
                     double sum = 0;
-                    for (int r = r0; r <= r1; r++)
-                        sum += img[r * imgWidth + x];
-                    mean[x] = sum / (r1 - r0 + 1);
+                    for (int c = c0; c <= c1; c++)
+                        sum += img[y * imgWidth + c];
+                    mean[y] = sum / (c1 - c0 + 1);
                 }
-                double[] smooth = new double[imgWidth];
-                for (int x = 0; x < imgWidth; x++)
+                double[] smooth = new double[imgHeight];
+                for (int y = 0; y < imgHeight; y++)
                 {
-                    double left = mean[Math.Max(0, x - 1)];
-                    double right = mean[Math.Min(imgWidth - 1, x + 1)];
-                    smooth[x] = (left + 2 * mean[x] + right) / 4.0;
+                    double up = mean[Math.Max(0, y - 1)];
+                    double down = mean[Math.Min(imgHeight - 1, y + 1)];
+                    smooth[y] = (up + 2 * mean[y] + down) / 4.0;
                 }
 
-                int bestX = -1;
+                int bestY = -1;
                 double bestStep = 0;
-                for (int x = 0; x + 1 < imgWidth; x++)
+                for (int y = 0; y + 1 < imgHeight; y++)
                 {
-                    double step = Math.Abs(smooth[x + 1] - smooth[x]);
+                    double step = Math.Abs(smooth[y + 1] - smooth[y]);
                     if (step > bestStep)
                     {
                         bestStep = step;
-                        bestX = x + 1;
+                        bestY = y + 1;
                     }
                 }
-                if (bestX < 0 || bestStep < MinRowEdgeStep)
-                    return Done(CommandResults.Failed("No edge on the centre row (largest step {0:F1}).", bestStep));
+                if (bestY < 0 || bestStep < MinRowEdgeStep)
+                    return Done(CommandResults.Failed("No edge on the centre column (largest step {0:F1}).", bestStep));
 
-                mCoordinateX.Value = (double)bestX;
-                mCoordinateY.Value = (double)row;
-                Log.WriteIfEnabled(LogCategory.Debug, OwnerName, "FindCenterRowEdgePoint: edge at ({0}, {1}), step {2:F1}.", bestX, row, bestStep);
+                mCoordinateX.Value = (double)column;
+                mCoordinateY.Value = (double)bestY;
+                Log.WriteIfEnabled(LogCategory.Debug, OwnerName, "FindCenterRowEdgePoint: edge at ({0}, {1}), step {2:F1}.", column, bestY, bestStep);
                 return Done(CommandResults.Succeeded);
             }
         }

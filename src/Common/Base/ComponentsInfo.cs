@@ -1,4 +1,6 @@
 using System.Drawing;
+using Cimetrix.CimControlFramework.Configuration;
+using Cimetrix.Library;
 using TALTALOR.Common.Equipment;
 
 namespace TALTALOR.Common.Base
@@ -30,9 +32,24 @@ namespace TALTALOR.Common.Base
         public Size Pixelcount { get; set; }
         public double ImageHalfWidth { get { return Pixelcount.Width / 2.0; } }
         public double ImageHalfHeight { get { return Pixelcount.Height / 2.0; } }
-        /// <summary>The SE light-spot pixel.</summary>
-        public double LightSpotX { get; set; }
-        public double LightSpotY { get; set; }
+        private double mLightSpotX, mLightSpotY;
+        /// <summary>Prefix of the unit's camera settings ("ECS.CCD", "ECS.CCD2"), set by Global when the build is loaded.</summary>
+        internal string SettingPrefix;
+
+        /// <summary>
+        /// The SE light-spot pixel: the unit's setting (PREFIX.LightSpotX/Y, written by FindSECenter) once it
+        /// holds a value, else the configured one.
+        /// </summary>
+        public double LightSpotX
+        {
+            get { return LightSpotSetting(".LightSpotX", mLightSpotX); }
+            set { mLightSpotX = value; }
+        }
+        public double LightSpotY
+        {
+            get { return LightSpotSetting(".LightSpotY", mLightSpotY); }
+            set { mLightSpotY = value; }
+        }
         /// <summary>Stage position (mm) at which the image centre sits over the rotation centre.</summary>
         public double CCDCenterX { get; set; }
         public double CCDCenterY { get; set; }
@@ -43,5 +60,12 @@ namespace TALTALOR.Common.Base
         public double ExposureTimeAlignment { get; set; }
         public double ExposureTimeFindNotch { get; set; }
         public double ExposureTimeFindCOW { get; set; }
+
+        private double LightSpotSetting(string name, double configured)
+        {
+            if (SettingPrefix == null)
+                return configured;
+            return ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(SettingPrefix + name, configured);
+        }
     }
 }

@@ -48,6 +48,11 @@ namespace TALTALOR.Common.Base
             ComponentsInfo info = JsonHelper.DeserializeJsonToObject<ComponentsInfo>(File.ReadAllText(path));
             if (info == null)
                 throw new InvalidDataException("Components configuration is empty: " + path);
+            // Each unit's camera reads its light spot from that unit's settings (CCDInfo.LightSpotX/Y).
+            if (info.MetroUnitA != null && info.MetroUnitA.CCD != null)
+                info.MetroUnitA.CCD.SettingPrefix = "ECS.CCD";
+            if (info.MetroUnitB != null && info.MetroUnitB.CCD != null)
+                info.MetroUnitB.CCD.SettingPrefix = "ECS.CCD2";
             Log.WriteIfEnabled(LogCategory.INFO, "Global", "Components configuration loaded from {0}: {1}", path, info.MachineSeries);
             return info;
         }

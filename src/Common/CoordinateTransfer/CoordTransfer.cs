@@ -11,7 +11,8 @@ namespace TALTALOR.Common.CoordinateTransfer
     /// Model, with k = PixelSize / Magnification / 1000 mm per pixel and R(t) the rotation by t:
     /// pixel offset d = ((pixX - halfW) k, (pixY - halfH) k);
     /// chuck point Q = R(-stageRz) ((CCDCenterX, CCDCenterY) + d - (stageX, stageY));
-    /// wafer point W = R(-offRz) (Q - (offX, offY)); wafer rz = stageRz - offRz.
+    /// wafer point W = R(offRz) (Q - (offX, offY)); wafer rz = stageRz - offRz (with the stage at Rz = offRz the
+    /// wafer's axes are the stage's axes).
     /// </summary>
     public static class CoordTransfer
     {
@@ -76,6 +77,17 @@ namespace TALTALOR.Common.CoordinateTransfer
             }
         }
 
+        /// <summary>Sets the wafer-to-chuck X/Y offset (mm, chuck frame).</summary>
+        public static void SetOffsetXY_WafertoChuck(MeasureUnit unit, double offsetX, double offsetY)
+        {
+            Frame frame = GetFrame(unit);
+            lock (mLock)
+            {
+                frame.OffX = offsetX;
+                frame.OffY = offsetY;
+            }
+        }
+
         /// <summary>The wafer-to-chuck offset as (offX, offY, 0, 0, 0, offRz).</summary>
         public static Coordinate_Transfer_BaseCode_Method.Coordinate GetOffset_WafertoChuck(MeasureUnit unit)
         {
@@ -98,13 +110,13 @@ namespace TALTALOR.Common.CoordinateTransfer
             double my = ccd.CCDCenterY + (pixY - halfHeight) * k - stageY;
             double qx, qy;
             Rotate(mx, my, -stageRz, out qx, out qy);
-            Rotate(qx - frame.OffX, qy - frame.OffY, -frame.OffRz, out x, out y);
+            Rotate(qx - frame.OffX, qy - frame.OffY, frame.OffRz, out x, out y);
             rz = stageRz - frame.OffRz;
         }
 
         /// <summary>
         /// Stage X, Y (at the given stage Rz) that put the wafer point (waferX, waferY) under the image centre, or
-        /// under the CCD's SE light-spot pixel when toSE: Q = R(offRz) W + off, stage = CCDCenter + dT - R(stageRz) Q.
+        /// under the CCD's SE light-spot pixel when toSE: Q = R(-offRz) W + off, stage = CCDCenter + dT - R(stageRz) Q.
         /// </summary>
         public static void GetStagePositionOfWaferPoint(MeasureUnit unit, bool toSE, double waferX, double waferY, double stageRz, ref double stageX, ref double stageY)
         {
@@ -118,7 +130,7 @@ namespace TALTALOR.Common.CoordinateTransfer
                 dyT = (ccd.LightSpotY - ccd.ImageHalfHeight) * k;
             }
             double qx, qy, mx, my;
-            Rotate(waferX, waferY, frame.OffRz, out qx, out qy);
+            Rotate(waferX, waferY, -frame.OffRz, out qx, out qy);
             Rotate(qx + frame.OffX, qy + frame.OffY, stageRz, out mx, out my);
             stageX = ccd.CCDCenterX + dxT - mx;
             stageY = ccd.CCDCenterY + dyT - my;
