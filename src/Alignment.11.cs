@@ -440,6 +440,8 @@ namespace TALTALOR.Logical.AL
         {
             Log.WriteIfEnabled(LogCategory.Method, Name, "MoveToCCDCenterWithoutRotate(X = {0}, Y = {1}) --->>>", x, y);
 
+            double askedX = x;
+            double askedY = y;
             AddStageMapping(ref x, ref y);
 
             mWaferStage.AxisFeedBackPosition(Axis.Rz).WaitForCompletion();
@@ -465,8 +467,18 @@ namespace TALTALOR.Logical.AL
                 double ux = 0;
                 double uy = 0;
                 WSPolarToCartesianCalculate(centerY - 1, curStageRz, ref ux, ref uy);
+                // The point as asked is judged against the line of the wafer point now under the
+                // centre as the component reads it (mapping taken off); at the centre itself the
+                // stage's own direction stands.
+                double nowX = 0;
+                double nowY = 0;
+                WSPolarToCartesian(ref nowX, ref nowY);
+                SubStageMapping(ref nowX, ref nowY);
+                double nowR = Math.Sqrt(nowX * nowX + nowY * nowY);
+                double lineX = nowR > 1e-6 ? nowX / nowR : ux;
+                double lineY = nowR > 1e-6 ? nowY / nowR : uy;
+                double miss = Math.Abs(askedX * lineY - askedY * lineX);
                 double projection = x * ux + y * uy;
-                double miss = Math.Abs(x * uy - y * ux);
                 double destR = centerY - projection;
                 if (miss > 1e-3)
                 {

@@ -215,6 +215,27 @@ public class RequestTestsA
             Response off = host.Post("MoveToCCDCenter", "CordX", -7.0, "CordY", 12.5);
             Assert.Equal((ResponseCode.Rejected, "20015"), (off.Code, off.Message.Substring(0, 5)));
             Assert.Equal(before, Pose(host));
+
+            // Mapping on, offset (0.03, -0.02) out here: the point as asked is judged against the line
+            // of the point read now, and reached within the mapping's tangential rest (~0.007 mm).
+            RuleTests.WriteMappingCsv();
+            try
+            {
+                Host.Set("ECS.WS.StageMapping.UseHorMapping", "true");
+                Ok(host.Post("MoveCartesianAbs", "CordX", 10.0, "CordY", 20.0));
+                double rz = Pose(host).rz;
+                Ok(host.Post("MoveToCCDCenter", "CordX", 12.0, "CordY", 24.0));
+                Response w = Ok(host.Post("WSImgCordCalculate"));
+                Assert.True(Math.Abs(Num(w, "WSX") - 12) < 0.02 && Math.Abs(Num(w, "WSY") - 24) < 0.02, $"{Num(w, "WSX")}, {Num(w, "WSY")}");
+                Assert.Equal(rz, Pose(host).rz);
+                before = Pose(host);
+                Assert.Equal(ResponseCode.Rejected, host.Post("MoveToCCDCenter", "CordX", -7.0, "CordY", 12.5).Code);
+                Assert.Equal(before, Pose(host));
+            }
+            finally
+            {
+                File.Delete(RuleTests.MappingCsv);
+            }
         }
     }
 
