@@ -23,7 +23,7 @@ namespace TALTALOR.Logical.AL
         public ICommandResult GetImgAndFindNotchPosition(int type, ref double cordRz)
 		{			
             Log.WriteIfEnabled(LogCategory.LOGIC, Name, "GetImgAndFindNotchPosition --->>>");
-            ICommandResult result = mWaferStage.AxisFeedBackPosition(Axis.Y).WaitForCompletion();
+            ICommandResult result = mWaferStage.AxisFeedBackPosition(Axis.Rz).WaitForCompletion();
             // This read is the fallback value used for the saved image angle when notch finding
             // fails.
             double curRzStage = (double)mWaferStage.mRzActualPosition.Value;

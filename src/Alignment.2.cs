@@ -204,8 +204,8 @@ namespace TALTALOR.Logical.AL
         /// </summary>
         private void CancelAxisAlignmentTraining(object sender, RequestPostedEventArgs e)
         {
-            // This handler only sets the flag. AxisAlignmentTraining clears it in its finally, so
-            // each alignment run starts uncancelled.
+            // This handler only sets the flag. AxisAlignmentWithRotation clears it when it starts,
+            // so a cancel posted while no alignment runs does not cancel the next one.
             CancelAxisAlignmentTrainingFlag = true;
         }
 
@@ -421,6 +421,7 @@ namespace TALTALOR.Logical.AL
                 catch (Exception ex)
                 {
                     mCCD.SetFocusScoreMode(true);
+                    isWaferMapTraining = false;
                     Log.WriteExceptionCatch(Name, ex);
                     string errorString = ((int)AlignmentResult.WaferMapTrainingFailed).ToString() + ex.Message;
                     response = new Response(e.Request, ResponseCode.Failure, errorString);

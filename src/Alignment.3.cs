@@ -224,12 +224,16 @@ namespace TALTALOR.Logical.AL
 		                
 		            string diagnosticSw = "";
 		            // An abort during verification is reported as an error response that still
-		            // carries rspData.
+		            // carries rspData, and so is a verification that ended on a failed pad.
 		            if(isAbortMapTraining)
 		            {
 		                isWaferMapTraining = false;
 		                diagnosticSw = "Abort testpoint verify.";
 		                response = new Response(e.Request, ResponseCode.Error, diagnosticSw, rspData); 
+		            }
+		            else if (result.Failed && !result.ErrorCode.Equals("NoPattern"))
+		            {
+		                response = new Response(e.Request, ResponseCode.Error, 20019.ToString() + result.ErrorCode, rspData);
 		            }
 		            else
 		            {
@@ -392,6 +396,7 @@ namespace TALTALOR.Logical.AL
                 if (mCCD.SetExposureTime((double)this.mFindSESpotExposureTime) != 0)
                 {
                     Log.WriteIfEnabled(LogCategory.ERR, Name, "Reset exposure time failed");
+                    mCCD.SetFocusScoreMode(true);
                     // This writes the same output that the normal exit path logs as opening the FS
                     // shutter, so the shutter is left open even when the request fails early.
                     mWaferStage.WriteOutput(0, 6, true).WaitForCompletion();

@@ -119,18 +119,17 @@ namespace TALTALOR.Logical.AL
                 }
                 else
                 {
-                    // The X probe order alternates around startX. With startX = 0 and deltaX = 1,
-                    // the tries are 0, 0, 2, -1, 3, -2 and so on. Y is stepped from its previous
-                    // value rather than reset to startY.
-                    if (count % 2 == 0)
+                    // The probe order alternates around the start. With startX = 0 and deltaX = 1,
+                    // the tries are 0, 1, -1, 2, -2 and so on, and Y does the same around startY.
+                    if (count % 2 == 1)
                     {
                         vStartX = startX + deltaX * (count / 2 + 1);
-                        vStartY += deltaY * (count / 2 + 1);
+                        vStartY = startY + deltaY * (count / 2 + 1);
                     }
                     else
                     {
                         vStartX = startX - deltaX * (count / 2);
-                        vStartY -= deltaY * (count / 2);
+                        vStartY = startY - deltaY * (count / 2);
                     }
                 }
             }
@@ -356,6 +355,7 @@ namespace TALTALOR.Logical.AL
             double cellSize, double diameter, bool autoRun = false)
         {
             Log.WriteIfEnabled(LogCategory.TRACE, Name, "AxisAlignmentWithRotation --->>>");
+            CancelAxisAlignmentTrainingFlag = false;
 
             ICommandResult result;
             int count = 0;

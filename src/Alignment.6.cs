@@ -213,9 +213,9 @@ namespace TALTALOR.Logical.AL
                         realMarkY = nominalWithMappingY;
                     }
                     Log.WriteIfEnabled(LogCategory.INF, Name, "VerifyTestPoint:MarkId:{0}, vNominalX:{1}, vNominalY:{2}, vMarkPosX:{3}, vMarkPosY:{4}, Row{5}, Col:{6},GmarkX:{7},GmarkY:{8},NominalWithMappingX:{9},NominalWithMappingY:{10}. ---<<<", testpad.Id, nominalX, nominalY, realMarkX, realMarkY, vCell.CellRow, vCell.CellCol,firstRealX,firstRealY,nominalWithMappingX,nominalWithMappingY);
-                    // The last test compares the code with itself and is always false, so this
-                    // branch never returns. Failed matches still publish an offset.
-                    if (result.Failed && !result.ErrorCode.Equals("NoPattern") && !result.ErrorCode.Equals(result.ErrorCode))
+                    // A pad whose mark is not found (NoPattern) publishes its mapping offset; any other
+                    // failure, such as a failed move, ends the verification without publishing.
+                    if (result.Failed && !result.ErrorCode.Equals("NoPattern"))
                     {
                         Log.WriteIfEnabled(LogCategory.WRN, Name, "VerifyTestPoint Failed(ErrorCode:{0}, Ignore.). ---<<<", result.ErrorCode);
                         return result;
@@ -516,13 +516,16 @@ namespace TALTALOR.Logical.AL
                     return CommandResults.Failed("Cell col or row error." + "X:" + RealX.ToString() + " Y:" + RealY.ToString());
             }
 
-            // No mark found is a failure even when every step above succeeded.
+            // No mark found is a failure even when every step above succeeded. Several marks, or
+            // a failed move to the one found, fail as well.
             if(cellNum==0)
             {
                 return CommandResults.Failed("Can not find mark, Ignore(X = {0}, Y = {1}).", X, Y);
             }
+            if (cellNum > 1)
+                return CommandResults.Failed("Find more than one mark.");
             Log.WriteIfEnabled(LogCategory.CTLIB, Name, "FindCell ---<<<");
-            return CommandResults.Succeeded;
+            return result;
         }
 
         public ICommandResult FindRefCell(TemplateMark markInfo, double startCellX, double startCellY, ref double RealX, ref double RealY)
@@ -571,8 +574,8 @@ namespace TALTALOR.Logical.AL
                 }
             }
 
-            // More than one mark fails. A single mark is moved to and matched a second time, and
-            // the final RealX/RealY come from that second match.
+            // More than one mark fails. A single mark is moved to and matched a second time, which
+            // must find it alone again, and the final RealX/RealY come from that second match.
             if (!bshot && markNo > 1)
             {
                 Log.WriteIfEnabled(LogCategory.ERR, Name, "Find more than one mark.");
@@ -604,6 +607,11 @@ namespace TALTALOR.Logical.AL
                 {
                     Log.WriteIfEnabled(LogCategory.ERR, Name, result.ErrorCode);
                     return result;
+                }
+                if (markNo != 1)
+                {
+                    Log.WriteIfEnabled(LogCategory.ERR, Name, "Second match found {0} marks.", markNo);
+                    return CommandResults.Failed(markNo > 1 ? "Find more than one mark." : "Can not find mark.");
                 }
 
                 markX = mPRCompoentCoordinateX;

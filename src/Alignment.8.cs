@@ -541,6 +541,7 @@ namespace TALTALOR.Logical.AL
 
 
                 Bitmap bmp=new Bitmap("SELightSpot.png");
+                bmp.Dispose();
 
                 if (results.Failed)
                     throw new Exception("Calibrate SE center failed.");

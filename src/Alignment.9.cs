@@ -362,9 +362,8 @@ namespace TALTALOR.Logical.AL
                     offsetLimit = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>("ECS.CCD2.FlatAngleOffsetLimit", 0.05);
                 }
 
-                // Focus scoring is turned off and the exposure changed for flat finding. Both the
-                // normal exit and the catch path restore them. The early returns in the diameter
-                // switch happen after this, so they skip the restore.
+                // Focus scoring is turned off and the exposure changed for flat finding. The normal
+                // exit, the catch path and the early returns in the diameter switch restore them.
                 mCCD.SetFocusScoreMode(false);
                 mCCD.SetExposureTime(mFindFlatExposureTime);
 
@@ -374,6 +373,8 @@ namespace TALTALOR.Logical.AL
                 switch (waferDiamter)
                 {
                     case 300:
+                        mCCD.SetFocusScoreMode(true);
+                        mCCD.SetExposureTime(mAlignmentExposureTime);
                         return CommandResults.Failed(string.Format("Do not have diameter{0}'s flat parameter", waferDiamter)); ;
                     case 200:
                         vConfigName += "8inch.";
@@ -384,8 +385,8 @@ namespace TALTALOR.Logical.AL
                         zCor = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FindCenterOfWaferCordZ", 1);
                         break;
                     case 150:
-                        // 125 mm and 100 mm wafers keep all corner coordinates at 0, so both moves
-                        // go to the origin unless configured elsewhere. flatLength is never used.
+                        // 125 mm and 100 mm wafers default to the corners of their flat length on
+                        // the wafer edge. flatLength itself is never used.
                         flatLength = 55;
                         vConfigName += "6inch.";
                         xFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -29.3273);
@@ -397,14 +398,28 @@ namespace TALTALOR.Logical.AL
                     case 125:
                         flatLength = 40;
                         vConfigName += "5inch.";
+                        xFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -20.0);
+                        yFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYLeft", -59.2136);
+                        xFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXRight", 20.0);
+                        yFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYRight", -59.2136);
+                        zCor = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FindCenterOfWaferCordZ", 1);
                         break;
                     case 100:
                         flatLength = 30;
                         vConfigName += "4inch.";
+                        xFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -15.0);
+                        yFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYLeft", -47.6970);
+                        xFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXRight", 15.0);
+                        yFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYRight", -47.6970);
+                        zCor = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FindCenterOfWaferCordZ", 1);
                         break;
                     case 75:
+                        mCCD.SetFocusScoreMode(true);
+                        mCCD.SetExposureTime(mAlignmentExposureTime);
                         return CommandResults.Failed(string.Format("Do not have diameter{0}'s flat parameter", waferDiamter)); ;
                     default:
+                        mCCD.SetFocusScoreMode(true);
+                        mCCD.SetExposureTime(mAlignmentExposureTime);
                         return CommandResults.Failed(string.Format("Do not have diameter{0}'s flat parameter", waferDiamter)); ;
                 }
                 Branch it = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetBranch("ECS.WS");

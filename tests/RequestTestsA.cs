@@ -240,14 +240,16 @@ public class RequestTestsA
     }
 
     [Theory]
-    [InlineData(200, 260, true)]    // corner line ~-0.03 deg: inside the 0.05 deg limit
-    [InlineData(100, 400, false)]   // ~-0.13 deg: over the limit, discarded
-    public void FlatOrientationTurnsZeroRzByTheCornerLine(int leftRow, int rightRow, bool changes)
+    [InlineData(200, 200, 260, true)]    // corner line ~-0.03 deg: inside the 0.05 deg limit
+    [InlineData(200, 100, 400, false)]   // ~-0.13 deg: over the limit, discarded
+    [InlineData(100, 260, 250, true)]    // 4 inch: its own corners, 30 mm apart
+    public void FlatOrientationTurnsZeroRzByTheCornerLine(int diameter, int leftRow, int rightRow, bool changes)
     {
-        Pt left = (-29.3273, -68.9140), right = (29.2788, -68.9183);   // 8 inch defaults
+        // 8 inch and 4 inch defaults
+        Pt left = diameter == 200 ? (-29.3273, -68.9140) : (-15, -47.6970), right = diameter == 200 ? (29.2788, -68.9183) : (15, -47.6970);
         using (Host host = new Host(MachineSeries.ThreeD, Edge(leftRow), Edge(rightRow)))
         {
-            Ok(host.Post("FlatOrientation", "WaferDiameter", 200));
+            Ok(host.Post("FlatOrientation", "WaferDiameter", diameter));
 
             Pt l = Polar(StageFor(left, Zero0), Zero0, C.x, leftRow);
             Pt rt = Polar(StageFor(right, Zero0), Zero0, C.x, rightRow);

@@ -133,6 +133,15 @@ namespace Alignment.Tests
                     Assert.Equal(ResponseCode.Error, r.Code);
                     Assert.StartsWith("20019Find first cell failed.", r.Message);
                 }
+                // A cell past the stage travel (row -60: y 272) ends the verification as an error, posting nothing for it.
+                map.SelectCell.Cells.Insert(1, NewCell(3, -60, 4));
+                using (Host host = new Host(frames: Frames(at)))
+                {
+                    Response r = verify(host);
+                    Assert.Equal((ResponseCode.Error, 5), (r.Code, posted.Count));
+                    Assert.StartsWith("2001930101", r.Message);
+                }
+                map.SelectCell.Cells.RemoveAt(1);
             }
             finally
             {
@@ -140,7 +149,7 @@ namespace Alignment.Tests
             }
 
             var first = Seen((10, 20), at[0]); // the global mark found first is the origin of the pads
-            Assert.Equal(4, posted.Count);
+            Assert.Equal(5, posted.Count);
             int g = 1;
             foreach (TemplateMark pad in pattern.TestPadMarks)
                 foreach (Cell cell in map.SelectCell.Cells)
@@ -213,12 +222,14 @@ namespace Alignment.Tests
         {
             // grabs: first mark, its Y neighbour, five for the axis alignment (centred: no turn), then the three finds
             (int, int)[] at = { (350, 260), (300, 230), Mid, Mid, Mid, Mid, Mid, (370, 250), (290, 270), (340, 200) };
-            using (Host host = new Host(frames: Frames(at)))
+            // a first probe for the neighbour that misses (3 grabs) is followed by one 0.4 further in +Y
+            foreach (bool miss in new[] { false, true })
+            using (Host host = new Host(frames: Frames(at).Take(1).Concat(Enumerable.Repeat(Host.Frame(), miss ? 3 : 0)).Concat(Frames(at).Skip(1)).ToArray()))
             {
                 var r = host.Post("AutoDefineWaferMap", "MarkInfo", Host.Json(Host.Mark(10, 20)), "Diameter", 200.0, "NominalHeight", 4.0, "NominalWidth", 5.0);
                 Assert.Equal(ResponseCode.Success, r.Code);
                 var first = Seen((10, 20), at[0]);
-                double pitchY = Math.Abs(Seen((first.x, first.y + 4.0), at[1]).y - first.y);
+                double pitchY = Math.Abs(Seen((first.x, first.y + 4.0 + (miss ? 0.4 : 0)), at[1]).y - first.y);
                 var refCell = Seen((10, 20), at[7]);
                 Eq(refCell, D(r, "RefCellX"), D(r, "RefCellY"));
                 Eq((Seen((refCell.x + 5.0, refCell.y), at[9]).x - refCell.x, Seen((refCell.x, refCell.y + pitchY), at[8]).y - refCell.y),

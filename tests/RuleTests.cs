@@ -275,7 +275,7 @@ namespace Alignment.Tests
         }
 
         [Fact]
-        public void FindRefCellWithTwoMarksFailsWithoutSearchingOn()
+        public void FindRefCellWithTwoMarksOrALostSecondMatchFailsWithoutSearchingOn()
         {
             using (Host host = new Host(frames: Host.Frame((200, 150), (450, 330))))
             {
@@ -287,6 +287,28 @@ namespace Alignment.Tests
                 Assert.Equal((true, "Find more than one mark."), (result.Failed, result.ErrorCode));
                 Assert.Equal(3, host.Ccd.mGrabCount);
             }
+            // The mark found first is gone at the second match (and its two retries) after the move to it.
+            using (Host host = new Host(frames: new[] { Host.Frame((400, 300)), Host.Frame(), Host.Frame(), Host.Frame() }))
+            {
+                double x = 0, y = 0;
+                ICommandResult result = host.Al.FindRefCell(Host.Mark(), 0, 50, ref x, ref y);
+                Assert.Equal((true, "Can not find mark."), (result.Failed, result.ErrorCode));
+            }
+        }
+
+        [Fact]
+        public void FindCellFailsOnTwoMarksOrAFailedMoveToTheMark()
+        {
+            // Two crosses in view; then one cross whose wafer point (200.0188, 0) is past the stage travel.
+            foreach ((double x, byte[] frame, string code) in new[] { (100.0, Host.Frame((200, 150), (450, 330)), "Find more than one mark."),
+                (199.99, Host.Frame((320, 300)), "30101") })
+                using (Host host = new Host(frames: frame))
+                {
+                    double realX = 0, realY = 0;
+                    ICommandResult result = host.Al.FindCell(Host.Mark(), x, 0, ref realX, ref realY);
+                    Assert.True(result.Failed, "FindCell succeeded");
+                    Assert.StartsWith(code, result.ErrorCode);
+                }
         }
     }
 }
