@@ -222,9 +222,10 @@ namespace Alignment.Tests
         {
             // grabs: first mark, its Y neighbour, five for the axis alignment (centred: no turn), then the three finds
             (int, int)[] at = { (350, 260), (300, 230), Mid, Mid, Mid, Mid, Mid, (370, 250), (290, 270), (340, 200) };
+            byte[][] frames = Frames(at);
             // a first probe for the neighbour that misses (3 grabs) is followed by one 0.4 further in +Y
             foreach (bool miss in new[] { false, true })
-            using (Host host = new Host(frames: Frames(at).Take(1).Concat(Enumerable.Repeat(Host.Frame(), miss ? 3 : 0)).Concat(Frames(at).Skip(1)).ToArray()))
+            using (Host host = new Host(frames: frames.Take(1).Concat(Enumerable.Repeat(Host.Frame(), miss ? 3 : 0)).Concat(frames.Skip(1)).ToArray()))
             {
                 var r = host.Post("AutoDefineWaferMap", "MarkInfo", Host.Json(Host.Mark(10, 20)), "Diameter", 200.0, "NominalHeight", 4.0, "NominalWidth", 5.0);
                 Assert.Equal(ResponseCode.Success, r.Code);
