@@ -97,11 +97,11 @@ namespace TALTALOR.Logical.AL
             int markNo = 0;
             int count = 0;
 
-            double vStartX = startX;
-            double vStartY = startY;
+            double vProbeX = startX;
+            double vProbeY = startY;
 
             // A start point already outside the radius returns failure without moving the stage.
-            while (Math.Abs(vStartX) < radius && Math.Abs(vStartY) < radius)
+            while (Math.Abs(vProbeX) < radius && Math.Abs(vProbeY) < radius)
             {
                 count++;
                 if (isWaferMapTraining)
@@ -112,7 +112,7 @@ namespace TALTALOR.Logical.AL
                         return CommandResults.Failed("Abort auto define wafermap.");
                     }
                 }
-                result = MoveAndMatch(markInfo, vStartX, vStartY, ref markPosX, ref markPosY, ref markNo);
+                result = MoveAndMatch(markInfo, vProbeX, vProbeY, ref markPosX, ref markPosY, ref markNo);
                 if (result.Succeeded)
                 {
                     break;
@@ -123,20 +123,20 @@ namespace TALTALOR.Logical.AL
                     // the tries are 0, 1, -1, 2, -2 and so on, and Y does the same around startY.
                     if (count % 2 == 1)
                     {
-                        vStartX = startX + deltaX * (count / 2 + 1);
-                        vStartY = startY + deltaY * (count / 2 + 1);
+                        vProbeX = startX + deltaX * (count / 2 + 1);
+                        vProbeY = startY + deltaY * (count / 2 + 1);
                     }
                     else
                     {
-                        vStartX = startX - deltaX * (count / 2);
-                        vStartY = startY - deltaY * (count / 2);
+                        vProbeX = startX - deltaX * (count / 2);
+                        vProbeY = startY - deltaY * (count / 2);
                     }
                 }
             }
 
             // A successful break always happens inside the radius, so reaching here outside the
             // radius means the search ran out.
-            if (Math.Abs(vStartX) >= radius || Math.Abs(vStartY) >= radius)
+            if (Math.Abs(vProbeX) >= radius || Math.Abs(vProbeY) >= radius)
                 return CommandResults.Failed("Can not find adjacent global mark.");
 
             return CommandResults.Succeeded;
@@ -155,7 +155,7 @@ namespace TALTALOR.Logical.AL
             ICommandResult result;
             double DestR = 0;
             double DestX = 0;
-            double DestY = 0;
+            double DestRz = 0;
             bool useRz = true;
             // Any rotation below -4999, including the -5000 default, means no rotation was given.
             // The conversion then uses 0 and the Rz axis is not commanded on ThreeD machines.
@@ -169,7 +169,7 @@ namespace TALTALOR.Logical.AL
             // camera-centre conversion.
             AddStageMapping(ref CordX, ref CordY);
 
-            DestWaferCordMoveToCCDCenter(CordX, CordY, CordRz, false, ref DestR, ref DestX, ref DestY);
+            DestWaferCordMoveToCCDCenter(CordX, CordY, CordRz, false, ref DestR, ref DestX, ref DestRz);
 
 
             List<MotionParam> mtp = new List<MotionParam>();
@@ -181,13 +181,13 @@ namespace TALTALOR.Logical.AL
                 mtp.Add(new MotionParam { Ax = Axis.R, Pos = DestR });
                 mtp.Add(new MotionParam { Ax = Axis.X, Pos = DestX });
                 if (useRz)
-                    mtp.Add(new MotionParam { Ax = Axis.Rz, Pos = DestY });
+                    mtp.Add(new MotionParam { Ax = Axis.Rz, Pos = DestRz });
             }
             else
             {
                 mtp.Add(new MotionParam { Ax = Axis.R, Pos = DestR });
                 mtp.Add(new MotionParam { Ax = Axis.X, Pos = DestX });
-                mtp.Add(new MotionParam { Ax = Axis.Rz, Pos = DestY });
+                mtp.Add(new MotionParam { Ax = Axis.Rz, Pos = DestRz });
             }
 
 
@@ -216,7 +216,7 @@ namespace TALTALOR.Logical.AL
             ICommandResult result;
             double DestR = 0;
             double DestX = 0;
-            double DestY = 0;
+            double DestRz = 0;
             bool useRz = true;
             if (CordRz < -4999)
             {
@@ -226,14 +226,14 @@ namespace TALTALOR.Logical.AL
 
             AddStageMapping(ref CordX, ref CordY);
 
-            DestWaferCordMoveToCCDCenter(CordX, CordY, CordRz, true, ref DestR, ref DestX, ref DestY);
+            DestWaferCordMoveToCCDCenter(CordX, CordY, CordRz, true, ref DestR, ref DestX, ref DestRz);
             List<MotionParam> mtp = new List<MotionParam>();
             if (mComponentsInfo.MachineSeries == MachineSeries.ThreeD)
             {
                 mtp.Add(new MotionParam { Ax = Axis.R, Pos = DestR });
                 mtp.Add(new MotionParam { Ax = Axis.X, Pos = DestX });
                 if (useRz)
-                    mtp.Add(new MotionParam { Ax = Axis.Rz, Pos = DestY });
+                    mtp.Add(new MotionParam { Ax = Axis.Rz, Pos = DestRz });
                 if(mUseMappingResult)
                     mtp.Add(new MotionParam() { Ax = Axis.Z, Pos = mDestZ });
             
@@ -243,7 +243,7 @@ namespace TALTALOR.Logical.AL
                 // The capacity of 4 leaves room for the optional Z entry.
                 mtp = new List<MotionParam>(4)
                 {
-                    new MotionParam {Ax = Axis.R, Pos = DestR}, new MotionParam {Ax = Axis.X, Pos = DestX}, new MotionParam {Ax = Axis.Rz, Pos = DestY}
+                    new MotionParam {Ax = Axis.R, Pos = DestR}, new MotionParam {Ax = Axis.X, Pos = DestX}, new MotionParam {Ax = Axis.Rz, Pos = DestRz}
                 };
                 if (mUseMappingResult)
                     mtp.Add(new MotionParam() { Ax = Axis.Z, Pos = mDestZ });
@@ -272,7 +272,7 @@ namespace TALTALOR.Logical.AL
             double CordX = 0;
             double CordY = 0;
             double CordRz = 0;
-            double CordZ = 0;
+            double CordR = 0;
             bool useRz = true;
             // The same -5000 sentinel as Move2PointAbs: no rotation change is requested.
             if (DeltaRz < -4999)
@@ -280,7 +280,7 @@ namespace TALTALOR.Logical.AL
                 DeltaRz = 0;
                 useRz = false;
             }
-            GetWaferCoordNow(ref CordX, ref CordY, ref CordRz, ref CordZ);
+            GetWaferCoordNow(ref CordX, ref CordY, ref CordRz, ref CordR);
             CordX += DeltaX;
             CordY += DeltaY;
             CordRz += DeltaRz;
@@ -314,10 +314,10 @@ namespace TALTALOR.Logical.AL
         /// </summary>
         public void WSPolarToCartesian(ref double WSX, ref double WSY)
         {
-            var mRsNow = mWaferStage.mYActualPosition.Value;
-            var mRzNow = mWaferStage.mRzActualPosition.Value;
+            var rNow = mWaferStage.mYActualPosition.Value;
+            var rzNow = mWaferStage.mRzActualPosition.Value;
 
-            WSPolarToCartesianCalculate(mRsNow, mRzNow, ref WSX, ref WSY);
+            WSPolarToCartesianCalculate(rNow, rzNow, ref WSX, ref WSY);
         }
         
         /// <summary>
@@ -482,7 +482,6 @@ namespace TALTALOR.Logical.AL
                 bool AxisAlignmentRunFullProcess = ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<bool>("ECS.Alignment.AxisAlignmentRunFullProcess", true);
                 double vSecondY = 0;
                 double vSecondX = 0;
-                double vSecondRz = 0;
                 double vSecondCornerX = 0;
                 double vSecondCornerY = 0;
                 double vSecondCornerRz = 0;
@@ -622,9 +621,9 @@ namespace TALTALOR.Logical.AL
                 }
 
                 // 移动到wafer边界
-                int vCpunt = (int)(((diameter) / 2.0 - startY) / cellSize - 1);
-                if (!(vCpunt > 0)) vCpunt = 1;
-                vSecondY = vCpunt * cellSize;
+                int cellsToEdge = (int)(((diameter) / 2.0 - startY) / cellSize - 1);
+                if (!(cellsToEdge > 0)) cellsToEdge = 1;
+                vSecondY = cellsToEdge * cellSize;
 
                 result = Move2PointRel(0, vSecondY, 0);
                 if (result.Succeeded)

@@ -603,7 +603,7 @@ namespace TALTALOR.Logical.AL
         {
             // A missing Rz uses the default of -5000. The move and the autofocus must both
             // succeed, and the first failure is returned.
-            ICommandResult cResult = Move2PointAbs(posX, posY, posRz); ;
+            ICommandResult cResult = Move2PointAbs(posX, posY, posRz);
             if (cResult.Failed)
             {
                 Log.WriteIfEnabled(LogCategory.Error, base.Name, cResult.ErrorCode);

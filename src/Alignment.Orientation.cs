@@ -375,7 +375,7 @@ namespace TALTALOR.Logical.AL
                     case 300:
                         mCCD.SetFocusScoreMode(true);
                         mCCD.SetExposureTime(mAlignmentExposureTime);
-                        return CommandResults.Failed(string.Format("Do not have diameter{0}'s flat parameter", waferDiamter)); ;
+                        return CommandResults.Failed(string.Format("Do not have diameter{0}'s flat parameter", waferDiamter));
                     case 200:
                         vConfigName += "8inch.";
                         xFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -29.3273);
@@ -416,11 +416,11 @@ namespace TALTALOR.Logical.AL
                     case 75:
                         mCCD.SetFocusScoreMode(true);
                         mCCD.SetExposureTime(mAlignmentExposureTime);
-                        return CommandResults.Failed(string.Format("Do not have diameter{0}'s flat parameter", waferDiamter)); ;
+                        return CommandResults.Failed(string.Format("Do not have diameter{0}'s flat parameter", waferDiamter));
                     default:
                         mCCD.SetFocusScoreMode(true);
                         mCCD.SetExposureTime(mAlignmentExposureTime);
-                        return CommandResults.Failed(string.Format("Do not have diameter{0}'s flat parameter", waferDiamter)); ;
+                        return CommandResults.Failed(string.Format("Do not have diameter{0}'s flat parameter", waferDiamter));
                 }
                 Branch it = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetBranch("ECS.WS");
 
@@ -563,7 +563,7 @@ namespace TALTALOR.Logical.AL
                         sizeConfigName = "3inch";
                         break;
                     default:
-                        return CommandResults.Failed(string.Format("Do not have diameter{0}'s Notch parameter", waferDiamter)); ;
+                        return CommandResults.Failed(string.Format("Do not have diameter{0}'s Notch parameter", waferDiamter));
                 }
 
                 // The notch settings are reloaded on every call, so config changes apply without a

@@ -70,10 +70,8 @@ namespace TALTALOR.Logical.AL
             Log.WriteIfEnabled(LogCategory.BtsFlow, Name, "GetImage --->>>");
             isWaferMapTraining = true;
             isAbortMapTraining = false;
-            Cimetrix.CimControlFramework.Common.Commands.ICommandResult GetImageCommandResult;
             Request request = e.Request;
             Response response = null;
-            int retCode = 0;
             int imageWidth = 0;
             int imageHeight = 0;
             int markNo = (int)request.Parameters["MarkNo"].GetValue();
@@ -112,7 +110,7 @@ namespace TALTALOR.Logical.AL
             if (ParameterBase.AL.DisplayMode.Value == 2)
             {
                 Log.WriteIfEnabled(LogCategory.TraceInfo, Name, "GetMarkBestScore --->>>");
-                GetImageCommandResult = mCCD.GetMarkBestScore(markNo, ImageUsage.WaferStage, out imageAngle, true);
+                mCCD.GetMarkBestScore(markNo, ImageUsage.WaferStage, out imageAngle, true);
                 Log.WriteIfEnabled(LogCategory.TraceInfo, Name, "GetMarkBestScore --->>> rotated angle: {0}", imageAngle);
             }
 
@@ -140,9 +138,9 @@ namespace TALTALOR.Logical.AL
             Request request = e.Request;
             Response response = null;
             TemplateMark markInfo = null;
-            double waferRadius = (double)request.Parameters["Diameter"].GetValue();
-            double waferHeight = (double)request.Parameters["NominalHeight"].GetValue();
-            double waferWidth = (double)request.Parameters["NominalWidth"].GetValue();
+            double waferDiameter = (double)request.Parameters["Diameter"].GetValue();
+            double nominalHeight = (double)request.Parameters["NominalHeight"].GetValue();
+            double nominalWidth = (double)request.Parameters["NominalWidth"].GetValue();
             double waferCellSizeX = 0;
             double waferCellSizeY = 0;
 
@@ -155,9 +153,9 @@ namespace TALTALOR.Logical.AL
             {
                 mCCD.SetFocusScoreMode(false);
                 Log.WriteIfEnabled(LogCategory.Diagnostic, Name, "AutoDefineWaferMap {0},{1},{2},{3},{4},{5}",
-                    waferRadius, markInfo.RefPosX, markInfo.RefPosY, markInfo.MarkWidth, markInfo.MarkHeight, markInfo.Angle);
+                    waferDiameter, markInfo.RefPosX, markInfo.RefPosY, markInfo.MarkWidth, markInfo.MarkHeight, markInfo.Angle);
                 // markNo is written to a field here rather than a local.
-                result = AutoDefineWaferMap(markInfo, waferRadius, waferHeight, waferWidth, ref markNo, ref waferCellSizeX, ref waferCellSizeY);
+                result = AutoDefineWaferMap(markInfo, waferDiameter, nominalHeight, nominalWidth, ref markNo, ref waferCellSizeX, ref waferCellSizeY);
                 Log.WriteIfEnabled(LogCategory.Diagnostic, Name, "AutoDefineWaferMap {0},{1}", waferCellSizeX, waferCellSizeY);
                 if (result.Failed)
                 {
@@ -218,7 +216,7 @@ namespace TALTALOR.Logical.AL
             TemplateMark markInfo = null;
             double waferCellSizeX = (double)request.Parameters["CellSizeX"].GetValue();
             double waferCellSizeY = (double)request.Parameters["CellSizeY"].GetValue();
-            double waferRadius = (double)request.Parameters["Diameter"].GetValue();
+            double waferDiameter = (double)request.Parameters["Diameter"].GetValue();
 
             markInfo = JsonHelper.DeserializeJsonToObject<TemplateMark>((string)request.Parameters["MarkInfo"].GetValue());
 
@@ -230,7 +228,7 @@ namespace TALTALOR.Logical.AL
                 // the finally block.
                 mCCD.SetFocusScoreMode(false);
                 AxisAlignmentWithRotationCommandResult = AxisAlignmentWithRotation(
-                    markInfo, ref vCoordinateX, ref vCoordinateY, ref markNo, markInfo.RefPosX, markInfo.RefPosY, waferCellSizeY, waferRadius, false);
+                    markInfo, ref vCoordinateX, ref vCoordinateY, ref markNo, markInfo.RefPosX, markInfo.RefPosY, waferCellSizeY, waferDiameter, false);
                 if (AxisAlignmentWithRotationCommandResult.Failed)
                 {
                     Log.WriteIfEnabled(LogCategory.Error, Name, "AxisAlignmentTraining Failed ---<<");
@@ -289,7 +287,6 @@ namespace TALTALOR.Logical.AL
 
                 foreach (CxValue cell in substrateInfo)
                 {
-                    string str = (string)cell.GetValue();
                     Cell cellValue = JsonHelper.DeserializeJsonToObject<Cell>((string)cell.GetValue());
                     // Only cells with a nonzero status are trained. Their offsets are zeroed so
                     // the first pass does not start from offsets already in the request.
@@ -373,9 +370,7 @@ namespace TALTALOR.Logical.AL
                             isWaferMapTraining = false;
                             mCCD.SetFocusScoreMode(true);
 
-                            string errorCode = "Abort Wafer Trainning";
-
-                            response = new Response(e.Request, ResponseCode.Cancel, errorCode);
+                            response = new Response(e.Request, ResponseCode.Cancel, "Abort Wafer Trainning");
                             ServiceLocator<INotificationClientService, NotificationClientService>.Service.PostResponse(response);
                             return;//abort map trainning
                         }
@@ -432,8 +427,7 @@ namespace TALTALOR.Logical.AL
                 parameters["StartX"] = startX.ToString();
                 parameters["StartY"] = startY.ToString();
 
-                string CellList = JsonHelper.SerializeObject(cellInfo);
-                parameters["CellList"] = CellList;
+                parameters["CellList"] = JsonHelper.SerializeObject(cellInfo);
 
                 mCCD.SetFocusScoreMode(true);
                 response = new Response(e.Request, ResponseCode.Success, string.Empty, parameters);

@@ -381,11 +381,11 @@ namespace TALTALOR.Logical.AL
         #region Wafer point to CCD centre
         /// <summary>
         /// Stage targets that bring wafer point (x, y) under the image centre, or under the SE
-        /// light spot when toSE. destR is the radial (R/Y) target, destX the X target and destY
+        /// light spot when toSE. destR is the radial (R/Y) target, destX the X target and destRz
         /// the Rz target (degrees). rz is the wafer rotation wanted on Vega; the polar stages
         /// take the rotation from the point's angle instead.
         /// </summary>
-        public void DestWaferCordMoveToCCDCenter(double x, double y, double rz, bool toSE, ref double destR, ref double destX, ref double destY)
+        public void DestWaferCordMoveToCCDCenter(double x, double y, double rz, bool toSE, ref double destR, ref double destX, ref double destRz)
         {
             Log.WriteIfEnabled(LogCategory.Method, Name, "DestWaferCordMoveToCCDCenter(X = {0}, Y = {1}, Rz = {2}, ToSE = {3}) --->>>", x, y, rz, toSE);
 
@@ -403,13 +403,13 @@ namespace TALTALOR.Logical.AL
                 CoordTransfer.GetStagePositionOfWaferPoint(mCurrentUnitCoord, toSE, hostX, hostY, stageRzRad, ref stageX, ref stageY);
                 destX = stageX;
                 destR = stageY;
-                destY = MathLib.RadianOppositeToAngle(stageRzRad);
+                destRz = MathLib.RadianOppositeToAngle(stageRzRad);
             }
             else
             {
                 // Polar: the radial axis and the rotation bring the point under the image centre;
                 // X stays where it is.
-                CalucCordXYToPolarXY(x, y, ref destR, ref destY);
+                CalucCordXYToPolarXY(x, y, ref destR, ref destRz);
                 destX = (double)mWaferStage.mXActualPosition.Value;
 
                 if (toSE)
@@ -418,16 +418,16 @@ namespace TALTALOR.Logical.AL
                     // model then gives the targets that put that same point under the SE spot.
                     double seR = 0;
                     double seRz = 0;
-                    MathLib.CCDCordToDestMoveVectorPolar(destR, destY, mImgHalfWidth, mImgHalfHeight, 0, 0,
+                    MathLib.CCDCordToDestMoveVectorPolar(destR, destRz, mImgHalfWidth, mImgHalfHeight, 0, 0,
                                                          true, mImgHalfWidth, mImgHalfHeight, mPixelSize, mMagnification,
                                                          ref seR, ref seRz);
                     MathLib.StdRz0ToN360(ref seRz);
                     destR = seR;
-                    destY = seRz;
+                    destRz = seRz;
                 }
             }
 
-            Log.WriteIfEnabled(LogCategory.Method, Name, "DestWaferCordMoveToCCDCenter(DestR = {0}, DestX = {1}, DestRz = {2}) ---<<<", destR, destX, destY);
+            Log.WriteIfEnabled(LogCategory.Method, Name, "DestWaferCordMoveToCCDCenter(DestR = {0}, DestX = {1}, DestRz = {2}) ---<<<", destR, destX, destRz);
         }
 
         /// <summary>

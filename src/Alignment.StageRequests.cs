@@ -116,7 +116,6 @@ namespace TALTALOR.Logical.AL
             ICommandResult commandResult;
 
             Response response = null;
-            Request request = e.Request;
 
             try
             {
@@ -178,17 +177,17 @@ namespace TALTALOR.Logical.AL
             // posted for the request.
             markInfo = JsonHelper.DeserializeJsonToObject<TemplateMark>((string)(request.Parameters["MarkInfo"].GetValue()));
 
-            double mCurZeroRz = 0.0;
+            double rotation = 0.0;
 
             try
             {
                 mCCD.SetFocusScoreMode(false);
                 // The search angle is the mark's own angle combined with the stored zero direction
                 // mZeroRz, so matching depends on FlatOrientation having set mZeroRz first.
-                CalcCurRotation(markInfo.Angle, mZeroRz, ref mCurZeroRz);
+                CalcCurRotation(markInfo.Angle, mZeroRz, ref rotation);
                 // markNo is a field written by reference here and read for the response, so
                 // concurrent recognition requests would overwrite each other's result.
-                GetImgDataAndMatching(markInfo, mCurZeroRz,ref markNo,"");
+                GetImgDataAndMatching(markInfo, rotation,ref markNo,"");
             }
             catch (Exception ex)
             {
@@ -368,7 +367,6 @@ namespace TALTALOR.Logical.AL
         {
             Log.WriteIfEnabled(LogCategory.ServiceMethod, Name, "WSImgCordCalculate --->>>");
 
-            Request request = e.Request;
             Response response = null;
 
             #region 添加绝对移动回正后再进行wslocater计算，需要添加等待
@@ -386,12 +384,12 @@ namespace TALTALOR.Logical.AL
                 double curY = 0;
                 double curRz = 0;
                 double vR = 0;
-                double mMeasureResult = 0;
+                double fsZ = 0;
 
                 GetWaferCoordNow(ref curX, ref curY, ref curRz, ref vR);
 
                 //新增高度测量功能
-                mMeasureResult = mAutoFocus.mFocusSensor.mCurrentUnitMeasureResult;
+                fsZ = mAutoFocus.mFocusSensor.mCurrentUnitMeasureResult;
 
                 // GetWaferCoordNow has already taken the stage mapping off X and Y, so the values
                 // stored and reported are the mapped ones, while curRz and vR are left unchanged.
@@ -407,7 +405,7 @@ namespace TALTALOR.Logical.AL
                 // Rz is reported to the host as curRz, the value also stored in mSystemRz and
                 // mPointWaferPolarRz and sent with the event.
                 retMsg["Rz"] = curRz.ToString();
-                retMsg["FSZ"] = mMeasureResult.ToString();
+                retMsg["FSZ"] = fsZ.ToString();
                 
                 // The operation-completed event is raised before the response is posted, so event
                 // subscribers see the new coordinates no later than the host does.
@@ -447,7 +445,7 @@ namespace TALTALOR.Logical.AL
 
             try
             {
-                double vInCartesianX = 0;
+                double cordX = 0;
                 // CordX is read only on Aligner machines; elsewhere the conversion uses R and Rz
                 // alone, and a missing CordX on an Aligner is treated as 0.
                 if (mComponentsInfo.MachineSeries == MachineSeries.Aligner)
@@ -455,17 +453,17 @@ namespace TALTALOR.Logical.AL
 
                     try
                     {
-                        vInCartesianX = (double)(request.Parameters["CordX"].GetValue());
+                        cordX = (double)(request.Parameters["CordX"].GetValue());
                     }
                     catch
                     {
                         Log.WriteIfEnabled(LogCategory.Trace, Name, "CordPolarToCartesian(Donot get parm cordX , machine is FD)");
-                        vInCartesianX = 0;
+                        cordX = 0;
                     }
                 }
                
-                double vInCartesianR = (double)(request.Parameters["CordR"].GetValue());
-                double vInCartesianRz = (double)(request.Parameters["CordRz"].GetValue());
+                double cordR = (double)(request.Parameters["CordR"].GetValue());
+                double cordRz = (double)(request.Parameters["CordRz"].GetValue());
 
 
                 if (mComponentsInfo.MachineSeries == MachineSeries.Aligner)
@@ -477,13 +475,13 @@ namespace TALTALOR.Logical.AL
                         // The host angle is converted to radians for the transfer code and the
                         // result is converted back to degrees, so input and output Rz are both in
                         // the host's angle units.
-                        vInCartesianRz = MathLib.AngleOppositeToRadian(vInCartesianRz);
+                        cordRz = MathLib.AngleOppositeToRadian(cordRz);
                         // The image half width and height are passed twice, once for each of the
                         // two image centre arguments the transfer expects.
-                        CoordTransfer.GetWaferCoordNow(this.mCurrentUnitCoord, vInCartesianX, vInCartesianR, vInCartesianRz, mImgHalfWidth, mImgHalfHeight, mImgHalfWidth, mImgHalfHeight,
+                        CoordTransfer.GetWaferCoordNow(this.mCurrentUnitCoord, cordX, cordR, cordRz, mImgHalfWidth, mImgHalfHeight, mImgHalfWidth, mImgHalfHeight,
                                             ref vOutCartesianX, ref vOutCartesianY, ref vOutCartesianRz);
-                        Coordinate_Transfer_BaseCode_Method.Coordinate tmCoordinate = new Coordinate_Transfer_BaseCode_Method.Coordinate(vOutCartesianX, vOutCartesianY, 0, 0, 0, vOutCartesianRz);
-                        Coordinate_Transfer_BaseCode_Method.Coordinate retCoordinate = this.WaferCoordTransfer_HostToSystem(tmCoordinate);
+                        Coordinate_Transfer_BaseCode_Method.Coordinate waferCoord = new Coordinate_Transfer_BaseCode_Method.Coordinate(vOutCartesianX, vOutCartesianY, 0, 0, 0, vOutCartesianRz);
+                        Coordinate_Transfer_BaseCode_Method.Coordinate retCoordinate = this.WaferCoordTransfer_HostToSystem(waferCoord);
                         vOutCartesianX = retCoordinate.getX_();
                         vOutCartesianY = retCoordinate.getY_();
                         vOutCartesianRz = retCoordinate.getRz_();
@@ -492,7 +490,7 @@ namespace TALTALOR.Logical.AL
                 }
                 else
                 {
-                    WSPolarToCartesianCalculate(vInCartesianR, vInCartesianRz, ref vOutCartesianX, ref vOutCartesianY);
+                    WSPolarToCartesianCalculate(cordR, cordRz, ref vOutCartesianX, ref vOutCartesianY);
                 }
 
                 // The mapping is applied on both machine series after conversion, so the host
@@ -524,7 +522,6 @@ namespace TALTALOR.Logical.AL
         private void MoveToZeroRz(Object sender, RequestPostedEventArgs e)
         {
             Log.WriteIfEnabled(LogCategory.ServiceMethod, Name, "MoveToZeroRz --->>>");
-            Request request = e.Request;
             Response response = null;
             Dictionary<string, string> retMsg = new Dictionary<string, string>();
             try
@@ -569,11 +566,11 @@ namespace TALTALOR.Logical.AL
             Dictionary<string, string> retMsg = new Dictionary<string, string>();
             try
             {
-                double curXCoord = (double)(request.Parameters["CordX"].GetValue());
-                double curYCoord = (double)(request.Parameters["CordY"].GetValue());
-                Log.WriteIfEnabled(LogCategory.Trace, Name, "MoveToCCDCenter CordX={0},CordY={1}", curXCoord, curYCoord);
+                double cordX = (double)(request.Parameters["CordX"].GetValue());
+                double cordY = (double)(request.Parameters["CordY"].GetValue());
+                Log.WriteIfEnabled(LogCategory.Trace, Name, "MoveToCCDCenter CordX={0},CordY={1}", cordX, cordY);
                 // The stage moves in X and Y only, so the wafer's rotation is left unchanged.
-                MoveToCCDCenterWithoutRotate(curXCoord, curYCoord);
+                MoveToCCDCenterWithoutRotate(cordX, cordY);
             }
             catch (Exception ex)
             {

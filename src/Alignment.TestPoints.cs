@@ -143,13 +143,13 @@ namespace TALTALOR.Logical.AL
             // Residual variance uses Count - 3 degrees of freedom, so at least four samples are
             // needed for a usable estimate. With three the divisor is zero and the result is
             // infinite or NaN, so the fit is rejected.
-            double SSE = 0, SSE1 = YSeries.Count, SSE2 = 2.0;
+            double SSE = 0, sampleCount = YSeries.Count, paramCount = 2.0;
             for (int i = 0; i < YSeries.Count; i++)
             {
                 double exfval = a * XSeries[i] + b;
                 SSE += (YSeries[i] - exfval) * (YSeries[i] - exfval);
             }
-            SSE = SSE / (SSE1 - SSE2 - 1.0);
+            SSE = SSE / (sampleCount - paramCount - 1.0);
             DeltaY = Math.Sqrt(SSE);
 
             // The fit is accepted only when the residual standard deviation is under 0.02 in
@@ -279,10 +279,10 @@ namespace TALTALOR.Logical.AL
 
             Log.WriteIfEnabled(LogCategory.INF, Name, "CalcTestPadPosition[GlobalMark:(Row:{0},Col:{1}),(x:{2},y:{3}),(refX:{4},refY:{5}), (TargetRow:{6},TargetCol:{7})] --->>>", GlobalMark.MarkRow, GlobalMark.MarkCol, GlobalMark.RefPosX, GlobalMark.RefPosY, mRefCellX, mRefCellY, vCell.CellRow, vCell.CellCol);
             // 1. Calculate nominal position without mapping
-            double marktestpadX = 0, marktestpadY = 0;
+            double nominalGMarkX = 0, nominalGMarkY = 0;
             // Gives the cell origin for vCell from the measured reference mark and the cell pitch.
             // Note that height is passed before width here.
-            MathLib.CalcTestPositionMoveVectorCartesian(GlobalMark.MarkRow, GlobalMark.MarkCol, GlobalMark.RefPosX, GlobalMark.RefPosY, vCell.CellRow, vCell.CellCol, CellHeight, CellWidth, ref marktestpadX, ref marktestpadY);
+            MathLib.CalcTestPositionMoveVectorCartesian(GlobalMark.MarkRow, GlobalMark.MarkCol, GlobalMark.RefPosX, GlobalMark.RefPosY, vCell.CellRow, vCell.CellCol, CellHeight, CellWidth, ref nominalGMarkX, ref nominalGMarkY);
             NominalX = 0; NominalY = 0;
             double vTestPointOffsetX = 0, vTestPointOffsetY = 0;
             // 2. Calculate the offset of particle mark to origin mark.
@@ -308,8 +308,8 @@ namespace TALTALOR.Logical.AL
                 default:
                     break;
             }
-            NominalX = marktestpadX + vTestPointOffsetX;
-            NominalY = marktestpadY + vTestPointOffsetY; ;
+            NominalX = nominalGMarkX + vTestPointOffsetX;
+            NominalY = nominalGMarkY + vTestPointOffsetY;
             NominalWithMappingX = NominalX;
             NominalWithMappingY = NominalY;
             // 3. interpolate offset based on neighbors and mapping
@@ -318,7 +318,7 @@ namespace TALTALOR.Logical.AL
                 PointVector NominalPosition = new PointVector(NominalX, NominalY);
                 // The reference for the mapping lookup is the training mark's spot in this same
                 // cell, not the test pad.
-                PointVector RefMarkPositon = new PointVector(marktestpadX + WaferMapInfo.TrainingMark.OffsetX, marktestpadY + WaferMapInfo.TrainingMark.OffsetY);
+                PointVector RefMarkPositon = new PointVector(nominalGMarkX + WaferMapInfo.TrainingMark.OffsetX, nominalGMarkY + WaferMapInfo.TrainingMark.OffsetY);
 
                 PointVector MappingOffset = new PointVector();
                 GetMappingOffset(NominalPosition, RefMarkPositon, vCell, CellHeight, CellWidth, WaferMapInfo.CellCollection.Cells, ref MappingOffset);
@@ -326,7 +326,7 @@ namespace TALTALOR.Logical.AL
                 NominalWithMappingX = NominalX + MappingOffset.x;
                 NominalWithMappingY = NominalY + MappingOffset.y;
                 Log.WriteIfEnabled(LogCategory.CTLIB, Name, "CalcTestPadPosition[(NominalGMarkX:{0},NominalGMarkY:{1}),(NominalX:{2},NominalY:{3}), (MappingOffsetX:{4},MappingOffsetY:{5}), (NominalWithMappingX:{6},NominalWithMappingY:{7}] ---<<<",
-                                                                            marktestpadX, marktestpadY, NominalX, NominalY, MappingOffset.x, MappingOffset.y, NominalWithMappingX, NominalWithMappingY);
+                                                                            nominalGMarkX, nominalGMarkY, NominalX, NominalY, MappingOffset.x, MappingOffset.y, NominalWithMappingX, NominalWithMappingY);
             }
             else
             {
@@ -479,11 +479,9 @@ namespace TALTALOR.Logical.AL
         {
             Log.WriteIfEnabled(LogCategory.CTLIB, Name, "FindCell ---<<<");
             ICommandResult result;
-            double startX = X;
-            double startY = Y;
-            int cellNum = 0;
+            int markCount = 0;
 
-            result = Move2PointAbs(startX, startY, 0);
+            result = Move2PointAbs(X, Y, 0);
             if (result.Succeeded)
             {
                 // Get current Rz
@@ -491,9 +489,9 @@ namespace TALTALOR.Logical.AL
                 // Rz is taken relative to the zero Rz and normalised to 0..360, then the needed
                 // mark rotation to -360..360. Values under 0.01 degrees are treated as 0 before
                 // the camera rotation is removed.
-                double zeroRz = curRz - mZeroRz;
-                MathLib.StdRz0ToN360(ref zeroRz);
-                double rotation = markInfo.Angle - zeroRz;
+                double rzFromZero = curRz - mZeroRz;
+                MathLib.StdRz0ToN360(ref rzFromZero);
+                double rotation = markInfo.Angle - rzFromZero;
                 MathLib.StdRzN360ToP360(ref rotation);
                 if (Math.Abs(rotation) < 0.01) rotation = 0;
                 // Compens cpuler rotation
@@ -501,28 +499,28 @@ namespace TALTALOR.Logical.AL
                 //after moving to position,do autofocus and then do one shot pattern match.
                 if (!mUseMappingResult) // if use mapping result, do not need autofocus again.
                     result = mAutoFocus.CoarseAutoFocusAutomaticJudgment("").WaitForCompletion();
-                result = TestTargetAlignmentAndMove(markInfo, rotation, ref RealX, ref RealY, ref cellNum);
+                result = TestTargetAlignmentAndMove(markInfo, rotation, ref RealX, ref RealY, ref markCount);
             }
 
             // The range check uses the position converted by GetWaferCoordNow. Anything beyond 155
             // in either axis is rejected as a wrong row or column.
-            if (result.Succeeded && cellNum != 0)
+            if (result.Succeeded && markCount != 0)
             {
                 //Check the cell col and row
-                double curCX = 0;
-                double curCY = 0;
-                GetWaferCoordNow(ref RealX, ref RealY, ref curCX, ref curCY);
+                double waferRz = 0;
+                double waferR = 0;
+                GetWaferCoordNow(ref RealX, ref RealY, ref waferRz, ref waferR);
                 if (Math.Abs(RealX) > 155 || Math.Abs(RealY) > 155)
                     return CommandResults.Failed("Cell col or row error." + "X:" + RealX.ToString() + " Y:" + RealY.ToString());
             }
 
             // No mark found is a failure even when every step above succeeded. Several marks, or
             // a failed move to the one found, fail as well.
-            if(cellNum==0)
+            if(markCount==0)
             {
                 return CommandResults.Failed("Can not find mark, Ignore(X = {0}, Y = {1}).", X, Y);
             }
-            if (cellNum > 1)
+            if (markCount > 1)
                 return CommandResults.Failed("Find more than one mark.");
             Log.WriteIfEnabled(LogCategory.CTLIB, Name, "FindCell ---<<<");
             return result;
@@ -589,7 +587,7 @@ namespace TALTALOR.Logical.AL
             else
             {
                 double markX = mPRCompoentCoordinateX;
-                double markY = mPRCompoentCoordinateY; ;
+                double markY = mPRCompoentCoordinateY;
                 double markRotation = 0;
                 CalcMarkCartesianCord(markX, markY, ref RealX, ref RealY, ref markRotation);
                 Log.WriteIfEnabled(LogCategory.INF, Name, $"FindRefCell-First,startCellX={startCellX},startCellY={startCellY},RealX={RealX},RealY={RealY}");

@@ -24,7 +24,7 @@ namespace TALTALOR.Logical.AL
         private void MetrocalWaferStageTraining(object sender, RequestPostedEventArgs e)
         {
             Log.WriteIfEnabled(LogCategory.BCF, Name, "MetrocalWaferStageTraining --->>>");
-            TemplateMark mTemplateMark = null;
+            TemplateMark markInfo = null;
             // Clear any abort raised by an earlier run so it cannot cancel this one; the abort
             // handler sets the flag only while isMetrocalWaferStageTraining is true.
             this.isAbortMetrocalWaferStageTraining = false;
@@ -44,16 +44,14 @@ namespace TALTALOR.Logical.AL
                 var CellSizeY = (double)request.Parameters["CellSizeY"].GetValue();
                 var Diameter = (double)request.Parameters["Diameter"].GetValue();
                 var EdgeExclusion = (double)request.Parameters["EdgeExclusion"].GetValue();
-                mTemplateMark = JsonHelper.DeserializeJsonToObject<TemplateMark>(request.Parameters["MarkInfo"].GetValue().ToString());
-                double posTestPointX = mTemplateMark.RefPosX;;
-                double posTestPointY = mTemplateMark.RefPosY;
+                markInfo = JsonHelper.DeserializeJsonToObject<TemplateMark>(request.Parameters["MarkInfo"].GetValue().ToString());
 
                 try
                 {
                     mCCD.SetFocusScoreMode(false);
                     // The axis alignment starts from the mark's reference position and writes its
                     // results into the vCoordinateX, vCoordinateY and markNo fields.
-                    result = AxisAlignmentWithRotation(mTemplateMark, ref vCoordinateX, ref vCoordinateY, ref markNo,mTemplateMark.RefPosX, mTemplateMark.RefPosY ,CellSizeY, Diameter, false);
+                    result = AxisAlignmentWithRotation(markInfo, ref vCoordinateX, ref vCoordinateY, ref markNo,markInfo.RefPosX, markInfo.RefPosY ,CellSizeY, Diameter, false);
 
                     if (result.Failed)
                     {
@@ -93,7 +91,7 @@ namespace TALTALOR.Logical.AL
                     // The mapping takes a radius, so the diameter is halved, e.g. a Diameter of
                     // 300 gives 150. Edge exclusion is passed unchanged, and the map is written to
                     // WSHorMapping.csv under the data folder.
-                    result = ExecuteMetrocalWaferStageMapping(mTemplateMark, posTestPointX, posTestPointY, CellSizeX, CellSizeY, Diameter / 2, EdgeExclusion, horMapping);
+                    result = ExecuteMetrocalWaferStageMapping(markInfo, markInfo.RefPosX, markInfo.RefPosY, CellSizeX, CellSizeY, Diameter / 2, EdgeExclusion, horMapping);
 
                     if (result.Failed)
                     {
@@ -151,8 +149,6 @@ namespace TALTALOR.Logical.AL
         private void ExchangeMetroUnit(object sender, RequestPostedEventArgs e)
         {
             Log.WriteIfEnabled(LogCategory.BCF, Name, "ExchangeMetroUnit --->>>");
-            Request request = e.Request;
-            Response response = null;
             // No response is posted for this request. The log line that follows reports the unit
             // in use after the switch.
             ExchangeMetroUnit();
@@ -164,7 +160,6 @@ namespace TALTALOR.Logical.AL
         {
             Log.WriteIfEnabled(LogCategory.BCF, Name, "NotifyUIEditStatus --->>>");
             Request request = e.Request;
-            Response response = null;
             CxValue isEdit;
             request.Parameters.TryGetValue("IsEditingRecipe", out isEdit);
             // If the key is missing, TryGetValue leaves isEdit null and the check is false, so the
@@ -214,7 +209,7 @@ namespace TALTALOR.Logical.AL
                 }
                 catch (Exception ex)
                 {
-                    isWaferMapTraining = false; //New added 
+                    isWaferMapTraining = false;
                     Log.WriteExceptionCatch(Name, ex);
                     String msg = 20019.ToString() + ex.Message;
                     response = new Response(e.Request, ResponseCode.Error, msg);
@@ -222,14 +217,12 @@ namespace TALTALOR.Logical.AL
 	                    return;
 		            }
 		                
-		            string diagnosticSw = "";
 		            // An abort during verification is reported as an error response that still
 		            // carries rspData, and so is a verification that ended on a failed pad.
 		            if(isAbortMapTraining)
 		            {
 		                isWaferMapTraining = false;
-		                diagnosticSw = "Abort testpoint verify.";
-		                response = new Response(e.Request, ResponseCode.Error, diagnosticSw, rspData); 
+		                response = new Response(e.Request, ResponseCode.Error, "Abort testpoint verify.", rspData); 
 		            }
 		            else if (result.Failed && !result.ErrorCode.Equals("NoPattern"))
 		            {
@@ -244,7 +237,7 @@ namespace TALTALOR.Logical.AL
                 }
                 catch (Exception ex)
                 {
-	                isWaferMapTraining = false; //New added 
+	                isWaferMapTraining = false;
                     Log.WriteExceptionCatch(Name, ex);
                     String msg = 20019.ToString() + ex.Message;
                     response = new Response(e.Request, ResponseCode.Error, msg);
@@ -269,19 +262,19 @@ namespace TALTALOR.Logical.AL
             Request request = e.Request;
             Response response = null;
             ICommandResult result;
-            TemplateMark mTemplateMark = null; 
+            TemplateMark markInfo = null; 
             // These parameters are read outside the try, so a missing key or a value of the wrong
             // type throws to the caller and no response is posted.
             var CellSizeX = (double)request.Parameters["CellSizeX"].GetValue();
             var CellSizeY = (double)request.Parameters["CellSizeY"].GetValue();
             double trainedWidth = 0;
             double trainedHeight = 0;
-            mTemplateMark= JsonHelper.DeserializeJsonToObject<TemplateMark>(request.Parameters["MarkInfo"].GetValue().ToString());
+            markInfo= JsonHelper.DeserializeJsonToObject<TemplateMark>(request.Parameters["MarkInfo"].GetValue().ToString());
             Dictionary<string, string> rspData = new Dictionary<string, string>();
 	        try
 	        {
                 mCCD.SetFocusScoreMode(false);
-	            result =TraningCellSize(mTemplateMark,mTemplateMark.RefPosX, mTemplateMark.RefPosY,CellSizeX, CellSizeY, ref trainedWidth, ref trainedHeight);
+	            result =TraningCellSize(markInfo,markInfo.RefPosX, markInfo.RefPosY,CellSizeX, CellSizeY, ref trainedWidth, ref trainedHeight);
 	            if (result.Failed)
 	            {
                     // Focus-score mode is restored on every path before a response is posted:
@@ -320,8 +313,8 @@ namespace TALTALOR.Logical.AL
             ICommandResult result;
             Request request = e.Request;
             Response response = null;
-            TemplateMark mTemplateMark = null;
-            TemplateMark mFirstMark = null;   
+            TemplateMark markInfo = null;
+            TemplateMark padInfo = null;   
          
             var CellSizeX = (double)request.Parameters["CellSizeX"].GetValue();
             var CellSizeY = (double)request.Parameters["CellSizeY"].GetValue();
@@ -330,13 +323,13 @@ namespace TALTALOR.Logical.AL
             PositionTypeEnum posType = (PositionTypeEnum)Enum.Parse(typeof(PositionTypeEnum), (string)request.Parameters["PosType"].GetValue());
             double trainedPosX = 0;
             double trainedPosY = 0;
-            mTemplateMark = JsonHelper.DeserializeJsonToObject<TemplateMark>(request.Parameters["MarkInfo"].GetValue().ToString());
-            mFirstMark = JsonHelper.DeserializeJsonToObject<TemplateMark>(request.Parameters["PadInfo"].GetValue().ToString());
+            markInfo = JsonHelper.DeserializeJsonToObject<TemplateMark>(request.Parameters["MarkInfo"].GetValue().ToString());
+            padInfo = JsonHelper.DeserializeJsonToObject<TemplateMark>(request.Parameters["PadInfo"].GetValue().ToString());
             Dictionary<string, string> rspData = new Dictionary<string, string>();
 	        try
 	        {
                 mCCD.SetFocusScoreMode(false);
-	            result =TraningTestPointPos(mTemplateMark,mTemplateMark.RefPosX, mTemplateMark.RefPosY, CellSizeX, CellSizeY, posType, mFirstMark, ref trainedPosX, ref trainedPosY);
+	            result =TraningTestPointPos(markInfo,markInfo.RefPosX, markInfo.RefPosY, CellSizeX, CellSizeY, posType, padInfo, ref trainedPosX, ref trainedPosY);
 	            if (result.Failed)
 	            {
                     mCCD.SetFocusScoreMode(true);
@@ -393,7 +386,7 @@ namespace TALTALOR.Logical.AL
                 mCCD.SetFocusScoreMode(false);
                 // A non-zero return from SetExposureTime means failure. The search uses the SE
                 // spot exposure, and every exit path switches back to the alignment exposure.
-                if (mCCD.SetExposureTime((double)this.mFindSESpotExposureTime) != 0)
+                if (mCCD.SetExposureTime(this.mFindSESpotExposureTime) != 0)
                 {
                     Log.WriteIfEnabled(LogCategory.ERR, Name, "Reset exposure time failed");
                     mCCD.SetFocusScoreMode(true);
@@ -411,7 +404,7 @@ namespace TALTALOR.Logical.AL
                 mCCD.SetFocusScoreMode(true);
                 // Focus mode, exposure and shutter are restored here in the same order as on the
                 // normal path before the error response is posted.
-                if (mCCD.SetExposureTime((double)this.mAlignmentExposureTime) != 0)
+                if (mCCD.SetExposureTime(this.mAlignmentExposureTime) != 0)
                     Log.WriteIfEnabled(LogCategory.ERR, Name, "Reset exposure time failed");
                 result= mWaferStage.WriteOutput(0, 6, true).WaitForCompletion();
                 Log.WriteExceptionCatch(Name, ex);
@@ -423,7 +416,7 @@ namespace TALTALOR.Logical.AL
             mCCD.SetFocusScoreMode(true);
             // Restore the exposure and the shutter before checking the result, so a failed search
             // still leaves the camera and shutter in their alignment state.
-            if (mCCD.SetExposureTime((double)this.mAlignmentExposureTime) != 0)
+            if (mCCD.SetExposureTime(this.mAlignmentExposureTime) != 0)
                 Log.WriteIfEnabled(LogCategory.ERR, Name, "Reset exposure time failed");
 
             if (mWaferStage.WriteOutput(0, 6, true).WaitForCompletion().Failed)
@@ -522,10 +515,10 @@ namespace TALTALOR.Logical.AL
                 // series report mCOWX and mCOWY as they are.
                 if (mComponentsInfo.MachineSeries == MachineSeries.Carina)
                 {
-                    Coordinate_Transfer_BaseCode_Method.Coordinate cellOrigin = TALTALOR.Common.CoordinateTransfer.CoordTransfer.GetOffset_WafertoChuck(mCurrentUnitCoord);
-                    cellOrigin = WaferCoordTransfer_HostToSystem(cellOrigin);
-                    rspData.Add("WaferCenterX", cellOrigin.getX_().ToString());
-                    rspData.Add("WaferCenterY", cellOrigin.getY_().ToString());
+                    Coordinate_Transfer_BaseCode_Method.Coordinate waferCenter = TALTALOR.Common.CoordinateTransfer.CoordTransfer.GetOffset_WafertoChuck(mCurrentUnitCoord);
+                    waferCenter = WaferCoordTransfer_HostToSystem(waferCenter);
+                    rspData.Add("WaferCenterX", waferCenter.getX_().ToString());
+                    rspData.Add("WaferCenterY", waferCenter.getY_().ToString());
                 }
                 else
                 {

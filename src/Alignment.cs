@@ -242,7 +242,7 @@ namespace TALTALOR.Logical.AL
                 // is 0, the result equals the stage orientation. With no calibration and the
                 // default offset of -68.0656, the setter first normalises the value through
                 // StdRzN360ToP360 and the getter then returns the normalised value.
-                return (double)(double)this.mWaferStage.mZeroRzOrientation.Value + mZeroRzOffset;
+                return (double)this.mWaferStage.mZeroRzOrientation.Value + mZeroRzOffset;
             }
             set
             {
@@ -267,8 +267,7 @@ namespace TALTALOR.Logical.AL
 
                     // The angle is converted to radians for the wafer-to-chuck Rz offset with the
                     // same sign as EstablishCoord, which receives mZeroRz without negation.
-                    double _Rz = MathLib.AngleOppositeToRadian(value);
-                    CoordTransfer.SetOffsetRz_WafertoChuck(this.mCurrentUnitCoord, _Rz);
+                    CoordTransfer.SetOffsetRz_WafertoChuck(this.mCurrentUnitCoord, MathLib.AngleOppositeToRadian(value));
                 }
             }
         }
