@@ -28,17 +28,17 @@ namespace TALTALOR.Logical.AL
             // fails.
             double curRzStage = (double)mWaferStage.mRzActualPosition.Value;
             byte[] img = new byte[0];
-            int height = 0;
             int width = 0;
+            int height = 0;
 
-            result = TryGetRealTimeImg(ref img, ref height, ref width);
+            result = TryGetRealTimeImg(ref img, ref width, ref height);
             if (result.Failed)
             {
                 Log.WriteIfEnabled(LogCategory.ERROR, Name, result.ErrorCode);
                 return result;
             }
 
-            result = mPRComponent.FindNotchValleyPoint(img, height, width, type).WaitForCompletion();
+            result = mPRComponent.FindNotchValleyPoint(img, width, height, type).WaitForCompletion();
             Log.WriteIfEnabled(LogCategory.DATA, Name, "ImgData Length:{0}, CoordinateX:{1}, CoordinateY:{2}", img.Length, mPRCompoentCoordinateX, mPRCompoentCoordinateY);
             if (result.Succeeded)
             {
@@ -80,7 +80,7 @@ namespace TALTALOR.Logical.AL
             // The image is saved on every failure, and on success only when pre-alignment saving
             // is enabled. On failure cordRz keeps the value the caller passed in.
             if (result.Failed || mSavePreAlignmentImg)
-            SaveImg(curRzStage - cordRz, img, height, width, "FindNotchPosition", !result.Failed, true, "Test");
+            SaveImg(curRzStage - cordRz, img, width, height, "FindNotchPosition", !result.Failed, true, "Test");
             Log.WriteIfEnabled(LogCategory.LOGIC, Name, "GetImgAndFindNotchPosition ---<<<");
             return result;
 		}
@@ -185,12 +185,12 @@ namespace TALTALOR.Logical.AL
             // Each branch picks the quadrant of the target relative to the mapped point. The
             // quadrant decides which four cells surround the target and which of them is the
             // current cell.
-            double CordX = TestTarget.x - MappingTarget.x; //此时的X,Y已经是转换为polar后的
-            double CordY = TestTarget.y - MappingTarget.y;
+            double dx = TestTarget.x - MappingTarget.x; //此时的X,Y已经是转换为polar后的
+            double dy = TestTarget.y - MappingTarget.y;
 
-            if (CordX >= 0)
+            if (dx >= 0)
             {
-                if (CordY >= 0)
+                if (dy >= 0)
                 {
                     LLCId = CurCell.CellId;
                     // Ids are "row,col" strings. Rows grow downward here, so the cell above is row
@@ -217,7 +217,7 @@ namespace TALTALOR.Logical.AL
             }
             else
             {
-                if (CordY >= 0)
+                if (dy >= 0)
                 {
                     LLCId = (CurCell.CellRow).ToString() + "," + (CurCell.CellCol - 1).ToString();
                     LUCId = (CurCell.CellRow - 1).ToString() + "," + (CurCell.CellCol - 1).ToString();
@@ -382,9 +382,9 @@ namespace TALTALOR.Logical.AL
             mDestZ = Zpositon;
         }
 
-        public void BuildAlgoParams(byte[] tempImgData, int imgHeight, int imgWidth, ref TemplateMark markInfo)
+        public void BuildAlgoParams(byte[] templateData, int imgHeight, int imgWidth, ref TemplateMark markInfo)
         {
-            markInfo.TemplateData = tempImgData;
+            markInfo.TemplateData = templateData;
             markInfo.MarkWidth = imgWidth;
             markInfo.MarkHeight = imgHeight;
 
@@ -406,8 +406,7 @@ namespace TALTALOR.Logical.AL
                 array.Remove(minValue);
 
                 // 求平均值
-                double avg = array.Average();
-                return avg;
+                return array.Average();
 
             }
             else
@@ -436,9 +435,9 @@ namespace TALTALOR.Logical.AL
             }
 
             //send message about switch metrology unit to get the changes about rc/btw/motion
-            SwitchMetroUnitMessage wantAbout = new SwitchMetroUnitMessage();
-            wantAbout.MetroUnitNow = Global.MetroUnitUseNow;
-            ((CommandRepository<BaseMessage>)MessageRespository.Instance).Add(wantAbout);
+            SwitchMetroUnitMessage message = new SwitchMetroUnitMessage();
+            message.MetroUnitNow = Global.MetroUnitUseNow;
+            MessageRespository.Instance.Add(message);
         }
         private Coordinate_Transfer_BaseCode_Method.Coordinate WaferCoordTransfer_HostToSystem(Coordinate_Transfer_BaseCode_Method.Coordinate coordNeedTransfer)
         {
@@ -454,9 +453,7 @@ namespace TALTALOR.Logical.AL
             y = -y;
             Rz = -Rz;
 
-            Coordinate_Transfer_BaseCode_Method.Coordinate result = new Coordinate_Transfer_BaseCode_Method.Coordinate(x, y, z, Rx, Ry, Rz);
-
-            return result;
+            return new Coordinate_Transfer_BaseCode_Method.Coordinate(x, y, z, Rx, Ry, Rz);
         }
         /// <summary>
         /// 双轴使用时坐标转换

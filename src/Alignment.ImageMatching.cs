@@ -38,8 +38,6 @@ namespace TALTALOR.Logical.AL
             // the logs state.
             mMaxAlignmentDifferenceValue = ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>("ECS.Alignment.MaxAlignmentDifferenceValue", 10);
 
-            double wsWaferStagePosY = (double)mWaferStage.mYActualPosition.Value;
-            double wsWaferStagePosRz = (double)mWaferStage.mRzActualPosition.Value;
             // These are the pixel position of the last pattern match. They are copied now so later
             // PR calls cannot change them part way through.
             double mPointImgPixX = mPRCompoentCoordinateX;
@@ -49,7 +47,6 @@ namespace TALTALOR.Logical.AL
             double mWafercordRBefore = 0;
             double mWafercordRzBefore = 0;
 
-            string strMessage = "";
             // Stage pose before the move. It is compared with the pose after the move to log how
             // far the stage actually travelled.
             GetWaferCoordNow(ref mWafercordXBefore, ref mWafercordYBefore, ref mWafercordRzBefore, ref mWafercordRBefore);
@@ -118,7 +115,7 @@ namespace TALTALOR.Logical.AL
             Log.WriteIfEnabled(LogCategory.TMP, "Alignment", "FieldAlignment AfterMovePosition X = {0}mm, Y = {1}mm, R = {2}mm, Rz = {3}mm", Math.Round(mWafercordXAfter, 4), Math.Round(mWafercordYAfter, 4), Math.Round(mWafercordRAfter, 4), Math.Round(mWafercordRzAfter, 4));
             // The pixel offset here is measured from the image centre, not from SE. The stage
             // delta is the real after-minus-before travel.
-            Log.WriteIfEnabled(LogCategory.TMP, "Alignment", "FieldAlignment PixDifference X = {0}pix, Y = {1}pix, CordDifference X = {2}mm, Y = {3}mm", Math.Round(mPointImgPixX - mImgHalfWidth, 4), Math.Round(mPointImgPixY - (double)mImgHalfHeight, 4), Math.Round(mWafercordXAfter - mWafercordXBefore, 4), Math.Round(mWafercordYAfter - mWafercordYBefore, 4));
+            Log.WriteIfEnabled(LogCategory.TMP, "Alignment", "FieldAlignment PixDifference X = {0}pix, Y = {1}pix, CordDifference X = {2}mm, Y = {3}mm", Math.Round(mPointImgPixX - mImgHalfWidth, 4), Math.Round(mPointImgPixY - mImgHalfHeight, 4), Math.Round(mWafercordXAfter - mWafercordXBefore, 4), Math.Round(mWafercordYAfter - mWafercordYBefore, 4));
 
             return cResult;
         }
@@ -231,11 +228,9 @@ namespace TALTALOR.Logical.AL
         {
             // This is a thin wrapper that blocks until the PR component has built and uploaded the
             // template features.
-            ICommandResult cResult = mPRComponent.CreateTemplateFeatureAndUpload(patternImg, imgWidth, imgHeight, highThreshold, lowThreshold,
+            return mPRComponent.CreateTemplateFeatureAndUpload(patternImg, imgWidth, imgHeight, highThreshold, lowThreshold,
             rotation, num_Feature, mode, pyramid_level, blurSize,
             template_pinhole_d, template_pinhole_x, template_pinhole_y).WaitForCompletion();
-
-            return cResult;
         }
 
         /// <summary>
@@ -255,12 +250,12 @@ namespace TALTALOR.Logical.AL
             int ImgWidth = 0;
             int ImgHeight = 0;
 
-            Stopwatch stopItemp1 = new Stopwatch();
-            Stopwatch stopItemp2 = new Stopwatch();
+            Stopwatch grabStopwatch = new Stopwatch();
+            Stopwatch matchStopwatch = new Stopwatch();
 
-            stopItemp1.Start();
+            grabStopwatch.Start();
             cResult = TryGetRealTimeImg(ref ImgData, ref ImgWidth, ref ImgHeight);
-            stopItemp1.Stop();
+            grabStopwatch.Stop();
             if (cResult.Failed)
             {
                 Log.WriteIfEnabled(LogCategory.Error, base.Name, cResult.ErrorCode);
@@ -284,7 +279,7 @@ namespace TALTALOR.Logical.AL
             }
             #endregion
 
-            stopItemp2.Start();
+            matchStopwatch.Start();
             int cuttingX = 0;
             int cuttingY = 0;
             if (markInfo.AlgoParameter.AlignRangeX >= 100)
@@ -361,17 +356,14 @@ namespace TALTALOR.Logical.AL
                 markInfo.AlgoParameter.WeightFactor, (int)markInfo.AlgoParameter.AlgoType, markInfo.AlgoParameter.PyramidLevel, markInfo.AlgoParameter.BlurSize,
                 markInfo.AlgoParameter.TemplatePinholeD, markInfo.AlgoParameter.TemplatePinholeX, markInfo.AlgoParameter.TemplatePinholeY,
                 markInfo.AlgoParameter.PHash, iTemplatePinHoleX, iTemplatePinHoleY).WaitForCompletion();
-            stopItemp2.Stop();
+            matchStopwatch.Stop();
 
-            var localtimeStr = ((Decimal)stopItemp1.Elapsed.TotalMilliseconds).ToString();
-            var caltimeStr = ((Decimal)stopItemp2.Elapsed.TotalMilliseconds).ToString();
+            var grabTimeStr = ((Decimal)grabStopwatch.Elapsed.TotalMilliseconds).ToString();
+            var matchTimeStr = ((Decimal)matchStopwatch.Elapsed.TotalMilliseconds).ToString();
             // The first time is the image grab and the second is cutting plus matching, in ms.
-            Log.WriteIfEnabled(LogCategory.TMP, "GeoMatchUsingFeature", "取图+对准 消耗时间:{0}：{1}ms", localtimeStr, caltimeStr);
+            Log.WriteIfEnabled(LogCategory.TMP, "GeoMatchUsingFeature", "取图+对准 消耗时间:{0}：{1}ms", grabTimeStr, matchTimeStr);
             markNo = mPRCompoentMarkNo;
-            double score = mPRCompoentAlignmentScore;
-            double PointCordPixX = mPRCompoentCoordinateX;
-            double PointCordPixY = mPRCompoentCoordinateY;
-            Log.WriteIfEnabled(LogCategory.TMP, base.Name, "Mark No = " + markNo.ToString() + " Matching Score = " + score.ToString() + "Matching Coordinate X = " + PointCordPixX.ToString() + "Matching Coordinate Y = " + PointCordPixY.ToString());
+            Log.WriteIfEnabled(LogCategory.TMP, base.Name, "Mark No = " + markNo.ToString() + " Matching Score = " + mPRCompoentAlignmentScore.ToString() + "Matching Coordinate X = " + mPRCompoentCoordinateX.ToString() + "Matching Coordinate Y = " + mPRCompoentCoordinateY.ToString());
             #endregion
 
             #endregion
@@ -432,11 +424,8 @@ namespace TALTALOR.Logical.AL
 
             if (cResult.Succeeded)
             {
-                double mPRPixCordX = mPRCompoentCoordinateX;
-                double mPRPixCordY = mPRCompoentCoordinateY;
-
-                double mPRWSCordRz = 0d;
-                CalcMarkCartesianCord(mPRPixCordX, mPRPixCordY, ref WSCordX, ref WSCordY, ref mPRWSCordRz);
+                double wsCordRz = 0d;
+                CalcMarkCartesianCord(mPRCompoentCoordinateX, mPRCompoentCoordinateY, ref WSCordX, ref WSCordY, ref wsCordRz);
             }
 
             if (cResult.Failed || mSavePreAlignmentImg)
@@ -473,11 +462,9 @@ namespace TALTALOR.Logical.AL
 
                 if (cResult.Succeeded)
                 {
-                    double mPRPixCordX = mPRCompoentCoordinateX;
-                    double mPRPixCordY = mPRCompoentCoordinateY;
-                    double mPRWSCordRz = 0d;
+                    double wsCordRz = 0d;
 
-                    CalcMarkCartesianCord(mPRPixCordX, mPRPixCordY, ref WSCordX, ref WSCordY, ref mPRWSCordRz);
+                    CalcMarkCartesianCord(mPRCompoentCoordinateX, mPRCompoentCoordinateY, ref WSCordX, ref WSCordY, ref wsCordRz);
                 }
 
                 if (cResult.Failed || mSavePreAlignmentImg)

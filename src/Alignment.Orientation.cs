@@ -194,17 +194,17 @@ namespace TALTALOR.Logical.AL
             //Step 1: 以當前WS的Stage為參考  檢查mark0和Stage的水平位置 
             ICommandResult cmdResult;
 
-            double vZeroRz=0;
+            double vRotation=0;
 
             // Non-Euro300 machines match at the current Rz as reference angle. Euro300 always uses
             // 0.
             if (mComponentsInfo.MachineSeries != MachineSeries.Euro300)
             {
-                double vCordX = 0, vCordY = 0, vCordZ = 0, vRz = 0;
-                GetWaferCoordNow(ref vCordX, ref vCordY, ref vRz, ref vCordZ);
-                vZeroRz = vRz;
+                double vCordX = 0, vCordY = 0, vCordR = 0, vRz = 0;
+                GetWaferCoordNow(ref vCordX, ref vCordY, ref vRz, ref vCordR);
+                vRotation = vRz;
             }
-            cmdResult = GetImgDataAndMatching(markInfo, vZeroRz, ref markNo);
+            cmdResult = GetImgDataAndMatching(markInfo, vRotation, ref markNo);
 
 
             // The calibration requires exactly one match. Zero or several matches throw instead of
@@ -230,8 +230,8 @@ namespace TALTALOR.Logical.AL
             double vCoordinateYCalib = 0;
             double vCoordinateYCalib180 = 0;
 
-            double vMark1HeiwithDelta = 0;
-            double vMark1CoordinateY = 0;
+            double vCoordinateX180 = 0;
+            double vCoordinateY180 = 0;
 
             double motionDelta = 0;
 
@@ -314,8 +314,8 @@ namespace TALTALOR.Logical.AL
                 {
                     vCoordinateYCalib180 = (double)mWaferStage.mYActualPosition.Value;
 
-                    vMark1HeiwithDelta = mPRCompoentCoordinateX;
-                    vMark1CoordinateY = mPRCompoentCoordinateY;
+                    vCoordinateX180 = mPRCompoentCoordinateX;
+                    vCoordinateY180 = mPRCompoentCoordinateY;
                 }
                 else
                 {
@@ -324,7 +324,7 @@ namespace TALTALOR.Logical.AL
                 }
 
                 //Step 5: 標定
-                mPRComponent.CalibrationRotationAngleY(vCoordinateX, vMark1HeiwithDelta, vCoordinateYCalib, vCoordinateYCalib180, 0);
+                mPRComponent.CalibrationRotationAngleY(vCoordinateX, vCoordinateX180, vCoordinateYCalib, vCoordinateYCalib180, 0);
 
             }
             catch (Exception e)
@@ -354,12 +354,12 @@ namespace TALTALOR.Logical.AL
                 {
                     vConfigName = "ECS.CCD.Orientation.";
                     // The angle limit comes from the per-unit config and defaults to 0.05 degrees.
-                    offsetLimit = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>("ECS.CCD.FlatAngleOffsetLimit", 0.05);
+                    offsetLimit = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>("ECS.CCD.FlatAngleOffsetLimit", 0.05);
                 }
                 else
                 {
                     vConfigName = "ECS.CCD2.Orientation.";
-                    offsetLimit = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>("ECS.CCD2.FlatAngleOffsetLimit", 0.05);
+                    offsetLimit = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>("ECS.CCD2.FlatAngleOffsetLimit", 0.05);
                 }
 
                 // Focus scoring is turned off and the exposure changed for flat finding. The normal
@@ -367,7 +367,7 @@ namespace TALTALOR.Logical.AL
                 mCCD.SetFocusScoreMode(false);
                 mCCD.SetExposureTime(mFindFlatExposureTime);
 
-                double xFlat1 = 0, yFlat1 = 0, xFlat2 = 0, yFlat2 = 0, zCor = 0, xFlatB = 0, yFlatB = 0, flatLength = 0;
+                double xFlat1 = 0, yFlat1 = 0, xFlat2 = 0, yFlat2 = 0, zCor = 0;
 
 
                 switch (waferDiamter)
@@ -378,40 +378,37 @@ namespace TALTALOR.Logical.AL
                         return CommandResults.Failed(string.Format("Do not have diameter{0}'s flat parameter", waferDiamter));
                     case 200:
                         vConfigName += "8inch.";
-                        xFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -29.3273);
-                        yFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYLeft", -68.9140);
-                        xFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXRight", 29.2788);
-                        yFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYRight", -68.9183);
-                        zCor = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FindCenterOfWaferCordZ", 1);
+                        xFlat1 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -29.3273);
+                        yFlat1 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYLeft", -68.9140);
+                        xFlat2 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXRight", 29.2788);
+                        yFlat2 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYRight", -68.9183);
+                        zCor = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FindCenterOfWaferCordZ", 1);
                         break;
                     case 150:
-                        // 125 mm and 100 mm wafers default to the corners of their flat length on
-                        // the wafer edge. flatLength itself is never used.
-                        flatLength = 55;
+                        // 125 mm and 100 mm wafers default to the corners of their 40 mm and 30 mm
+                        // flats on the wafer edge.
                         vConfigName += "6inch.";
-                        xFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -29.3273);
-                        yFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYLeft", -68.9140);
-                        xFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXRight", 29.2788);
-                        yFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYRight", -68.9183);
-                        zCor = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FindCenterOfWaferCordZ", 1);
+                        xFlat1 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -29.3273);
+                        yFlat1 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYLeft", -68.9140);
+                        xFlat2 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXRight", 29.2788);
+                        yFlat2 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYRight", -68.9183);
+                        zCor = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FindCenterOfWaferCordZ", 1);
                         break;
                     case 125:
-                        flatLength = 40;
                         vConfigName += "5inch.";
-                        xFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -20.0);
-                        yFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYLeft", -59.2136);
-                        xFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXRight", 20.0);
-                        yFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYRight", -59.2136);
-                        zCor = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FindCenterOfWaferCordZ", 1);
+                        xFlat1 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -20.0);
+                        yFlat1 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYLeft", -59.2136);
+                        xFlat2 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXRight", 20.0);
+                        yFlat2 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYRight", -59.2136);
+                        zCor = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FindCenterOfWaferCordZ", 1);
                         break;
                     case 100:
-                        flatLength = 30;
                         vConfigName += "4inch.";
-                        xFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -15.0);
-                        yFlat1 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYLeft", -47.6970);
-                        xFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXRight", 15.0);
-                        yFlat2 = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYRight", -47.6970);
-                        zCor = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FindCenterOfWaferCordZ", 1);
+                        xFlat1 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXLeft", -15.0);
+                        yFlat1 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYLeft", -47.6970);
+                        xFlat2 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianXRight", 15.0);
+                        yFlat2 = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FlatCornerCartesianYRight", -47.6970);
+                        zCor = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + "FindCenterOfWaferCordZ", 1);
                         break;
                     case 75:
                         mCCD.SetFocusScoreMode(true);
@@ -489,9 +486,9 @@ namespace TALTALOR.Logical.AL
             double vRzActualPos = (double)mWaferStage.mRzActualPosition.Value;
 
             byte[] imgData = new byte[0];
-            int imgHeight = 0;
             int imgWidth = 0;
-            cmdResult = TryGetRealTimeImg(ref imgData, ref imgHeight, ref imgWidth);
+            int imgHeight = 0;
+            cmdResult = TryGetRealTimeImg(ref imgData, ref imgWidth, ref imgHeight);
 
             if (cmdResult.Failed)
             {
@@ -499,7 +496,7 @@ namespace TALTALOR.Logical.AL
                 return cmdResult;
             }
 
-            cmdResult = mPRComponent.FindFlatPeakCoordX(imgData, imgHeight, imgWidth, mFindFlatThreshold, mFindFlatBlurSize, 1).WaitForCompletion();
+            cmdResult = mPRComponent.FindFlatPeakCoordX(imgData, imgWidth, imgHeight, mFindFlatThreshold, mFindFlatBlurSize, 1).WaitForCompletion();
             Log.WriteIfEnabled(LogCategory.Debug, Name, "ImgData Length:{0}, CoordinateX:{1}, CoordinateY:{2}",
                 imgData.Length, mPRCompoentCoordinateX, mPRCompoentCoordinateY);
 
@@ -518,7 +515,7 @@ namespace TALTALOR.Logical.AL
             // Failed images are always saved. Successful ones are saved only when pre-alignment
             // image saving is enabled.
             if (cmdResult.Failed || mSavePreAlignmentImg)
-                SaveImg(vRzActualPos - mZeroRz, imgData, imgHeight, imgWidth, "FindFlatCorner", cmdResult.Succeeded, true, "Test");
+                SaveImg(vRzActualPos - mZeroRz, imgData, imgWidth, imgHeight, "FindFlatCorner", cmdResult.Succeeded, true, "Test");
 
             Log.WriteIfEnabled(LogCategory.Method, Name, "FlatOrientation ---<<<");
 
@@ -568,14 +565,14 @@ namespace TALTALOR.Logical.AL
 
                 // The notch settings are reloaded on every call, so config changes apply without a
                 // restart.
-                mFindNotchEnable = (bool)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<bool>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchEnable", false);
-                mFindNotchType = (int)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<int>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchFunctionType", 0);
-                mFindNotchWaferCordX = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchCordX", 0);
-                mFindNotchWaferCordY = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchCordY", 0);
-                mFindNotchWaferCordRz = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchCordRz", 0);
-                mFindNotchWaferCordZ = (double)Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchCordZ", 0);
+                mFindNotchEnable = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<bool>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchEnable", false);
+                mFindNotchType = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<int>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchFunctionType", 0);
+                mFindNotchWaferCordX = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchCordX", 0);
+                mFindNotchWaferCordY = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchCordY", 0);
+                mFindNotchWaferCordRz = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchCordRz", 0);
+                mFindNotchWaferCordZ = Cimetrix.Library.ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<double>(vConfigName + ".Orientation." + sizeConfigName + ".FindNotchCordZ", 0);
 
-                double coordinateZero = 0;
+                double notchZeroRz = 0;
 
                 // When notch finding is disabled, the method returns success before the camera
                 // settings are changed, so no restore is needed.
@@ -609,14 +606,14 @@ namespace TALTALOR.Logical.AL
                     Log.WriteIfEnabled(LogCategory.Error, Name, cmdResult.ErrorCode);
                 }
 
-                if (cmdResult.Succeeded) cmdResult = GetImgAndFindNotchPosition(mFindNotchType, ref coordinateZero);
+                if (cmdResult.Succeeded) cmdResult = GetImgAndFindNotchPosition(mFindNotchType, ref notchZeroRz);
 
                 if (cmdResult.Succeeded)
                 {
-                    Log.WriteIfEnabled(LogCategory.Information, Name, string.Format("FindNotch info: Refresh ZeroRz:{0}", coordinateZero));
+                    Log.WriteIfEnabled(LogCategory.Information, Name, string.Format("FindNotch info: Refresh ZeroRz:{0}", notchZeroRz));
                     // A found notch replaces mZeroRz outright, unlike the flat path, which adjusts
                     // it relative to its current value.
-                    mZeroRz = coordinateZero;
+                    mZeroRz = notchZeroRz;
                 }
             }
             catch (Exception e)

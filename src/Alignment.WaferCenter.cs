@@ -137,10 +137,9 @@ namespace TALTALOR.Logical.AL
             }
 
 
-            double curZPosition = mWaferStage.mZActualPosition.Value;
             mCCD.SetExposureTime(mFindCOWExposureTime);
-            double temp = mCCD.GetExposureTime();
-            Log.WriteIfEnabled(LogCategory.Method, Name, $"Get exposure time after setting exporsure time: {temp}");
+            double exposureTime = mCCD.GetExposureTime();
+            Log.WriteIfEnabled(LogCategory.Method, Name, $"Get exposure time after setting exporsure time: {exposureTime}");
             // Illumination is raised to full 255 for edge imaging. Every exit after this point
             // restores the alignment exposure time, and the normal path also restores the
             // configured brightness.
@@ -196,8 +195,8 @@ namespace TALTALOR.Logical.AL
                     return results;
                 }
             }
-            temp = mCCD.GetExposureTime();
-            Log.WriteIfEnabled(LogCategory.Method, Name, $"The values after FindCOW - exposure time: {temp}, Brightness is 255");
+            exposureTime = mCCD.GetExposureTime();
+            Log.WriteIfEnabled(LogCategory.Method, Name, $"The values after FindCOW - exposure time: {exposureTime}, Brightness is 255");
             mCCD.SetExposureTime(mAlignmentExposureTime);
             results = mIllumination.SetBrightness(1, findCOWBrightness).WaitForCompletion();
             if (results.Failed)
@@ -205,30 +204,26 @@ namespace TALTALOR.Logical.AL
                 Log.WriteIfEnabled(LogCategory.Abnormal, Name, results.ErrorCode);
                 return results;
             }
-            temp = mCCD.GetExposureTime();
-            Log.WriteIfEnabled(LogCategory.Method, Name, $"The values in the end of FindCenterOfWafer - exposure time: {temp}, Brightness {findCOWBrightness}");
+            exposureTime = mCCD.GetExposureTime();
+            Log.WriteIfEnabled(LogCategory.Method, Name, $"The values in the end of FindCenterOfWafer - exposure time: {exposureTime}, Brightness {findCOWBrightness}");
             return results;
         }
 
         /// <summary>
-        /// Restores the configured CCD brightness for the active metrology unit. The orientation
-        /// prefix is built here but not used.
+        /// Restores the configured CCD brightness for the active metrology unit.
         /// </summary>
         public ICommandResult SetDefaultBrightness()
         {
             ICommandResult results = CommandResults.Succeeded;
-            string machineModelName = "";  //机台CCD型号名称
             int findCOWBrightness = 0;  //寻找wafer中心时CCD专用亮度
 
             #region 获取参数
             if (Global.MetroUnitUseNow == MetroUnitType.MetroProbeUnitA)
             {
-                machineModelName = "ECS.CCD.Orientation.";
                 findCOWBrightness = ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<int>("ECS.CCD.Brightness", 100);
             }
             else
             {
-                machineModelName = "ECS.CCD2.Orientation.";
                 findCOWBrightness = ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.GetParameterValue<int>("ECS.CCD2.Brightness", 100);
             }
             #endregion
@@ -316,11 +311,11 @@ namespace TALTALOR.Logical.AL
             // + 1.30 - 1.00 + 5 = 5.27.
             double sr_standard_chuck = fs_ref - fs_get + z_ref - z_actual + thicknessRef;
             Log.WriteIfEnabled(LogCategory.Message, Name, $"sr_standard_chuck = {sr_standard_chuck} = {fs_ref} - {fs_get} + {z_ref} - {z_actual} + {thicknessRef}");
-            string[] names1 = { "ECS.WS.SrStandardChuck" };
-            string[] values1 = { sr_standard_chuck.ToString() };
+            string[] names = { "ECS.WS.SrStandardChuck" };
+            string[] values = { sr_standard_chuck.ToString() };
             // The result is persisted to configuration on every call, including after a failed
             // motion or focus, because nothing returns early.
-            ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.SetParameterValues(names1, values1);
+            ServiceLocator<IConfigurationClientService, ConfigurationClientService>.Service.SetParameterValues(names, values);
 
             return sr_standard_chuck;
         }
@@ -406,7 +401,7 @@ namespace TALTALOR.Logical.AL
         /// </summary>
         public void CalcSearchPos(int searchTimes, ref double x, ref double y)
         {
-            bool isPositive = false;
+            bool isXLeg = false;
             int searchRange = 1;
             while (true)
             {
@@ -415,14 +410,14 @@ namespace TALTALOR.Logical.AL
                 searchTimes -= searchRange;
                 if (searchTimes <= 0)
                 {
-                    isPositive = true;
+                    isXLeg = true;
                     break;
                 }
 
                 searchTimes -= searchRange;
                 if (searchTimes <= 0)
                 {
-                    isPositive = false;
+                    isXLeg = false;
                     break;
                 }
 
@@ -433,7 +428,7 @@ namespace TALTALOR.Logical.AL
             // Odd leg lengths step in the positive direction and even leg lengths in the negative
             // direction.
             int modulusResult = searchRange % 2;
-            if (isPositive)
+            if (isXLeg)
             {
                 if (modulusResult == 0)
                     offsetType = 2;
