@@ -20,7 +20,6 @@ namespace TALTALOR.Logical.AL
 {
     public partial class Alignment:BaseComponent
     {
-        #region "New Function"
         #region "Test Point Training"
         /// <summary>
         /// Maps the stage around a reference cell and writes the result to csvFileName.
@@ -686,6 +685,5 @@ namespace TALTALOR.Logical.AL
             Log.WriteIfEnabled(LogCategory.CTLIB, Name, "TestTargetAlignment ---<<<");
             return result;
         }
-        #endregion
     }
 }

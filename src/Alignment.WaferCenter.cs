@@ -320,8 +320,6 @@ namespace TALTALOR.Logical.AL
             return sr_standard_chuck;
         }
 
-        //New alignment
-
         #region FindWafer
 
 

@@ -41,7 +41,7 @@ namespace Alignment.Tests
             Assert.Equal(ey, actual.y, digits);
         }
 
-        internal static void Pose(Host host, double x, double y, double rz)
+        internal static void MoveStage(Host host, double x, double y, double rz)
         {
             host.Stage.Move2Point(new List<MotionParam> { new MotionParam { Ax = Axis.X, Pos = x }, new MotionParam { Ax = Axis.Y, Pos = y },
                 new MotionParam { Ax = Axis.Rz, Pos = rz } }).WaitForCompletion();
@@ -135,7 +135,7 @@ namespace Alignment.Tests
             using (Host host = new Host(frames: Host.Frame((400, 300))))
             {
                 double zeroRz = host.Al.mZeroRz, x = 0, y = 0;
-                Pose(host, 0, -100, zeroRz);
+                MoveStage(host, 0, -100, zeroRz);
                 int markNo = 0;
                 ICommandResult result = host.Al.TestTargetAlignmentAndMove(Host.Mark(), 0, ref x, ref y, ref markNo);
 
@@ -243,7 +243,7 @@ namespace Alignment.Tests
             // The wafer edge reaches furthest down (row 300) at column 250.
             using (Host host = new Host(frames: EdgeFrame(x => 300 - Math.Abs(x - 250))))
             {
-                Pose(host, 0, -50, host.Al.mZeroRz);
+                MoveStage(host, 0, -50, host.Al.mZeroRz);
                 double x = 0, y = 0;
                 ICommandResult result = host.Al.GetImgAndFindFlatCorner(ref x, ref y);
                 Assert.True(result.Succeeded, result.ErrorCode);

@@ -180,7 +180,7 @@ namespace Alignment.Tests
             {
                 if (unitB)
                     Global.MetroUnitUseNowValueSet = MetroUnitType.MetroProbeUnitB;
-                Pose(host, sx, sy, srz);
+                MoveStage(host, sx, sy, srz);
                 double wx = 0, wy = 0, wrz = 0;
                 host.Al.CalcMarkCartesianCordAtDestCord(sx, sy, srz, pixX, pixY, ref wx, ref wy, ref wrz);
                 if (series != MachineSeries.Vega)

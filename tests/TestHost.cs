@@ -30,7 +30,7 @@ namespace Alignment.Tests
     /// </summary>
     public sealed class Host : IDisposable
     {
-        public const int W = 640, H = 480, T = 48;
+        public const int W = 640, H = 480, MarkSize = 48;
         private static readonly List<string> mSetKeys = new List<string>();
 
         public BaseWaferStage Stage;
@@ -91,14 +91,14 @@ namespace Alignment.Tests
         }
 
         #region Images
-        /// <summary>The cross mark template (the shipped WSCenterMark.png drawn in code): T x T, white cross on black.</summary>
+        /// <summary>The cross mark template (the shipped WSCenterMark.png drawn in code): MarkSize x MarkSize, white cross on black.</summary>
         public static byte[] Cross()
         {
-            byte[] t = new byte[T * T];
-            for (int y = 0; y < T; y++)
-                for (int x = 0; x < T; x++)
+            byte[] t = new byte[MarkSize * MarkSize];
+            for (int y = 0; y < MarkSize; y++)
+                for (int x = 0; x < MarkSize; x++)
                     if ((x >= 21 && x < 27 && y >= 6 && y < 42) || (y >= 21 && y < 27 && x >= 6 && x < 42))
-                        t[y * T + x] = 255;
+                        t[y * MarkSize + x] = 255;
             return t;
         }
 
@@ -108,17 +108,17 @@ namespace Alignment.Tests
             byte[] img = Enumerable.Repeat((byte)40, W * H).ToArray();
             byte[] t = Cross();
             foreach ((int cx, int cy) in centres)
-                for (int y = 0; y < T; y++)
-                    for (int x = 0; x < T; x++)
-                        if (t[y * T + x] != 0)
-                            img[(cy - T / 2 + y) * W + cx - T / 2 + x] = t[y * T + x];
+                for (int y = 0; y < MarkSize; y++)
+                    for (int x = 0; x < MarkSize; x++)
+                        if (t[y * MarkSize + x] != 0)
+                            img[(cy - MarkSize / 2 + y) * W + cx - MarkSize / 2 + x] = t[y * MarkSize + x];
             return img;
         }
 
         /// <summary>The cross as a recipe mark at a reference position, as JSON the requests take.</summary>
         public static TemplateMark Mark(double refX = 0, double refY = 0)
         {
-            TemplateMark mark = new TemplateMark { RefPosX = refX, RefPosY = refY, MarkWidth = T, MarkHeight = T, TemplateData = Cross(), PRSearchStep = 1, PRSearchStepSize = 0.2 };
+            TemplateMark mark = new TemplateMark { RefPosX = refX, RefPosY = refY, MarkWidth = MarkSize, MarkHeight = MarkSize, TemplateData = Cross(), PRSearchStep = 1, PRSearchStepSize = 0.2 };
             mark.AlgoParameter.AlignRangeX = 0;
             return mark;
         }

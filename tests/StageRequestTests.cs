@@ -18,7 +18,7 @@ using StagePose = (double y, double rz);
 namespace Alignment.Tests;
 
 /// <summary>The request jobs, checked with the polar model (unit A, CCDCenterY 0): see Polar.</summary>
-public class RequestTestsA
+public class StageRequestTests
 {
     private const double K = 4.8 / 10 / 1000.0, Zero0 = -68.0656, Tol = 1e-6;   // Zero0: ECS.WS.RzNotchToZeroOffset
     private static readonly (int x, int y) C = (Host.W / 2, Host.H / 2);
@@ -358,10 +358,10 @@ public class RequestTestsA
     {
         string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
         byte[] cross = Host.Cross();
-        using (Bitmap bmp = new Bitmap(Host.T, Host.T, PixelFormat.Format24bppRgb))
+        using (Bitmap bmp = new Bitmap(Host.MarkSize, Host.MarkSize, PixelFormat.Format24bppRgb))
         {
             for (int i = 0; i < cross.Length; i++)
-                bmp.SetPixel(i % Host.T, i / Host.T, Color.FromArgb(cross[i], cross[i], cross[i]));
+                bmp.SetPixel(i % Host.MarkSize, i / Host.MarkSize, Color.FromArgb(cross[i], cross[i], cross[i]));
             bmp.Save(path, ImageFormat.Png);
         }
         using (Host host = new Host(MachineSeries.ThreeD, Host.Frame((250, 180))))
@@ -384,9 +384,9 @@ public class RequestTestsA
         {
             Response r = Ok(host.Post("AutoCalibrateCCDRotation"));
 
-            // The mark is aimed T / 2 + 10 px from the edge: Y travels -(480 - y1 - 34) K, then +(y2 - 34) K;
+            // The mark is aimed MarkSize / 2 + 10 px from the edge: Y travels -(480 - y1 - 34) K, then +(y2 - 34) K;
             // the X drift from frame 2 to 3 over it.
-            double y0 = -(Host.H - p1.y - Host.T / 2 - 10) * K, y180 = y0 + (p2.y - Host.T / 2 - 10) * K;
+            double y0 = -(Host.H - p1.y - Host.MarkSize / 2 - 10) * K, y180 = y0 + (p2.y - Host.MarkSize / 2 - 10) * K;
             Assert.Equal(Math.Atan((p3.x - p2.x) * K / (y180 - y0)) * 180 / Math.PI, Num(r, "CamRotation"), 1e-9);
             Assert.Equal(y180, Pose(host).y, Tol);
         }

@@ -19,13 +19,11 @@ namespace Alignment.Tests
 {
     // Expected values follow the polar model: with wafer point C under the image centre, pixel p shows the wafer point
     // C + dy e_r + dx e_t, (dx, dy) = (p - image centre) k, e_r along C, e_t turned +90 degrees.
-    public class RequestTestsB
+    public class TrainingRequestTests
     {
-        private const double KA = 0.00048, KB = 0.00024;
         private static readonly (int, int) Mid = (320, 240);
-        private static string MapFile => AppDomain.CurrentDomain.BaseDirectory + @"Data\WSMetrologyData\WSHorMapping.csv";
 
-        private static (double x, double y) Seen((double x, double y) c, (int x, int y) p, double k = KA)
+        private static (double x, double y) Seen((double x, double y) c, (int x, int y) p, double k = PublicCallTests.K)
         {
             double a = Math.Atan2(c.y, c.x), dx = (p.x - 320) * k, dy = (p.y - 240) * k, cos = Math.Cos(a), sin = Math.Sin(a);
             return (c.x + dy * cos - dx * sin, c.y + dy * sin + dx * cos);
@@ -38,7 +36,7 @@ namespace Alignment.Tests
         }
 
         private static byte[][] Frames(params (int, int)[] at) => at.Select(p => Host.Frame(p)).ToArray();
-        private static double D(Response r, string key) => double.Parse(r.Parameters[key]);
+        private static double Num(Response r, string key) => double.Parse(r.Parameters[key]);
         private static Response Train(Host host, Cell[] cells) => host.Post("WaferMapTraining", "MarkInfo", Host.Json(Mark(10, 20, 5)),
             "CellSizeX", 5.0, "CellSizeY", 4.0, "CellList", cells.Select(c => new CxValue(Host.Json(c))).ToList());
         private static Cell NewCell(long id, int row, int col, CellStatus s = CellStatus.Dies) => new Cell { Id = id, CellRow = row, CellCol = col, CellStatus = s };
@@ -84,7 +82,7 @@ namespace Alignment.Tests
                         dy[i] += Math.Round(real.y - dest.y, 4) / 3;
                     }
                 }
-                Eq(s, D(r, "StartX"), D(r, "StartY"));
+                Eq(s, Num(r, "StartX"), Num(r, "StartY"));
                 for (int i = 0; i < 2; i++)
                     Eq((dx[i], dy[i]), trained[i].Celldx, trained[i].Celldy);
             }
@@ -176,7 +174,7 @@ namespace Alignment.Tests
                 Assert.Equal(ResponseCode.Success, r.Code);
                 var a = Seen((x, 20), at[0]);
                 var b = Seen((secondX, 24), at[1]); // the second cell one pitch away
-                Eq((Math.Round(Math.Abs(a.x - b.x), 4), Math.Round(Math.Abs(a.y - b.y), 4)), D(r, "TrainedWidth"), D(r, "TrainedHeight"));
+                Eq((Math.Round(Math.Abs(a.x - b.x), 4), Math.Round(Math.Abs(a.y - b.y), 4)), Num(r, "TrainedWidth"), Num(r, "TrainedHeight"));
             }
         }
 
@@ -195,7 +193,7 @@ namespace Alignment.Tests
                 var g = Seen((10, 20), at[0]);
                 var p = Seen((10 + (right ? 5.0 - 1.5 : 1.5), 20 + (bottom ? 4.0 - 1.0 : 1.0)), at[1]);
                 double px = Math.Abs(g.x - p.x), py = Math.Abs(g.y - p.y);
-                Eq((Math.Round(right ? 5.0 - px : px, 4), Math.Round(bottom ? 4.0 - py : py, 4)), D(r, "TrainedPosX"), D(r, "TrainedPosY"));
+                Eq((Math.Round(right ? 5.0 - px : px, 4), Math.Round(bottom ? 4.0 - py : py, 4)), Num(r, "TrainedPosX"), Num(r, "TrainedPosY"));
             }
         }
 
@@ -207,13 +205,13 @@ namespace Alignment.Tests
                 Assert.Equal(ResponseCode.Succeeded, host.Post("MoveCartesianAbs", "CordX", -30.0, "CordY", -40.0).Code);
                 var r = host.Post("WSImgCordCalculate");
                 Assert.Equal(ResponseCode.Succeeded, r.Code);
-                Eq((-30, -40), D(r, "WSX"), D(r, "WSY"));
-                Eq((-50, Math.Atan2(-40, -30) * 180 / Math.PI + 360), D(r, "R"), D(r, "Rz"));
+                Eq((-30, -40), Num(r, "WSX"), Num(r, "WSY"));
+                Eq((-50, Math.Atan2(-40, -30) * 180 / Math.PI + 360), Num(r, "R"), Num(r, "Rz"));
 
                 r = host.Post("CordPolarToCartesian", "CordR", -50.0, "CordRz", 10.0);
                 Assert.Equal(ResponseCode.Succeeded, r.Code);
                 double a = (10.0 + 68.0656) * Math.PI / 180; // stage Rz - ZeroRz
-                Eq((50 * Math.Cos(a), 50 * Math.Sin(a)), D(r, "CartesianX"), D(r, "CartesianY"));
+                Eq((50 * Math.Cos(a), 50 * Math.Sin(a)), Num(r, "CartesianX"), Num(r, "CartesianY"));
             }
         }
 
@@ -232,9 +230,9 @@ namespace Alignment.Tests
                 var first = Seen((10, 20), at[0]);
                 double pitchY = Math.Abs(Seen((first.x, first.y + 4.0 + (miss ? 0.4 : 0)), at[1]).y - first.y);
                 var refCell = Seen((10, 20), at[7]);
-                Eq(refCell, D(r, "RefCellX"), D(r, "RefCellY"));
+                Eq(refCell, Num(r, "RefCellX"), Num(r, "RefCellY"));
                 Eq((Seen((refCell.x + 5.0, refCell.y), at[9]).x - refCell.x, Seen((refCell.x, refCell.y + pitchY), at[8]).y - refCell.y),
-                    D(r, "CellSizeX"), D(r, "CellSizeY"));
+                    Num(r, "CellSizeX"), Num(r, "CellSizeY"));
             }
             using (Host host = new Host(frames: Host.Frame())) // no mark: a failure, with focus scoring back on
             {
@@ -262,7 +260,7 @@ namespace Alignment.Tests
         public void MetrocalWaferStageTrainingWritesTheMappingGrid()
         {
             (int, int)[] q = { (340, 250), (300, 230), (330, 210), (310, 260), (350, 240), (290, 250), (335, 225) };
-            File.Delete(MapFile);
+            File.Delete(RuleTests.MappingCsv);
             try
             {
                 // grabs: five for the axis alignment (centred), the reference cell, then each grid point inside the wafer
@@ -275,7 +273,7 @@ namespace Alignment.Tests
                 var origin = Seen((2, 3), q[0]);
                 int iMin = (int)Math.Ceiling((-150 - origin.x) / 40), iMax = (int)Math.Floor((150 - origin.x) / 40);
                 int jMin = (int)Math.Ceiling((-150 - origin.y) / 40), jMax = (int)Math.Floor((150 - origin.y) / 40);
-                string[][] lines = File.ReadAllLines(MapFile).Skip(1).Select(l => l.Split(',')).ToArray();
+                string[][] lines = File.ReadAllLines(RuleTests.MappingCsv).Skip(1).Select(l => l.Split(',')).ToArray();
                 Assert.Equal((iMax - iMin + 1) * (jMax - jMin + 1), lines.Length);
                 int n = 1;
                 foreach (string[] f in lines)
@@ -292,14 +290,14 @@ namespace Alignment.Tests
             }
             finally
             {
-                File.Delete(MapFile);
+                File.Delete(RuleTests.MappingCsv);
             }
         }
 
         [Fact]
         public void AbortMetrocalWaferStageTrainingAnswersErrorAndWritesNoFile()
         {
-            File.Delete(MapFile);
+            File.Delete(RuleTests.MappingCsv);
             using (Host host = new Host(frames: Host.Frame(Mid)))
             {
                 Task<Response> run = Task.Run(() => host.Post("MetrocalWaferStageTraining", "MarkInfo", Host.Json(Host.Mark()),
@@ -308,7 +306,7 @@ namespace Alignment.Tests
                 host.Post("AbortMetrocalWaferStageTraining");
                 Assert.True(run.Wait(60000));
                 Assert.Equal(ResponseCode.Error, run.Result.Code);
-                Assert.False(File.Exists(MapFile));
+                Assert.False(File.Exists(RuleTests.MappingCsv));
             }
         }
 
@@ -316,7 +314,7 @@ namespace Alignment.Tests
         public void ExchangeMetroUnitSwitchesTheCameraScale()
         {
             using (Host host = new Host())
-                foreach ((MetroUnitType unit, double k) in new[] { (MetroUnitType.MetroProbeUnitB, KB), (MetroUnitType.MetroProbeUnitA, KA) })
+                foreach ((MetroUnitType unit, double k) in new[] { (MetroUnitType.MetroProbeUnitB, PublicCallTests.K / 2), (MetroUnitType.MetroProbeUnitA, PublicCallTests.K) })
                 {
                     Assert.Null(host.Post("ExchangeMetroUnit"));
                     Assert.Equal(unit, Global.MetroUnitUseNow);
@@ -333,7 +331,7 @@ namespace Alignment.Tests
             using (Host host = new Host(frames: Host.Frame(Mid)))
             {
                 host.Post("MoveCartesianAbs", "CordX", -30.0, "CordY", -40.0);
-                Func<double> angle = () => D(host.Post("GetImage", "MarkNo", 1), "Angle");
+                Func<double> angle = () => Num(host.Post("GetImage", "MarkNo", 1), "Angle");
                 host.Post("NotifyUIEditStatus", "IsEditingRecipe", true);
                 Assert.Equal(0, angle()); // display mode 0 reports no angle
                 Host.Set("ECS.Alignment.DisplayMode", "2");
