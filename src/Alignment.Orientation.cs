@@ -135,16 +135,16 @@ namespace TALTALOR.Logical.AL
                 double vCoordinateX = (double)mWaferStage.mXActualPosition.Value;
                 double vCoordinateY = (double)mWaferStage.mYActualPosition.Value;
                 //EC300的Y方向是和其他機型相反的
-                double vDistV4coordinateX = 0;
-                double vDistV4coordinateY = 0;
+                double vDistCoordinateX = 0;
+                double vDistCoordinateY = 0;
                 if (mComponentsInfo.MachineSeries == MachineSeries.Euro300)
                 {
-                    MathLib.CCDPixToMMFD((markPixPosX1 + markPixPosX) / 2, (markPixPosY1 + markPixPosY) / 2, mImgHalfWidth, mImgHalfHeight, mPixelSize, mMagnification, out vDistV4coordinateX, out vDistV4coordinateY);
+                    MathLib.CCDPixToMMFD((markPixPosX1 + markPixPosX) / 2, (markPixPosY1 + markPixPosY) / 2, mImgHalfWidth, mImgHalfHeight, mPixelSize, mMagnification, out vDistCoordinateX, out vDistCoordinateY);
                     // The stage centre is the current Y feedback minus the mm offset of the
                     // rotation centre from the image centre. Euro300 alone converts with
                     // CCDPixToMMFD and also corrects X from its feedback.
-                    mCCDCenterY.Value = vCoordinateY - vDistV4coordinateY;
-                    mCCDCenterX.Value = vCoordinateX - vDistV4coordinateX;
+                    mCCDCenterY.Value = vCoordinateY - vDistCoordinateY;
+                    mCCDCenterX.Value = vCoordinateX - vDistCoordinateX;
                 }
                 else if (mComponentsInfo.MachineSeries == MachineSeries.AL201)
                 {
@@ -152,17 +152,17 @@ namespace TALTALOR.Logical.AL
                     // centre, because a point and its 180-degree image lie symmetric about it. For
                     // example, pixels (400, 300) and (600, 500) average to (500, 400). The
                     // midpoint is then converted to mm offsets from the image half-size.
-                    MathLib.CCDPixToMM((markPixPosX1 + markPixPosX) / 2, (markPixPosY1 + markPixPosY) / 2, mImgHalfWidth, mImgHalfHeight, mPixelSize, mMagnification, out vDistV4coordinateX, out vDistV4coordinateY);
-                    mCCDCenterY.Value = vCoordinateY - vDistV4coordinateY;
+                    MathLib.CCDPixToMM((markPixPosX1 + markPixPosX) / 2, (markPixPosY1 + markPixPosY) / 2, mImgHalfWidth, mImgHalfHeight, mPixelSize, mMagnification, out vDistCoordinateX, out vDistCoordinateY);
+                    mCCDCenterY.Value = vCoordinateY - vDistCoordinateY;
                     // AL201 and AL101e store only the negated X offset, so their CCDCenterX is
                     // relative to the image centre and not to the X feedback.
-                    mCCDCenterX.Value = -vDistV4coordinateX;
+                    mCCDCenterX.Value = -vDistCoordinateX;
                 }
                 else if (mComponentsInfo.MachineSeries == MachineSeries.AL101e)
                 {
-                    MathLib.CCDPixToMM((markPixPosX1 + markPixPosX) / 2, (markPixPosY1 + markPixPosY) / 2, mImgHalfWidth, mImgHalfHeight, mPixelSize, mMagnification, out vDistV4coordinateX, out vDistV4coordinateY);
-                    mCCDCenterY.Value = vCoordinateY - vDistV4coordinateY;
-                    mCCDCenterX.Value = -vDistV4coordinateX;
+                    MathLib.CCDPixToMM((markPixPosX1 + markPixPosX) / 2, (markPixPosY1 + markPixPosY) / 2, mImgHalfWidth, mImgHalfHeight, mPixelSize, mMagnification, out vDistCoordinateX, out vDistCoordinateY);
+                    mCCDCenterY.Value = vCoordinateY - vDistCoordinateY;
+                    mCCDCenterX.Value = -vDistCoordinateX;
                 }
 
                 // The computed centre is published together with the completion event, so
